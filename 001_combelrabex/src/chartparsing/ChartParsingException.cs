@@ -1,0 +1,17 @@
+using System;
+using com.belrabex.system;
+
+namespace com.belrabex.chartparsing {
+	using Logger = com.belrabex.system.Logger;
+	using EReg = com.belrabex.std.EReg;
+
+    public class ChartParsingException : System.Exception 
+    {
+        public ChartParsingException(String str) : base(str) { 
+		}
+
+		public virtual String getShortMessage() {
+			return this.Message;
+		}
+	}
+}
