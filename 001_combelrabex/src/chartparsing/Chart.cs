@@ -1,7 +1,6 @@
 using System;
 
 namespace com.belrabex.chartparsing {
-	using Logger = com.belrabex.system.Logger;
 	using StringBuf = com.belrabex.std.StringBuf;
 	
 	/// <summary>

@@ -2,7 +2,6 @@ using System;
 using com.belrabex.system;
 
 namespace com.belrabex.chartparsing {
-	using Logger = com.belrabex.system.Logger;
 	using EReg = com.belrabex.std.EReg;
 
     public class ChartParsingException : System.Exception 

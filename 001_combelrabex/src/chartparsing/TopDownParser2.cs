@@ -410,7 +410,7 @@ namespace com.belrabex.chartparsing
 				if (res == 0)
 				{
 					bool fres = filter(rule);
-					if (!fres)
+					if (fres)
 					{
 						res = 1;
 					}

@@ -1,0 +1,57 @@
+using System.IO;
+
+namespace com.belrabex.system {
+	/// <summary>A named resource embedded in this assembly under its plain file name (grammars, .tdl files,
+	/// language files). ToString identifies the resource, so equal names give equal strings.</summary>
+	public class Storage {
+		private string name;
+
+		private Storage(string name) {
+			this.name = name;
+		}
+
+		public static Storage newResourceStorage(string name) {
+			return new Storage(name);
+		}
+
+		/// <summary>For "@import file": parent is what getParent() of the importing storage returned.</summary>
+		public static Storage newStorageWithParent(string parent, string file) {
+			return new Storage(parent.Length > 0 ? parent + "/" + file : file);
+		}
+
+		/// <summary>The folder part of the name, "" for a plain file name.</summary>
+		public string getParent() {
+			int i = name.LastIndexOf('/');
+			return i < 0 ? "" : name.Substring(0, i);
+		}
+
+		private Stream open() {
+			return typeof(Storage).Assembly.GetManifestResourceStream(name);
+		}
+
+		public bool exists() {
+			using (Stream s = open()) return s != null;
+		}
+
+		/// <summary>The whole content, UTF-8 decoded (a BOM is skipped).</summary>
+		public string read() {
+			using (Stream s = open()) {
+				if (s == null) throw new com.belrabex.std.Error("Resource not found: " + name);
+				using (StreamReader r = new StreamReader(s, System.Text.Encoding.UTF8)) return r.ReadToEnd();
+			}
+		}
+
+		public override string ToString() {
+			return "resource:" + name;
+		}
+
+		public static string getCurrentPath() {
+			return Directory.GetCurrentDirectory();
+		}
+
+		/// <summary>The whole file as text, null if it is missing.</summary>
+		public static string loadFile(string path) {
+			return File.Exists(path) ? File.ReadAllText(path) : null;
+		}
+	}
+}

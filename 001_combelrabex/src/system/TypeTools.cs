@@ -1,0 +1,28 @@
+using System.Text.RegularExpressions;
+using com.belrabex.util.xml;
+
+namespace com.belrabex.system {
+	public class TypeTools {
+		private static readonly Regex FLOATING = new Regex("^[+-]?([0-9]+\\.?[0-9]*|\\.[0-9]+)([eE][+-]?[0-9]+)?$");
+		private static readonly Regex INTEGER = new Regex("^[+-]?[0-9]+$");
+
+		/// <summary>A decimal number such as "2", "-1.5", ".5" or "1e3".</summary>
+		public static bool isFloating(string s) {
+			return s != null && FLOATING.IsMatch(s);
+		}
+
+		public static bool isInteger(string s) {
+			return s != null && INTEGER.IsMatch(s);
+		}
+
+		/// <summary>A letter or '_'.</summary>
+		public static bool isIdentifierStart(int c) {
+			return c == '_' || WCharacterBase.isLetter(c);
+		}
+
+		/// <summary>A letter, a digit or '_'.</summary>
+		public static bool isIdentifierPart(int c) {
+			return isIdentifierStart(c) || WCharacterBase.isDigit(c);
+		}
+	}
+}

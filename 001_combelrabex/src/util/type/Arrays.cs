@@ -1,0 +1,63 @@
+using com.belrabex.std;
+
+namespace com.belrabex.util.type {
+	/// <summary>Helpers over std.Array and .NET arrays; elements are compared with Equals.</summary>
+	public class Arrays {
+		public static int indexOfElement<T>(Array<T> a, T v) {
+			for (int i = 0; i < a.Length; i++) {
+				if (object.Equals(a[i], v)) return i;
+			}
+			return -1;
+		}
+
+		public static bool contains<T>(Array<T> a, T v) {
+			return indexOfElement(a, v) >= 0;
+		}
+
+		public static int indexOfElementArray<T>(T[] a, object v) {
+			for (int i = 0; i < a.Length; i++) {
+				if (object.Equals(a[i], v)) return i;
+			}
+			return -1;
+		}
+
+		public static bool containsArray<T>(T[] a, T v) {
+			return indexOfElementArray(a, v) >= 0;
+		}
+
+		public static int indexOfElementInt(int[] a, int v) {
+			return System.Array.IndexOf(a, v);
+		}
+
+		public static bool containsInt(int[] a, int v) {
+			return indexOfElementInt(a, v) >= 0;
+		}
+
+		/// <summary>Appends every element of src to dst.</summary>
+		public static void addAll<T>(Array<T> dst, Array<T> src) {
+			dst.addAll(src);
+		}
+
+		public static void clear<T>(Array<T> a) {
+			a.clear();
+		}
+
+		/// <summary>A shallow copy.</summary>
+		public static Array<T> copyArray<T>(Array<T> a) {
+			return a.concat(new Array<T>());
+		}
+
+		/// <summary>Inserts v into the ascending (ordinal) array a, after any equal elements.</summary>
+		public static void insertSorted(Array<string> a, string v) {
+			int i = 0;
+			while (i < a.Length && string.CompareOrdinal(a[i], v) <= 0) i++;
+			a.insert(i, v);
+		}
+
+		public static int[] newIntArray(int n, int fill) {
+			int[] a = new int[n];
+			for (int i = 0; i < n; i++) a[i] = fill;
+			return a;
+		}
+	}
+}
