@@ -188,7 +188,7 @@ namespace com.belrabex.interop {
 			//Transformation of chart tree into AccessibleText tokens
 			try {
 				com.belrabex.chartparsing.Transformer transformer = parserResult.getTransformer();
-				transformer.addEventHandler(new com.belrabex.interop.MathMLToAccessibleTextTransformHandler(grammar, tokens.getVector()));
+				transformer.addEventHandler(new com.belrabex.interop.MathMLToAccessibleTextTransformHandler((com.belrabex.chartparsing.GrammarIdentsBuilder)grammar, tokens.getVector()));
 				transformer.transform();
 				com.belrabex.std.Array<object> resultTokens = transformer.getVector();
 				result = this.textTokensToString(resultTokens);

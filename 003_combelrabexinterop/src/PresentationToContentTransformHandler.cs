@@ -161,7 +161,7 @@ namespace com.belrabex.interop
 						// before its closing '>'.
 						tt.token = tts.Substring(0, tts.Length - 1) + id + ">";
 					}
-					else if (GreedyXMLConverter.e1.match(tts))
+					else if (GreedyXMLConverter.e2.match(tts))
 					{
 						tt.token = tts + id;
 					}

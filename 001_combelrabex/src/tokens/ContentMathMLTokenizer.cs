@@ -73,9 +73,9 @@ namespace com.belrabex.tokens
 				}
 				else if (o is String)
 				{
-					// Every part of the pattern is optional, so an empty match is possible; only
-					// non-empty groups are emitted, "-3.5" giving "-", "3", ".", "5".
-					com.belrabex.std.EReg matcher = new com.belrabex.std.EReg("([+-])?(\\d*)?(\\.)?(\\d*)?", "");
+					// The pattern is anchored, so only a whole number is split; only non-empty
+					// groups are emitted, "-3.5" giving "-", "3", ".", "5".
+					com.belrabex.std.EReg matcher = new com.belrabex.std.EReg("^([+-])?(\\d*)?(\\.)?(\\d*)?$", "");
 					String str = (String)o;
 					if (matcher.match(str))
 					{

@@ -5,7 +5,7 @@ namespace com.belrabex.interop.test {
 	using Assertions = global::com.belrabex.util.test.Assertions;
 	using Test = global::com.belrabex.util.test.Test;
 	using TestList = global::com.belrabex.util.test.TestList;
-	using Hash = global::com.belrabex.std.Hash;
+	using global::com.belrabex.std;
 	using EvalMathML = global::com.belrabex.interop.test.EvalMathML;
 	/// <summary>
 	/// One evaluation case: either an expected numeric value, or, when built through addError, an

@@ -2,7 +2,7 @@ namespace com.belrabex.interop.test {
 	using Std = global::com.belrabex.std.Std;
 	using StringBuf = global::com.belrabex.std.StringBuf;
 	using StringTools = global::com.belrabex.std.StringTools;
-	using Array = global::com.belrabex.std.Array;
+	using global::com.belrabex.std;
 	using Assertions = global::com.belrabex.util.test.Assertions;
 	using Test = global::com.belrabex.util.test.Test;
 	using WTest = global::com.belrabex.util.test.WTest;
