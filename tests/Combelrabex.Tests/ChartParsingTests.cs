@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using Xunit;
 
+// Tests capture Console output, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class ChartParsingTests
 {
 	[Fact]
