@@ -10,7 +10,7 @@ namespace com.belrabex.interop.test {
 	using Accessory = global::com.belrabex.util.test.Accessory;
 	using TestList = global::com.belrabex.util.test.TestList;
 	using Assertions = global::com.belrabex.util.test.Assertions;
-	using CASMathML2Omega = global::com.belrabex.interop.test.CASMathML2Omega;
+	using CASMathML2Omega = global::com.belrabex.interop.CASMathML2Omega;
 	/// <summary>
 	/// Loaded by a TestList as an "assert" entry; each instance compares one MathML input with its
 	/// expected converted string.

@@ -6,7 +6,7 @@ namespace com.belrabex.interop.test {
 	using Test = global::com.belrabex.util.test.Test;
 	using TestList = global::com.belrabex.util.test.TestList;
 	using global::com.belrabex.std;
-	using EvalMathML = global::com.belrabex.interop.test.EvalMathML;
+	using EvalMathML = global::com.belrabex.interop.EvalMathML;
 	/// <summary>
 	/// One evaluation case: either an expected numeric value, or, when built through addError, an
 	/// input that must make evaluation throw.

@@ -9,7 +9,7 @@ namespace com.belrabex.interop.test {
 	using WTest = global::com.belrabex.util.test.WTest;
 	using Accessory = global::com.belrabex.util.test.Accessory;
 	using TestList = global::com.belrabex.util.test.TestList;
-	using MathML2AccessibleText = global::com.belrabex.interop.test.MathML2AccessibleText;
+	using MathML2AccessibleText = global::com.belrabex.interop.MathML2AccessibleText;
 	/// <summary>
 	/// One accessible-text case. The type selects the direction: m2a and a2m for MathML, c2a and
 	/// a2c for chemistry, and the longer codes for a round trip through both.

@@ -7,7 +7,7 @@ namespace com.belrabex.interop.test {
 	using WTest = global::com.belrabex.util.test.WTest;
 	using Accessory = global::com.belrabex.util.test.Accessory;
 	using TestList = global::com.belrabex.util.test.TestList;
-	using MathML2Content = global::com.belrabex.interop.test.MathML2Content;
+	using MathML2Content = global::com.belrabex.interop.MathML2Content;
 	public class MathML2ContentTest : Test {
 		
 		/// <summary>

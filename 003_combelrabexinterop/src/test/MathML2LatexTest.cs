@@ -8,7 +8,7 @@ namespace com.belrabex.interop.test {
 	using WTest = global::com.belrabex.util.test.WTest;
 	using Accessory = global::com.belrabex.util.test.Accessory;
 	using TestList = global::com.belrabex.util.test.TestList;
-	using MathML2Latex = global::com.belrabex.interop.test.MathML2Latex;
+	using MathML2Latex = global::com.belrabex.interop.MathML2Latex;
 	/// <summary>
 	/// One LaTeX case. The type chooses one direction, or both in turn, with output holding the
 	/// expected result.

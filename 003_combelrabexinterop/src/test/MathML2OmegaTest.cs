@@ -6,7 +6,7 @@ namespace com.belrabex.interop.test {
 	using WTest = global::com.belrabex.util.test.WTest;
 	using Accessory = global::com.belrabex.util.test.Accessory;
 	using TestList = global::com.belrabex.util.test.TestList;
-	using MathML2Omega = global::com.belrabex.interop.test.MathML2Omega;
+	using MathML2Omega = global::com.belrabex.interop.MathML2Omega;
 	/// <summary>
 	/// Same pattern as the content MathML test: one input, one expected string, and a shared
 	/// converter.

@@ -11,7 +11,7 @@ namespace com.belrabex.interop.test {
 	using Accessory = global::com.belrabex.util.test.Accessory;
 	using TestList = global::com.belrabex.util.test.TestList;
 	using Assert = global::com.belrabex.util.test.Assert;
-	using MathML2AccessibleText = global::com.belrabex.interop.test.MathML2AccessibleText;
+	using MathML2AccessibleText = global::com.belrabex.interop.MathML2AccessibleText;
 	/// <summary>
 	/// Each collection entry is a list of MathML items. The check is that every one converts to
 	/// English text without leaving a non-ASCII symbol untranslated.

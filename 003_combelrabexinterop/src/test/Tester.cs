@@ -2,7 +2,6 @@ namespace com.belrabex.interop.test {
 	using Test = global::com.belrabex.util.test.Test;
 	using TestList = global::com.belrabex.util.test.TestList;
 	using Assert = global::com.belrabex.util.test.Assert;
-	using MathML2LatexTest = global::com.belrabex.interop.test.MathML2LatexTest;
 	/// <summary>
 	/// Runs only the LaTeX cases, with TestList's debug setting pointed at mathjax.xml.
 	/// </summary>
