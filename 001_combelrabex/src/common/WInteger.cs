@@ -3,5 +3,19 @@ namespace com.belrabex.common {
 		public static int min(int a, int b) {
 			return a < b ? a : b;
 		}
+
+		public static int max(int a, int b) {
+			return a > b ? a : b;
+		}
+
+		/// <summary>An optionally signed decimal integer.</summary>
+		public static bool isInteger(string s) {
+			return com.belrabex.system.TypeTools.isInteger(s);
+		}
+
+		/// <summary>"rrggbb" (hexadecimal digits) to its value.</summary>
+		public static int parseHex(string s) {
+			return System.Convert.ToInt32(s, 16);
+		}
 	}
 }

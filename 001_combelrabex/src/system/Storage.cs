@@ -5,9 +5,30 @@ namespace com.belrabex.system {
 	/// language files). ToString identifies the resource, so equal names give equal strings.</summary>
 	public class Storage {
 		private string name;
+		private System.Reflection.Assembly assembly = typeof(Storage).Assembly;
+		private bool file = false;
 
 		private Storage(string name) {
 			this.name = name;
+		}
+
+		/// <summary>A resource of another assembly.</summary>
+		public static Storage newAssemblyResourceStorage(string name, System.Reflection.Assembly assembly) {
+			Storage s = new Storage(name);
+			s.assembly = assembly;
+			return s;
+		}
+
+		/// <summary>A plain file.</summary>
+		public static Storage newStorage(string path) {
+			Storage s = new Storage(path);
+			s.file = true;
+			return s;
+		}
+
+		/// <summary>A seekable stream of the named resource, null if there is none.</summary>
+		public static Stream getResourceStream(string name) {
+			return new Storage(name).open();
 		}
 
 		public static Storage newResourceStorage(string name) {
@@ -26,7 +47,8 @@ namespace com.belrabex.system {
 		}
 
 		private Stream open() {
-			return typeof(Storage).Assembly.GetManifestResourceStream(name);
+			if (file) return File.Exists(name) ? File.OpenRead(name) : null;
+			return assembly.GetManifestResourceStream(name);
 		}
 
 		public bool exists() {
@@ -42,7 +64,7 @@ namespace com.belrabex.system {
 		}
 
 		public override string ToString() {
-			return "resource:" + name;
+			return (file ? "file:" : assembly == typeof(Storage).Assembly ? "resource:" : assembly.GetName().Name + ":") + name;
 		}
 
 		public static string getCurrentPath() {

@@ -15,6 +15,11 @@ namespace com.belrabex.system {
 			return s != null && INTEGER.IsMatch(s);
 		}
 
+		/// <summary>Invariant culture, shortest form: 2 gives "2", 1.5 gives "1.5".</summary>
+		public static string floatToString(double d) {
+			return d.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+		}
+
 		/// <summary>A letter or '_'.</summary>
 		public static bool isIdentifierStart(int c) {
 			return c == '_' || WCharacterBase.isLetter(c);

@@ -25,6 +25,7 @@ namespace com.belrabex.servlet {
 		private static string SERVICE_EDITOR = "editor";
 		private static string SERVICE_VIEWER = "viewer";
 		private static string SERVICE_EVALUATE = "evaluate";
+		private static string SERVICE_COMPARE = "compare";
 		private static string SERVICE_COMPUTED_ANSWER = "computedAnswer";
 		private static string SERVICE_TICK = "tick";
 		private static string SERVICE_LICENSE = "license";
@@ -93,6 +94,9 @@ namespace com.belrabex.servlet {
 			}
 			if (service == SERVICE_EVALUATE || all) {
 				addStatus(new EvaluateDispatcher(), stats, SERVICE_EVALUATE);
+			}
+			if (service == SERVICE_COMPARE || all) {
+				addStatus(new CompareDispatcher(), stats, SERVICE_COMPARE);
 			}
 			if (service == SERVICE_STATUS || all) {
 				addStatus(this, stats, SERVICE_STATUS);

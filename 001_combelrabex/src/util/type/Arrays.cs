@@ -59,5 +59,27 @@ namespace com.belrabex.util.type {
 			for (int i = 0; i < n; i++) a[i] = fill;
 			return a;
 		}
+
+		/// <summary>"a,b,c" to {"a","b","c"}; an empty string gives an empty array.</summary>
+		public static Array<string> fromCSV(string s) {
+			Array<string> r = new Array<string>();
+			if (s.Length == 0) return r;
+			foreach (string x in s.Split(',')) r.push(x.Trim());
+			return r;
+		}
+
+		public static ArrayInt toIntArray(Array<string> a) {
+			ArrayInt r = new ArrayInt();
+			foreach (string x in a) r.push(Std.parseInt(x));
+			return r;
+		}
+
+		/// <summary>A stable sort by c.</summary>
+		public static void sort<T>(Array<T> a, Comparator<T> c) {
+			T[] items = new T[a.Length];
+			a.copyInto(items);
+			int i = 0;
+			foreach (T x in System.Linq.Enumerable.OrderBy(items, x => x, System.Collections.Generic.Comparer<T>.Create(c.compare))) a[i++] = x;
+		}
 	}
 }

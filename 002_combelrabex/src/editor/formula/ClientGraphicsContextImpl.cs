@@ -374,8 +374,8 @@ namespace com.belrabex.editor.formula{
 				String str=fontHelper.getIterateString(j);
 				String font=fontHelper.getIterateFont(j);
 				partialMetrics=this.getMetricsImpl(font,str);
-				// The metrics of all runs are merged into one array. For an empty string there are
-				// no runs, and the result is null.
+				// The metrics of all runs are merged into one array. An empty string is one empty
+				// run, measured in the font of "x".
 				metrics=FontHelper2.mergeMetrics(metrics,partialMetrics);
 			}
 			return metrics;

@@ -166,7 +166,7 @@ namespace com.belrabex.editor.formula {
 							// double-struck, script or fraktur styling mapped to the matching
 							// letters.
 							caretText = com.belrabex.system.Utf8.sub(textBox.getText(), 0, 1);
-							caretText = this.applyAccessibleContextStylesToText(caretText, textBox.actualStyles);
+							caretText = applyAccessibleContextStylesToText(caretText, textBox.actualStyles);
 						}
 					}
 				}

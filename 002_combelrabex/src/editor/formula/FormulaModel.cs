@@ -248,11 +248,16 @@ namespace com.belrabex.editor.formula
 		{
 
 			// Serialising a fresh instance of each box type in init mode registers its tags with
-			// the serializer before any document is read.
+			// the serializer before any document is read. The registry is static and read without
+			// a lock, so it is filled once, by the first model, while other threads wait.
 			Serializer s = new Serializer(this);
 
 			s.setMode(Serializer.INIT_MODE);
 
+			lock (Serializer.tag2Box)
+			{
+			if (!Serializer.tag2Box.exists("mi"))
+			{
 			new FractionBox().onSerialize(s);
 			new TextBox().onSerialize(s);
 			new TokensBox().onSerialize(s);
@@ -271,6 +276,8 @@ namespace com.belrabex.editor.formula
 			new SpaceBox().onSerialize(s);
 			new ParagraphBox().onSerialize(s);
 			new PaddedBox().onSerialize(s);
+			}
+			}
 
 			string reservedWords = "";
 			reservedWords += Std.fromCharCode(1580);

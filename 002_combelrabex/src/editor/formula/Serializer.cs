@@ -211,19 +211,35 @@ namespace com.belrabex.editor.formula {
 			return dflt;
 		}
 
+		/// <summary>
+		/// Raw node text to the characters it stands for: MathML named entities, character
+		/// references and the XML entities are decoded.
+		/// </summary>
+		private static string unescapeText(string raw) {
+			return System.Text.RegularExpressions.Regex.Replace(raw,"&(#x[0-9a-fA-F]+|#[0-9]+|[A-Za-z][A-Za-z0-9]*);",m=>{
+				string n=m.Groups[1].Value;
+				if (n[0]=='#') return Std.fromCharCode(n[1]=='x'?Convert.ToInt32(n.Substring(2),16):int.Parse(n.Substring(1)));
+				int i=System.Array.IndexOf(new string[]{"lt","gt","amp","quot","apos"},n);
+				if (i>=0) return "<>&\"'".Substring(i,1);
+				int c=WXmlUtils.resolveMathMLEntity(n);
+				return c<0?m.Value:Std.fromCharCode(c);
+			});
+		}
+
 		public string exchangeText(string s,string dflt) {
 			Xml t;
 			string ss;
 
 			if (mode==WRITE_MODE) {
-				t=WXmlUtils.createPCData(current,s);
+				// Xml keeps text raw (as written), so the box text is escaped here.
+				t=WXmlUtils.createPCData(current,WXmlUtils.htmlEscape(s));
 				current.addChild(t);
 			}else if (mode==READ_MODE) {
 				s=dflt;
 				// Only the first child node is taken as the text.
 				t=current.firstChild();
 				if (t!=null) {
-					s=WXmlUtils.getNodeValue(t);
+					s=unescapeText(WXmlUtils.getNodeValue(t));
 				}
 			}else if (mode==INIT_READ_MODE) {
 				//When initializing on read mode, the replecemet of #text is stored in "#text" of atts

@@ -66,6 +66,12 @@ namespace com.belrabex.editor.formula {
 		
 		public static readonly string STACKED_LEFT_LINE_TOP = "stackedleftlinetop";
 
+		// Matrix line types.
+		public static readonly string LINETYPE_SOLID = "solid";
+		public static readonly string LINETYPE_THICK = "thick";
+		public static readonly string LINETYPE_DASHED = "dashed";
+		public static readonly string LINETYPE_DOTTED = "dotted";
+
 		public static string[] halign = new string[]{"left", "center", "right"};
 		
 		public static string[] mathmlValign = new string[]{"axis", "top", "center", "bottom", "baseline"};
@@ -79,7 +85,7 @@ namespace com.belrabex.editor.formula {
 		public Styles() {
 		}
 		
-		public static com.belrabex.util.graphics.BoxStyle newFontWithSize(com.belrabex.editor.formula.GraphicsContext graphicsContext, int height) {
+		public static com.belrabex.util.graphics.BoxStyle newFontWithSize(com.belrabex.editor.GraphicsContext graphicsContext, int height) {
 			int em = graphicsContext.getHeight("x");
 			com.belrabex.util.graphics.BoxStyleInterface style = graphicsContext.getStyle();
 			// Scales the current size by height over the height of "x"; e.g. P 12, x height 10,
@@ -88,7 +94,7 @@ namespace com.belrabex.editor.formula {
 			return newfont;
 		}
 		
-		public static int realToSizeInPixels(com.belrabex.editor.formula.GraphicsContext gc, int real) {
+		public static int realToSizeInPixels(com.belrabex.editor.GraphicsContext gc, int real) {
 			// Inverse of the px scaling in sizeToReal, truncated toward zero.
 			return (int) (real / gc.getZoom());
 		}
@@ -97,7 +103,7 @@ namespace com.belrabex.editor.formula {
 		/// Returns dflt only for null or blank input; text with no known unit, such as "3pt", gives
 		/// 0, not dflt.
 		/// </summary>
-		public static int sizeToReal(com.belrabex.editor.formula.GraphicsContext gc, string size, int dflt) {
+		public static int sizeToReal(com.belrabex.editor.GraphicsContext gc, string size, int dflt) {
 			if (size == null) {
 				return dflt;
 			}

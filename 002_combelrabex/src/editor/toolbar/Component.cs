@@ -12,14 +12,14 @@ namespace com.belrabex.editor.toolbar
 	/// </summary>
 	public class Component
 	{
-		public com.belrabex.editor.toolbar.Action action;
+		public com.belrabex.editor.Action action;
 		public bool enabled;
 		public com.belrabex.editor.toolbar.ToolbarModel parentToolbar;
 		public string value;
 		public string tooltip;
 		public bool visible;
 		
-		public Component(com.belrabex.editor.toolbar.ToolbarModel parentToolbar, com.belrabex.editor.toolbar.Action action)
+		public Component(com.belrabex.editor.toolbar.ToolbarModel parentToolbar, com.belrabex.editor.Action action)
 		{
 			this.action = action;
 			enabled = true;

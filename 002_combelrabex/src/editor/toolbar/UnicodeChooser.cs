@@ -1,5 +1,6 @@
 namespace com.belrabex.editor.toolbar {
 	using System;
+	using Action=com.belrabex.editor.Action;
 
 	/*
 		  A unicode chooser for special or accented character.

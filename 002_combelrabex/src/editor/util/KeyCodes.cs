@@ -79,5 +79,15 @@ namespace com.belrabex.editor.util {
 		public const int F12 = 123;
 		public const int DELETE = 127;
 		public const int INSERT = 155;
+		public const int ARROW_RIGHT_KEY = RIGHT;
+		public const int ARROW_UP_KEY = UP;
+		public const int ARROW_DOWN_KEY = DOWN;
+		public const int HOME_KEY = HOME;
+		public const int END_KEY = END;
+		public const int BACKSPACE_KEY = BACK;
+		public const int DELETE_KEY = DELETE;
+		public const int ENTER_KEY = ENTER;
+		public const int Y_KEY = Y;
+		public const int Z_KEY = Z;
 	}
 }

@@ -299,8 +299,8 @@ namespace com.belrabex.editor.formula.box
 		{
 			// OR force and the style from the attribute (force overrides the style)
 			if (force) {
-				// The first argument of join wins, so with force the existing styles are kept and
-				// only the gaps are filled from a.
+				// The second argument of join wins, so with force a overrides the existing styles;
+				// without it the existing styles are kept and only the gaps are filled from a.
 				styles = BoxStyle.join((BoxStyleInterface) styles, a);
 			} else {
 				styles = BoxStyle.join(a, (BoxStyleInterface) styles);	

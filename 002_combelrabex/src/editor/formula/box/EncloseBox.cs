@@ -134,7 +134,7 @@ namespace com.belrabex.editor.formula.box {
         /// collected and the long division and circle paddings set before calcInsideRectangle adds
         /// line widths and paddings.
         /// </summary>
-        public override void onCalc(com.belrabex.util.graphics.GraphicsContext gc) {
+        public override void onCalc(com.belrabex.editor.GraphicsContext gc) {
             // calculate line width:
             lineWidth = gc.getLineWidth();
             // Odd line widths split unevenly, e.g. width 3 gives ceiled 2 and floored 1, so lines
@@ -214,7 +214,7 @@ namespace com.belrabex.editor.formula.box {
         /// overhangs, e.g. minLength 10 gives round(10 * 0.414 / 2) = 2 plus the parenthesis
         /// margin.
         /// </summary>
-        public void calcInsideRectLongdiv(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void calcInsideRectLongdiv(com.belrabex.editor.GraphicsContext gc) {
             double sqrt2 = System.Math.Sqrt(2);
             int minLength = gc.getLength(1.0);
             ellipseX = -minLength * (sqrt2 + 1.0) / 2.0;
@@ -266,7 +266,7 @@ namespace com.belrabex.editor.formula.box {
         /// Painting tests notationCode, not sides, so a strike or circle never paints the extra
         /// sides that onCalc reserved space for.
         /// </summary>
-        public override void onPaint(com.belrabex.util.graphics.GraphicsContext gc) {
+        public override void onPaint(com.belrabex.editor.GraphicsContext gc) {
             if ((((notationCode & com.belrabex.editor.formula.box.EncloseBox.LONGDIV_LEFT)
                         == com.belrabex.editor.formula.box.EncloseBox.LONGDIV_LEFT))) {
                 this.paintLongdivLeft(gc);
@@ -317,7 +317,7 @@ namespace com.belrabex.editor.formula.box {
             }
         }
 
-        public void paintLongdivLeft(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintLongdivLeft(com.belrabex.editor.GraphicsContext gc) {
             // The arc starts one pixel inside the rounded ellipse origin; it spans 315 to 405
             // degrees, the right-hand quarter.
             int x = ((int) (System.Math.Round(ellipseX))) + 1;
@@ -327,10 +327,10 @@ namespace com.belrabex.editor.formula.box {
             gc.drawArc(x, y, width, height, 315, 90);
         }
 
-        public void paintRadical(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintRadical(com.belrabex.editor.GraphicsContext gc) {
         }
         
-        public void paintRoundedBox(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintRoundedBox(com.belrabex.editor.GraphicsContext gc) {
             // Straight edges are shortened by the corner diameter so the four quarter arcs close
             // the outline; the arcs are drawn at 90, 0, 270 and 180 degrees, one per corner.
             int cDiameter = (cornerRadius * 2);
@@ -345,41 +345,41 @@ namespace com.belrabex.editor.formula.box {
             gc.drawArc(outsideHPadding, outsideVPadding + insideHeight - cDiameter, cDiameter, cDiameter, 180, 90);
         }
         
-        public void paintCircle(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintCircle(com.belrabex.editor.GraphicsContext gc) {
             gc.drawArc(outsideHPadding, outsideVPadding, insideWidth, insideHeight, 0, 360);
         }
         
-        public void paintLeft(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintLeft(com.belrabex.editor.GraphicsContext gc) {
             // Side lines are inset by half a line width so the stroke lies inside the box rather
             // than being clipped at the edge.
             gc.drawVerticalLine(1, flooredHalfLineWidth + outsideHPadding, flooredHalfLineWidth + outsideVPadding, (insideHeight - (2 * flooredHalfLineWidth)));
         }
         
-        public void paintRight(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintRight(com.belrabex.editor.GraphicsContext gc) {
             gc.drawVerticalLine(1, (outsideHPadding + insideWidth - ceiledHalfLineWidth), flooredHalfLineWidth + outsideVPadding, (insideHeight - (2 * flooredHalfLineWidth)));
         }
         
-        public void paintTop(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintTop(com.belrabex.editor.GraphicsContext gc) {
             gc.drawHorizontalLine(1, outsideHPadding + flooredHalfLineWidth, outsideVPadding + flooredHalfLineWidth, (insideWidth - (2 * flooredHalfLineWidth)));
         }
         
-        public void paintBottom(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintBottom(com.belrabex.editor.GraphicsContext gc) {
             gc.drawHorizontalLine(1, outsideHPadding + flooredHalfLineWidth, outsideVPadding + insideHeight - ceiledHalfLineWidth, (insideWidth - (2 * flooredHalfLineWidth)));
         }
         
-        public void paintUpDiagonalStrike(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintUpDiagonalStrike(com.belrabex.editor.GraphicsContext gc) {
             gc.drawLine(outsideHPadding + flooredHalfLineWidth, (outsideVPadding + insideHeight - ceiledHalfLineWidth), (outsideHPadding + insideWidth - ceiledHalfLineWidth), outsideVPadding + flooredHalfLineWidth);
         }
         
-        public void paintDownDiagonalStrike(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintDownDiagonalStrike(com.belrabex.editor.GraphicsContext gc) {
             gc.drawLine(outsideHPadding + flooredHalfLineWidth, outsideVPadding + flooredHalfLineWidth, (outsideHPadding + insideWidth - ceiledHalfLineWidth), (outsideVPadding + insideHeight - ceiledHalfLineWidth));
         }
         
-        public void paintVerticalStrike(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintVerticalStrike(com.belrabex.editor.GraphicsContext gc) {
             gc.drawVerticalLine(1, (outsideHPadding + (insideWidth / 2)), outsideVPadding + flooredHalfLineWidth, (insideHeight - (2 * flooredHalfLineWidth)));
         }
         
-        public void paintHorizontalStrike(com.belrabex.util.graphics.GraphicsContext gc) {
+        public void paintHorizontalStrike(com.belrabex.editor.GraphicsContext gc) {
             gc.drawHorizontalLine(1, ((outsideHPadding + flooredHalfLineWidth)), outsideVPadding + (insideHeight / 2), (insideWidth - (2 * flooredHalfLineWidth)));
         }
         

@@ -1,5 +1,5 @@
 namespace com.belrabex.editor.formula.box {
-	public class SpaceBox : com.belrabex.editor.formula.AbstractBox {
+	public class SpaceBox : com.belrabex.editor.formula.box.AbstractBox {
 		private string widthatt;
 		
 		private string heightatt;
@@ -29,7 +29,7 @@ namespace com.belrabex.editor.formula.box {
 		/// Width comes from the width attribute; baseline is the height above it, and total height
 		/// adds depth below, e.g. height 10 and depth 4 give baseline 10, height 14.
 		/// </summary>
-		public override void  onCalc(com.belrabex.editor.formula.GraphicsContext gc) {
+		public override void  onCalc(com.belrabex.editor.GraphicsContext gc) {
 			width = com.belrabex.editor.formula.Styles.sizeToReal(gc, widthatt, 0);
 			baseline = com.belrabex.editor.formula.Styles.sizeToReal(gc, heightatt, 0);
 			height = baseline + com.belrabex.editor.formula.Styles.sizeToReal(gc, depthatt, 0);
@@ -39,7 +39,7 @@ namespace com.belrabex.editor.formula.box {
 		/// A new empty box receives state through onCloneBox; the size attributes are only filled
 		/// by that call.
 		/// </summary>
-		public override com.belrabex.editor.formula.AbstractBox cloneBox() {
+		public override com.belrabex.editor.formula.box.AbstractBox cloneBox() {
 			com.belrabex.editor.formula.box.SpaceBox b = new com.belrabex.editor.formula.box.SpaceBox();
 			onCloneBox(b);
 			return b;

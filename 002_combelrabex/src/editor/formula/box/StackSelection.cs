@@ -64,7 +64,7 @@ namespace com.belrabex.editor.formula.box {
         /// <summary>
         /// Edge selections are wrapped in tokens boxes so each becomes one row of the copied stack.
         /// </summary>
-        public override com.belrabex.editor.formula.box.AbstractBox getSelectionBox(com.belrabex.editor.formula.box.DefaultStylesProvider dsp) {
+        public override com.belrabex.editor.formula.box.AbstractBox getSelectionBox(com.belrabex.editor.formula.DefaultStylesProvider dsp) {
             com.belrabex.editor.formula.box.StackBox sb = new com.belrabex.editor.formula.box.StackBox();
             if ((this.left != null)) {
                 sb.appendBox(com.belrabex.editor.formula.box.TokensBox.newTokensBox0(this.left.getSelectionBox(dsp)));

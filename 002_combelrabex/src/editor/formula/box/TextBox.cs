@@ -21,6 +21,12 @@ namespace com.belrabex.editor.formula.box
 		public const int TEXT_MTEXT = 3;
 		public const int TEXT_PLAIN = 4;
 		public const int TEXT_MSLINE = 5;
+		public const int CI_TYPE = TEXT_MI;
+		public const int TEXT_TYPE = TEXT_MN;
+		public const int OP_TYPE = TEXT_MO;
+		public const int MTEXT_TYPE = TEXT_MTEXT;
+		// No element is read as an antiscript placeholder, so no box has this type.
+		public const int ANTISCRIPT_TYPE = 6;
 		private static readonly ArrayInt BASIC_OPERATORS = Arrays.toIntArray(Arrays.fromCSV("43,45,215,247"));
 		private static readonly string INVISIBLE_OPERATOR_LINESTYLE = "dotted";
 		private string text;

@@ -26,13 +26,13 @@ namespace com.belrabex.editor.formula.box
 			return t;
 		}
 		
-		public override void  onPaint(com.belrabex.util.graphics.GraphicsContext gc)
+		public override void  onPaint(com.belrabex.editor.GraphicsContext gc)
 		{
 			onPaintWithMode(gc, com.belrabex.editor.formula.FormulaModel.VISUALIZATION_MODE);
 		}
 		
 		
-		public override void  onPaintWithMode(com.belrabex.util.graphics.GraphicsContext gc, int mode)
+		public override void  onPaintWithMode(com.belrabex.editor.GraphicsContext gc, int mode)
 		{
 			if (this.getCount() == 0)
 			{
@@ -47,9 +47,9 @@ namespace com.belrabex.editor.formula.box
 			}
 		}
 		
-		public override void  onCalc(com.belrabex.util.graphics.GraphicsContext gc)
+		public override void  onCalc(com.belrabex.editor.GraphicsContext gc)
 		{
-			this.maxWidth = com.belrabex.editor.formula.box.Styles.sizeToReal(gc, this.actualStyles.getMaxWidth(), 100000000);
+			this.maxWidth = com.belrabex.editor.formula.Styles.sizeToReal(gc, this.actualStyles.getMaxWidth(), 100000000);
 			this.padding[0] = 0;
 			this.padding[1] = 0;
 			this.padding[2] = 0;
@@ -75,14 +75,14 @@ namespace com.belrabex.editor.formula.box
 			}
 			if (this.styles.isFlagMask(BoxStyle.WIDTH_FLAG))
 			{
-				this.width = WInteger.max(com.belrabex.editor.formula.box.Styles.sizeToReal(gc, this.styles.getWidth(), 0), width);
+				this.width = WInteger.max(com.belrabex.editor.formula.Styles.sizeToReal(gc, this.styles.getWidth(), 0), width);
 			}
 			this.verticalDisplacement = 0;
 		}
 		
 		
 		
-		private void  onCalcStd(com.belrabex.util.graphics.GraphicsContext gc, int[] lastAlignPos, com.belrabex.std.ArrayInt alignOffsets)
+		private void  onCalcStd(com.belrabex.editor.GraphicsContext gc, int[] lastAlignPos, com.belrabex.std.ArrayInt alignOffsets)
 		{
 			// Height of each line
 			int[] lineHeight = new int[this.getCount()];
@@ -397,7 +397,7 @@ namespace com.belrabex.editor.formula.box
 			return false;
 		}
 		
-		public override com.belrabex.editor.formula.box.Point getPointPosition(int x0)
+		public override com.belrabex.editor.Point getPointPosition(int x0)
 		{
 			int x;
 			int y;
@@ -424,7 +424,7 @@ namespace com.belrabex.editor.formula.box
 				x = getChild(x0 - 1).x + getChild(x0 - 1).width;
 				y = getChild(x0 - 1).y + getChild(x0 - 1).baseline;
 			}
-			return com.belrabex.editor.formula.box.Point.newPoint0(x, y);
+			return com.belrabex.editor.Point.newPoint0(x, y);
 		}
 		
 		/// <summary>
@@ -741,7 +741,7 @@ namespace com.belrabex.editor.formula.box
 			return box;
 		}
 		
-		public override int getBoxOffset(com.belrabex.util.graphics.GraphicsContext gc, int bd)
+		public override int getBoxOffset(com.belrabex.editor.GraphicsContext gc, int bd)
 		{
 			int r, k, aux;
 			if (getCount() > 0)
@@ -842,7 +842,7 @@ namespace com.belrabex.editor.formula.box
 			return base.getChildMaxDimensionBox(dimension, position);
 		}
 		
-		public override int getChildMaxDimension(int dimension, int position, com.belrabex.util.graphics.GraphicsContext gc)
+		public override int getChildMaxDimension(int dimension, int position, com.belrabex.editor.GraphicsContext gc)
 		{
 			if (getCount() == 1 && position == 0)
 			{
@@ -878,7 +878,7 @@ namespace com.belrabex.editor.formula.box
 			return type == com.belrabex.editor.formula.box.TokensBox.MROW || type == com.belrabex.editor.formula.box.TokensBox.MSTYLE || type == com.belrabex.editor.formula.box.TokensBox.MSROW || type == com.belrabex.editor.formula.box.TokensBox.MSCARRIES;
 		}
 		
-		public override bool isLargeOp(com.belrabex.editor.formula.box.DefaultStylesProvider dsp)
+		public override bool isLargeOp(com.belrabex.editor.formula.DefaultStylesProvider dsp)
 		{
 			if (getCount() != 1)
 			{
@@ -887,7 +887,7 @@ namespace com.belrabex.editor.formula.box
 			return getChild(0).isLargeOp(dsp);
 		}
 		
-		public override bool isMovableLimits(com.belrabex.editor.formula.box.DefaultStylesProvider dsp)
+		public override bool isMovableLimits(com.belrabex.editor.formula.DefaultStylesProvider dsp)
 		{
 			// #16374 maphantom special case
 			return (getCount() == 1 && getChild(0).isMovableLimits(dsp));

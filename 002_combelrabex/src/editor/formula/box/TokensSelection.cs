@@ -123,7 +123,7 @@ namespace com.belrabex.editor.formula.box {
         /// Nested edge selections come first and last so the copy keeps the selected order; middle
         /// children are cloned, not moved.
         /// </summary>
-        public override com.belrabex.editor.formula.box.AbstractBox getSelectionBox(com.belrabex.editor.formula.box.DefaultStylesProvider dsp) {
+        public override com.belrabex.editor.formula.box.AbstractBox getSelectionBox(com.belrabex.editor.formula.DefaultStylesProvider dsp) {
             com.belrabex.editor.formula.box.TokensBox tb = new com.belrabex.editor.formula.box.TokensBox();
             if ((this.left != null)) {
                 tb.appendBox(this.left.getSelectionBox(dsp));

@@ -1,0 +1,4 @@
+namespace com.belrabex.util.graphics{
+	public interface ClientGraphicsContext2D{
+	}
+}

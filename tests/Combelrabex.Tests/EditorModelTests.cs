@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using Xunit;
+using com.belrabex.editor;
+using com.belrabex.editor.services;
+using com.belrabex.std;
+using com.belrabex.util.xml;
+
+public class EditorModelTests
+{
+	private const string NS = "<math xmlns=\"http://www.w3.org/1998/Math/MathML\">";
+
+	private static EditorModelPrivateInterface load(string mathml)
+	{
+		EditorModelPrivateInterface e = (EditorModelPrivateInterface)EditorModel.getNewInstanceWithParams(null);
+		e.setMathML(mathml);
+		return e;
+	}
+
+	[Fact]
+	public void modelLoadsMathMLAndWritesItBackWithItsStyles()
+	{
+		string mml = NS + "<msup><mi>x</mi><mn>2</mn></msup><mi mathcolor=\"#ff0000\">y</mi><mi mathvariant=\"bold\">z</mi>"
+			+ "<mi mathvariant=\"normal\">w</mi><mi style=\"font-family:Arial\">v</mi><mstyle mathsize=\"20px\"><mi>a</mi></mstyle>"
+			+ "<mi mathvariant=\"fraktur\">g</mi><mtext>two words</mtext></math>";
+		EditorModelPrivateInterface e = load(mml);
+		Assert.Equal(mml, e.getMathML());
+		// The formula model's own serialization, not the kept input string.
+		Assert.Equal(mml, WXmlUtils.serializeXML(e.getFormulaModel().getXml()));
+	}
+
+	[Fact]
+	public void contentMathMLIsLoadedAsPresentation()
+	{
+		EditorModelPrivateInterface e = load("<math><apply><plus/><ci>x</ci><cn>1</cn></apply></math>");
+		Assert.Equal(NS + "<mi>x</mi><mo>+</mo><mn>1</mn></math>", WXmlUtils.serializeXML(e.getFormulaModel().getXml()));
+	}
+
+	[Fact]
+	public void entitiesAreReadAsCharactersAndWrittenEscaped()
+	{
+		EditorModelPrivateInterface e = load(NS + "<mi>&alpha;</mi><mo>&lt;</mo><mo>&#x2211;</mo></math>");
+		Assert.Equal(NS + "<mi>\u03B1</mi><mo>&lt;</mo><mo>\u2211</mo></math>", WXmlUtils.serializeXML(e.getFormulaModel().getXml()));
+	}
+
+	private class Answer : ServiceProviderListener
+	{
+		public int status;
+		public void serviceAnswerReceived(string name, Hash<string> p, int status, string answer) { this.status = status; }
+		public void urlAnswerReceived(string url, Hash<string> p, int status, string answer) { this.status = status; }
+	}
+
+	[Fact]
+	public void serviceProviderAnswersMissingAndUnknownWith404()
+	{
+		Answer a = new Answer();
+		Hash<string> p = new Hash<string>();
+		p.set("file", "toolbars/none.xml");
+		ServiceProvider.callService("resource", p, a);
+		Assert.Equal(404, a.status);
+		ServiceProvider.callService("nothing", p, a);
+		Assert.Equal(404, a.status);
+	}
+
+	[Fact]
+	public void publicServicesConversionsAnswer()
+	{
+		PublicServicesInterface ps = PublicServices.getInstance();
+		string mml = "<math><msup><mi>x</mi><mn>2</mn></msup><mo>+</mo><mn>1</mn></math>";
+		Dictionary<string, string> none = new Dictionary<string, string>();
+		Assert.Equal(NS + "<mfrac><mn>1</mn><mn>2</mn></mfrac></math>", ps.latex2mathml("\\frac{1}{2}", false, none));
+		Assert.Equal("x^2+1", ps.mathml2latex(mml, false, none));
+		Assert.Equal("x squared plus 1", ps.mathml2accessible(mml, "en", none));
+		Assert.Equal(mml, ps.accessible2mathml("x squared plus 1", "en", none));
+		string content = ps.mathml2content(mml, none);
+		Assert.Contains("<apply><plus></plus><apply><power></power><ci>x</ci><cn>2</cn></apply><cn>1</cn></apply>", content);
+		Assert.Equal("<math><msup><mi>x</mi><mn>2</mn></msup><mo>+</mo><mn>1</mn></math>", ps.content2mathml(content, none).Replace(" xmlns=\"http://www.w3.org/1998/Math/MathML\"", ""));
+		Dictionary<string, string> vars = new Dictionary<string, string>();
+		vars["x"] = "3";
+		Assert.Equal(10.0, ps.evaluate(mml, vars, none));
+	}
+}
