@@ -46,6 +46,10 @@ public class RenderTests
 		ImageInterface img = png(FORMULA, null, props(), output);
 		Assert.InRange(img.getWidth(), 100, 400);
 		Assert.InRange(img.getHeight(), 30, 120);
+		// the ")" closing the 2-row matrix is stretched: its ink in the rightmost columns spans most of the height
+		int paren = 0;
+		for (int y = 0; y < img.getHeight(); y++) if (ink(img, img.getWidth() - 2, y) || ink(img, img.getWidth() - 3, y)) paren++;
+		Assert.True(3 * paren >= 2 * img.getHeight(), ") of " + paren + " pixels in " + img.getHeight());
 		Dictionary<string, string> fromLatex = new Dictionary<string, string>();
 		png(null, LATEX, props(), fromLatex);
 		Assert.Equal(output["height"], fromLatex["height"]);
@@ -103,7 +107,7 @@ public class RenderTests
 
 		svg.LoadXml(ps.renderSvg(FORMULA, null, props("embedfonts", "false", "backgroundcolor", "#ffff00"), output));
 		XmlNodeList text = svg.DocumentElement.GetElementsByTagName("text");
-		Assert.Equal("4", text[text.Count - 2].InnerText);
+		Assert.Equal("4", text[text.Count - 4].InnerText); // then the 3 pieces of ")"
 		XmlElement background = (XmlElement) svg.DocumentElement.GetElementsByTagName("rect")[0];
 		Assert.Equal("#ffff00", background.GetAttribute("fill"));
 		Assert.Equal(output["width"], background.GetAttribute("width"));

@@ -28,7 +28,7 @@ namespace com.belrabex.javaEditor {
 			new string[] {"brackets", "DejaVu Sans", "truetype/dejavu/DejaVuSans.ttf", "239b", "23ae"},
 			new string[] {"math1", "DejaVu Sans", "", "2190", "22ff"},
 			new string[] {"stix", "STIXGeneral", "opentype/stix/STIXGeneral-Regular.otf", "1d400", "1d7ff"},
-			new string[] {"brack_sm", "DejaVu Sans", "", "0", "0"},
+			new string[] {"brack_sm", "DejaVu Sans", "", "239b", "23ae"},
 			new string[] {"horizontal", "STIXGeneral", "", "0", "0"},
 			new string[] {"math1_rtl", "DejaVu Sans", "", "0", "0"},
 			new string[] {"stix_italic", "STIXGeneral", "", "0", "0"},
@@ -40,6 +40,10 @@ namespace com.belrabex.javaEditor {
 		// parenthesis grows from name to name as the ascents do.
 		private static readonly string ROUND_BRACKETS = "round_brackets";
 		private static readonly double ROUND_BRACKETS_BASE = 1854;
+		// "brack_sm", which StretchyChar takes when fewer than three full pieces fit: the pieces at
+		// two thirds, so that a bracket between the largest "round_brackets" and three full pieces
+		// is still built from pieces.
+		private static readonly double BRACK_SM_SCALE = 2 / 3.0;
 		private static Array<DeviceFont> fonts = null;
 		private static Hash<string> families = new Hash<string>();
 		private static Hash<int[]> cmaps = new Hash<int[]>();
@@ -73,6 +77,7 @@ namespace com.belrabex.javaEditor {
 					if (d[3].Equals("0")) continue;
 					DeviceFont df = DeviceFont.newDeviceFont(d[0], Convert.ToInt32(d[3], 16), Convert.ToInt32(d[4], 16));
 					if (d[0].Equals("brackets")) FontHelper.setBracketsLarge(df);
+					else if (d[0].Equals("brack_sm")) FontHelper.setBracketsSmall(df);
 					else FontHelper.addFont(df);
 					a.push(df);
 				}
@@ -91,6 +96,8 @@ namespace com.belrabex.javaEditor {
 			if (family.StartsWith(ROUND_BRACKETS)) {
 				scale = Std.parseInt(family.Substring(ROUND_BRACKETS.Length)) / ROUND_BRACKETS_BASE;
 				family = "brackets";
+			} else if (family.Equals("brack_sm")) {
+				scale = BRACK_SM_SCALE;
 			}
 			FontStyle style = FontStyle.Regular;
 			if (s.isFlag(BoxStyle.BOLD_FLAG)) style |= FontStyle.Bold;
