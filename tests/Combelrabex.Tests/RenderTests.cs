@@ -50,6 +50,11 @@ public class RenderTests
 		int paren = 0;
 		for (int y = 0; y < img.getHeight(); y++) if (ink(img, img.getWidth() - 2, y) || ink(img, img.getWidth() - 3, y)) paren++;
 		Assert.True(3 * paren >= 2 * img.getHeight(), ") of " + paren + " pixels in " + img.getHeight());
+		// |x| draws a bar, not a private-use glyph of a fallback font: a column in its left third is inked over most of the height
+		ImageInterface abs = png("<math><mo>|</mo><mi>x</mi><mo>|</mo></math>", null, props(), new Dictionary<string, string>());
+		int tallest = 0;
+		for (int x = 0; x < abs.getWidth() / 3; x++) { int n = 0; for (int y = 0; y < abs.getHeight(); y++) if (ink(abs, x, y)) n++; tallest = Math.Max(tallest, n); }
+		Assert.True(5 * tallest >= 3 * abs.getHeight(), "| of " + tallest + " pixels in " + abs.getHeight());
 		Dictionary<string, string> fromLatex = new Dictionary<string, string>();
 		png(null, LATEX, props(), fromLatex);
 		Assert.Equal(output["height"], fromLatex["height"]);

@@ -36,6 +36,23 @@ namespace com.belrabex.javaEditor {
 			new string[] {"script", "STIXGeneral", "", "0", "0"},
 			new string[] {"double-struck", "STIXGeneral", "", "0", "0"}
 		};
+		// Stand-ins for the maker's private-use pieces (U+F2xx arrows, U+F40x vertical bars and arrow heads)
+		// that StretchyChar builds stretched characters from: piece, family, character drawn instead.
+		// Box-drawing lines fill their DejaVu cell, so repeated pieces join. The extensions U+23AF and
+		// U+23D0 are drawn with them, as the fallback fonts' low or short lines do not join.
+		private static readonly string[][] PIECES = new string[][] {
+			new string[] {"\uf402", "DejaVu Sans Mono", "\u2502"}, new string[] {"\uf403", "DejaVu Sans Mono", "\u2551"},
+			new string[] {"\uf400", "DejaVu Sans Mono", "\u2191"}, new string[] {"\uf401", "DejaVu Sans Mono", "\u2193"},
+			new string[] {"\u23d0", "DejaVu Sans Mono", "\u2502"}, new string[] {"\u23af", "DejaVu Sans", "\u2500"},
+			new string[] {"\uf20b", "DejaVu Sans", "\u2500"}, new string[] {"\uf20c", "DejaVu Sans", "\u2500"},
+			new string[] {"\uf200", "DejaVu Sans", "\u2192"}, new string[] {"\uf201", "DejaVu Sans", "\u2190"},
+			new string[] {"\uf202", "DejaVu Sans", "\u21bc"}, new string[] {"\uf203", "DejaVu Sans", "\u21c0"},
+			new string[] {"\uf204", "DejaVu Sans Mono", "\u22a3"}, new string[] {"\uf205", "DejaVu Sans Mono", "\u22a2"},
+			new string[] {"\uf208", "DejaVu Sans", "\u21d0"}, new string[] {"\uf209", "DejaVu Sans", "\u21d2"},
+			new string[] {"\uf20a", "DejaVu Sans", "\u2550"}, new string[] {"\uf20d", "DejaVu Sans", "\u2550"},
+			new string[] {"\uf20e", "DejaVu Sans", "\u2550"}
+		};
+		private static Hash<string[]> pieces = new Hash<string[]>();
 		// "round_brackets"+ascent (StretchyChar): the brackets font scaled by ascent/1854, so that the
 		// parenthesis grows from name to name as the ascents do.
 		private static readonly string ROUND_BRACKETS = "round_brackets";
@@ -64,6 +81,7 @@ namespace com.belrabex.javaEditor {
 				format = (StringFormat) StringFormat.GenericTypographic.Clone();
 				format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap;
 				Array<DeviceFont> a = new Array<DeviceFont>();
+				foreach (string[] p in PIECES) pieces.set(p[0], new string[] {p[1], p[2]});
 				foreach (string[] d in DEVICE_FONTS) {
 					families.set(d[0], d[1]);
 					if (d[2].Length > 0) {
@@ -122,6 +140,12 @@ namespace com.belrabex.javaEditor {
 			}
 		}
 
+		/// <summary>{font, text} to measure and draw: the stand-in of a piece, else font and text as given.</summary>
+		public string[] standIn(string font, string text) {
+			string[] p = pieces.get(text);
+			return p != null ? p : new string[] {font, text};
+		}
+
 		/// <summary>The cell ascent of f in pixels.</summary>
 		private static float getAscent(Font f) {
 			return f.Size * f.FontFamily.GetCellAscent(f.Style) / f.FontFamily.GetEmHeight(f.Style);
@@ -129,9 +153,10 @@ namespace com.belrabex.javaEditor {
 
 		/// <summary>The outline of text as drawText draws it, in this context's coordinates.</summary>
 		public GraphicsPath getTextPath(string font, string text, int x, int y, int b) {
-			Font f = getFont(font);
+			string[] t = standIn(font, text);
+			Font f = getFont(t[0]);
 			GraphicsPath p = new GraphicsPath();
-			p.AddString(text, f.FontFamily, (int) f.Style, f.Size, new PointF(x, y + b - getAscent(f)), format);
+			p.AddString(t[1], f.FontFamily, (int) f.Style, f.Size, new PointF(x, y + b - getAscent(f)), format);
 			return p;
 		}
 
@@ -152,24 +177,27 @@ namespace com.belrabex.javaEditor {
 		}
 
 		public int[] getMetrics(string font, string text) {
-			Font f = getFont(font);
-			int width = text.Length == 0 ? 0 : (int) Math.Round(g.MeasureString(text, f, PointF.Empty, format).Width);
+			string[] t = standIn(font, text);
+			Font f = getFont(t[0]);
+			int width = text.Length == 0 ? 0 : (int) Math.Round(g.MeasureString(t[1], f, PointF.Empty, format).Width);
 			float descent = f.Size * f.FontFamily.GetCellDescent(f.Style) / f.FontFamily.GetEmHeight(f.Style);
 			return new int[] {width, (int) Math.Round(getAscent(f) + descent), (int) Math.Round(getAscent(f))};
 		}
 
 		public void drawText(int id, string font, string text, int x, int y, int b) {
-			Font f = getFont(font);
+			string[] t = standIn(font, text);
+			Font f = getFont(t[0]);
 			using (Brush brush = new SolidBrush(getColor())) {
-				g.DrawString(text, f, brush, x, y + b - getAscent(f), format);
+				g.DrawString(t[1], f, brush, x, y + b - getAscent(f), format);
 			}
 		}
 
 		/// <summary>
 		/// Device fonts and the families behind them answer from their character map; any other
-		/// family is taken to display everything.
+		/// family is taken to display everything. Pieces with a stand-in display in any font.
 		/// </summary>
 		public bool canDisplay(string font, int codePoint) {
+			if (pieces.exists(Std.fromCharCode(codePoint))) return true;
 			string family = families.exists(font) ? families.get(font) : font;
 			int[] chars = cmaps.get(family);
 			if (chars == null) return !families.exists(font);

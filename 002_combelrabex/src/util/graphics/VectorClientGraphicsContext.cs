@@ -121,7 +121,8 @@ namespace com.belrabex.util.graphics {
 				p.Transform(new Matrix(1, 0, 0, 1, tx, ty));
 				fill(p);
 			} else {
-				this.text(m.getFont(font), text, tx + x, ty + y + b);
+				string[] t = m.standIn(font, text);
+				this.text(m.getFont(t[0]), t[1], tx + x, ty + y + b);
 			}
 		}
 
