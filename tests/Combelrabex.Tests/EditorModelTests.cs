@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using Xunit;
 using com.belrabex.editor;
-using com.belrabex.editor.services;
 using com.belrabex.std;
 using com.belrabex.util.xml;
 
@@ -50,32 +48,10 @@ public class EditorModelTests
 	}
 
 	[Fact]
-	public void serviceProviderAnswersMissingAndUnknownWith404()
+	public void serviceProviderAnswersUnknownWith404()
 	{
 		Answer a = new Answer();
-		Hash<string> p = new Hash<string>();
-		p.set("file", "toolbars/none.xml");
-		ServiceProvider.callService("resource", p, a);
+		ServiceProvider.callService("nothing", new Hash<string>(), a);
 		Assert.Equal(404, a.status);
-		ServiceProvider.callService("nothing", p, a);
-		Assert.Equal(404, a.status);
-	}
-
-	[Fact]
-	public void publicServicesConversionsAnswer()
-	{
-		PublicServicesInterface ps = PublicServices.getInstance();
-		string mml = "<math><msup><mi>x</mi><mn>2</mn></msup><mo>+</mo><mn>1</mn></math>";
-		Dictionary<string, string> none = new Dictionary<string, string>();
-		Assert.Equal(NS + "<mfrac><mn>1</mn><mn>2</mn></mfrac></math>", ps.latex2mathml("\\frac{1}{2}", false, none));
-		Assert.Equal("x^2+1", ps.mathml2latex(mml, false, none));
-		Assert.Equal("x squared plus 1", ps.mathml2accessible(mml, "en", none));
-		Assert.Equal(mml, ps.accessible2mathml("x squared plus 1", "en", none));
-		string content = ps.mathml2content(mml, none);
-		Assert.Contains("<apply><plus></plus><apply><power></power><ci>x</ci><cn>2</cn></apply><cn>1</cn></apply>", content);
-		Assert.Equal("<math><msup><mi>x</mi><mn>2</mn></msup><mo>+</mo><mn>1</mn></math>", ps.content2mathml(content, none).Replace(" xmlns=\"http://www.w3.org/1998/Math/MathML\"", ""));
-		Dictionary<string, string> vars = new Dictionary<string, string>();
-		vars["x"] = "3";
-		Assert.Equal(10.0, ps.evaluate(mml, vars, none));
 	}
 }

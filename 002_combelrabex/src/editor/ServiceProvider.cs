@@ -3,10 +3,10 @@ namespace com.belrabex.editor{
 	using System.Collections.Generic;
 	using PublicServices=com.belrabex.editor.services.PublicServices;
 	using MathMLToInternalService=com.belrabex.editor.formula.services.MathMLToInternalService;
-	using ResourceLoader=com.belrabex.system.ResourceLoader;
 	/// <summary>
 	/// Answers the editor's service calls at once, inside the call, through the library's own
-	/// services: EditorModel.setMathML loads its formula from the answer.
+	/// services: EditorModel.setMathML loads its formula from the answer. A "resource" is not
+	/// served here: EditorModel has looked for it among the library's resources before asking.
 	/// </summary>
 	public class ServiceProvider{
 		/// <summary>Objects are registered for asynchronous answers; answers here are synchronous, so nothing is kept.</summary>
@@ -41,8 +41,6 @@ namespace com.belrabex.editor{
 					Dictionary<string,string> props=new Dictionary<string,string>();
 					if(p.exists("grammar")) props["grammar"]=p.get("grammar");
 					return PublicServices.getInstance().mathml2content(p.get("input"),props);
-				case "resource":
-					return new ResourceLoader().loadResource(p.get("file"));
 			}
 			return null;
 		}

@@ -94,9 +94,6 @@ namespace com.belrabex.javaEditor {
 					}
 					if (d[3].Equals("0")) continue;
 					DeviceFont df = DeviceFont.newDeviceFont(d[0], Convert.ToInt32(d[3], 16), Convert.ToInt32(d[4], 16));
-					if (d[0].Equals("brackets")) FontHelper.setBracketsLarge(df);
-					else if (d[0].Equals("brack_sm")) FontHelper.setBracketsSmall(df);
-					else FontHelper.addFont(df);
 					a.push(df);
 				}
 				try {
@@ -259,7 +256,7 @@ namespace com.belrabex.javaEditor {
 		public void drawHorizontalLineWithType(int id, int x, int y, int width, string type) {
 			if ("dashed".Equals(type) || "dotted".Equals(type)) {
 				using (Pen pen = newPen(type)) {
-					g.DrawLine(pen, x + .5f, y, x + width + .5f, y);
+					g.DrawLine(pen, x, y + .5f, x + width, y + .5f);
 				}
 			} else {
 				drawHorizontalLine(id, x, y, width);
@@ -269,7 +266,7 @@ namespace com.belrabex.javaEditor {
 		public void drawVerticalLineWithType(int id, int x, int y, int height, string type) {
 			if ("dashed".Equals(type) || "dotted".Equals(type)) {
 				using (Pen pen = newPen(type)) {
-					g.DrawLine(pen, x, y + .5f, x, y + height + .5f);
+					g.DrawLine(pen, x + .5f, y, x + .5f, y + height);
 				}
 			} else {
 				drawVerticalLine(id, x, y, height);

@@ -1,5 +1,6 @@
 using com.belrabex.std;
 using com.belrabex.util.xml;
+using XMLConverter = com.belrabex.chartparsing.XMLConverter;
 
 namespace com.belrabex.util.test {
 	/// <summary>Collects the failures and errors of a run, each reported with the current entry's id.</summary>
@@ -48,7 +49,7 @@ namespace com.belrabex.util.test {
 			Array<string> atts = attributes(x);
 			if(atts.Length != attributes(y).Length) return false;
 			foreach(string att in atts) {
-				if(y.get(att) == null || !WXmlUtils.htmlUnescape(x.get(att)).Equals(WXmlUtils.htmlUnescape(y.get(att)))) return false;
+				if(y.get(att) == null || !XMLConverter.trim1(x.get(att)).Equals(XMLConverter.trim1(y.get(att)))) return false;
 			}
 			Array<Xml> cx = children(x), cy = children(y);
 			if(cx.Length != cy.Length) return false;
@@ -78,7 +79,7 @@ namespace com.belrabex.util.test {
 
 		private static string text(Xml x) {
 			string s = x.getNodeValue().Trim();
-			return x.nodeType == Xml.PCData ? WXmlUtils.htmlUnescape(s) : s;
+			return x.nodeType == Xml.PCData ? XMLConverter.trim1(s) : s;
 		}
 	}
 }

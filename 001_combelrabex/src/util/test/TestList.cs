@@ -1,6 +1,7 @@
 using System.Reflection;
 using com.belrabex.std;
 using com.belrabex.util.xml;
+using XMLConverter = com.belrabex.chartparsing.XMLConverter;
 
 namespace com.belrabex.util.test {
 	/// <summary>
@@ -70,7 +71,7 @@ namespace com.belrabex.util.test {
 			Iterator<string> atts = e.attributes();
 			while(atts.hasNext()) {
 				string att = atts.next();
-				call(o, "set", att, WXmlUtils.htmlUnescape(e.get(att)));
+				call(o, "set", att, XMLConverter.trim1(e.get(att)));
 			}
 			foreach(Xml c in WXmlUtils.getElements(e)) {
 				object v = classes.exists(c.nodeName) ? create(c) : (object) content(c);
@@ -99,7 +100,7 @@ namespace com.belrabex.util.test {
 			while(it.hasNext()) {
 				Xml c = it.next();
 				if(markup) b.add(c.ToString());
-				else if(c.nodeType == Xml.PCData) b.add(WXmlUtils.htmlUnescape(c.getNodeValue()));
+				else if(c.nodeType == Xml.PCData) b.add(XMLConverter.trim1(c.getNodeValue()));
 				else if(c.nodeType == Xml.CData) b.add(c.getNodeValue());
 			}
 			return b.ToString().Trim();

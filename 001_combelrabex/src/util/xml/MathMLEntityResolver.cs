@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace com.belrabex.util.xml {
 	/// <summary>Resolves MathML named entities to code points: the HTML 4 names through WebUtility, plus the
-	/// MathML names below that HTML 4 lacks (name=hex code point). Names are case sensitive.</summary>
+	/// MathML names below that HTML 4 lacks or maps otherwise (name=hex code point). Names are case sensitive.</summary>
 	public class MathMLEntityResolver {
 		private static readonly string MATHML_NAMES =
 			"InvisibleTimes=2062 it=2062 ApplyFunction=2061 af=2061 InvisibleComma=2063 ic=2063 PlusMinus=B1 pm=B1"
@@ -34,7 +34,7 @@ namespace com.belrabex.util.xml {
 			+ " Intersection=22C2 bigcup=22C3 bigcap=22C2 xcup=22C3 xcap=22C2 emptyset=2205 varnothing=2205 emptyv=2205"
 			+ " ForAll=2200 Exists=2203 NotExists=2204 nexist=2204 nexists=2204 Not=2AEC And=2A53 Or=2A54 wedge=2227 vee=2228"
 			+ " CenterDot=B7 centerdot=B7 cdot=10B Cross=2A2F plus=2B lpar=28 rpar=29 lsqb=5B rsqb=5D lbrack=5B rbrack=5D"
-			+ " lcub=7B rcub=7D lbrace=7B rbrace=7D verbar=7C vert=7C Verbar=2016 Vert=2016 VerticalBar=2223 mid=2223"
+			+ " lang=27E8 rang=27E9 lcub=7B rcub=7D lbrace=7B rbrace=7D verbar=7C vert=7C Verbar=2016 Vert=2016 VerticalBar=2223 mid=2223"
 			+ " parallel=2225 DoubleVerticalBar=2225 par=2225 nmid=2224 nparallel=2226 angle=2220 measuredangle=2221"
 			+ " langle=27E8 rangle=27E9 LeftAngleBracket=27E8 RightAngleBracket=27E9 LeftCeiling=2308 RightCeiling=2309"
 			+ " LeftFloor=230A RightFloor=230B ctdot=22EF vellip=22EE dtdot=22F1 utdot=22F0 mldr=2026 ell=2113 hbar=210F"

@@ -5,8 +5,8 @@ using Error = com.belrabex.std.Error;
 
 namespace com.belrabex.util.xml {
 	/// <summary>A streaming XML parser that reports elements, text and processing instructions to a
-	/// ContentHandler. Entities are decoded in text and attribute values: the five XML ones, character
-	/// references and, with an entity resolver, MathML names; any other name is an error. Comments, the
+	/// ContentHandler. Entities are decoded in text and attribute values as XMLConverter.translateEntity
+	/// decodes them: the five XML ones, character references and MathML names; any other name is an error. Comments, the
 	/// DOCTYPE and the XML declaration are skipped. No namespace processing: uri is "" and localName is
 	/// qName without its prefix. getLineNumber/getColumnNumber give the position just after the current
 	/// event (1-based, CRLF counts as one line break).</summary>
@@ -30,7 +30,6 @@ namespace com.belrabex.util.xml {
 		public const int CHAR_BACKSLASH = 92;
 		public const int CHAR_CLOSE_BRACKET = 93;
 
-		private MathMLEntityResolver resolver;
 		private string s;
 		private int p;
 		/// <summary>Line and column of index counted; the position is counted forward up to eventEnd on demand.</summary>
@@ -39,8 +38,8 @@ namespace com.belrabex.util.xml {
 		public SAXParser() {
 		}
 
+		/// <summary>MathML names are always decoded, through the resolver that WXmlUtils holds.</summary>
 		public void addEntityResolver(MathMLEntityResolver r) {
-			resolver = r;
 		}
 
 		public int getLineNumber() {
@@ -117,22 +116,11 @@ namespace com.belrabex.util.xml {
 		}
 
 		private string entity(string name) {
-			switch (name) {
-			case "lt": return "<";
-			case "gt": return ">";
-			case "amp": return "&";
-			case "quot": return "\"";
-			case "apos": return "'";
-			}
-			int c = -1;
 			try {
-				if (name.StartsWith("#x")) c = System.Convert.ToInt32(name.Substring(2), 16);
-				else if (name.StartsWith("#")) c = int.Parse(name.Substring(1), System.Globalization.CultureInfo.InvariantCulture);
-				else if (resolver != null) c = resolver.resolveEntity(name);
-			} catch (System.FormatException) {
+				return com.belrabex.chartparsing.XMLConverter.translateEntity(name);
+			} catch (System.Exception) {
+				throw fail("unknown entity &" + name + ";");
 			}
-			if (c < 0 || c > 0x10FFFF) throw fail("unknown entity &" + name + ";");
-			return Utf8.uchr(c);
 		}
 
 		public void parse(string xml, ContentHandler h) {

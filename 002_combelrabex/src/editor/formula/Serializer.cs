@@ -213,16 +213,15 @@ namespace com.belrabex.editor.formula {
 
 		/// <summary>
 		/// Raw node text to the characters it stands for: MathML named entities, character
-		/// references and the XML entities are decoded.
+		/// references and the XML entities are decoded; an unknown name stays as it is.
 		/// </summary>
 		private static string unescapeText(string raw) {
 			return System.Text.RegularExpressions.Regex.Replace(raw,"&(#x[0-9a-fA-F]+|#[0-9]+|[A-Za-z][A-Za-z0-9]*);",m=>{
-				string n=m.Groups[1].Value;
-				if (n[0]=='#') return Std.fromCharCode(n[1]=='x'?Convert.ToInt32(n.Substring(2),16):int.Parse(n.Substring(1)));
-				int i=System.Array.IndexOf(new string[]{"lt","gt","amp","quot","apos"},n);
-				if (i>=0) return "<>&\"'".Substring(i,1);
-				int c=WXmlUtils.resolveMathMLEntity(n);
-				return c<0?m.Value:Std.fromCharCode(c);
+				try {
+					return com.belrabex.chartparsing.XMLConverter.translateEntity(m.Groups[1].Value);
+				} catch (Exception) {
+					return m.Value;
+				}
 			});
 		}
 

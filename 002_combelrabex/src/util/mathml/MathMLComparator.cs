@@ -127,7 +127,7 @@ namespace com.belrabex.util.mathml {
 		}
 
 		private static bool sameKind(Xml a, Xml b) {
-			return key(shallowCopy(a)) == key(shallowCopy(b));
+			return a.nodeName == b.nodeName && WXmlUtils.hasSameAttributes(a, b);
 		}
 
 		private static bool isRow(Xml x) {
