@@ -86,6 +86,13 @@ public class LayoutTests
 		fm.setCaret(from, BoxUtils.getPositionToTop(m.getCell(1, 0)) + 1 - from);
 		fm.deleteSelection();
 		Assert.Contains("<mtr><mtd/><mtd><mn>2</mn></mtd></mtr><mtr><mtd/><mtd><mn>4</mn></mtd></mtr>", e.getMathML());
+		// A line below the first row is not repeated below the others; deleting the first column keeps the alignment of the rest.
+		e = load("<math><mtable columnalign=\"left\"><mtr><mtd><mn>1</mn></mtd><mtd><mn>2</mn></mtd></mtr><mtr><mtd><mn>3</mn></mtd><mtd><mn>4</mn></mtd></mtr>"
+			+ "<mtr><mtd><mn>5</mn></mtd><mtd><mn>6</mn></mtd></mtr></mtable></math>");
+		MatrixBox t = find<MatrixBox>(e.getFormulaModel().getBox());
+		t.addLineBelow(0);
+		t.deleteColumn(0, 1);
+		Assert.Contains("<mtable columnalign=\"left left\" rowlines=\"solid none\">", e.getMathML());
 		MatrixBox single = (MatrixBox)m.newBox(1, 1, fm);
 		Assert.Equal(-1, single.deleteFromPositions(0, 1, 1, false));
 		Assert.Equal(-1, single.deleteFromPositions(0, 1, 2, false));
@@ -124,6 +131,10 @@ public class LayoutTests
 		Assert.Equal("\u05D0\u05D1)", h.getIterateString(1));
 		Assert.Equal("serif", h.getIterateFont(1));
 		Assert.Equal("rootFont", h.getIterateFont(2));
+		// right to left, the runs come last first
+		Assert.Equal(3, h.iterateFont(null, s, "ab(\u05D0\u05D1)" + (char)WCharacterBase.ROOT, false));
+		Assert.Equal("rootFont", h.getIterateFont(0));
+		Assert.Equal("ab(", h.getIterateString(2));
 		Assert.Equal(1, h.iterateFont(null, s, "", true));
 		Assert.Equal("", h.getIterateString(0));
 		Assert.True(FontHelper2.isRTL("1+\u05D0", true));

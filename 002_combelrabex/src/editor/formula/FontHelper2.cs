@@ -12,7 +12,9 @@ namespace com.belrabex.editor.formula{
 	/// order: "rootFont" or "drawFont" when CharDrawer draws it, a "round_brackets" family set by
 	/// StretchyChar, the bracket fonts ("brack_sm" wins when smaller is set or "brackets" lacks
 	/// the glyph), the device fonts in registration order, "negationFont" for a negated operator
-	/// nobody can display, and finally the style's font family. Runs keep the logical order.
+	/// nobody can display, and finally the style's font family. Runs keep the logical order in a
+	/// left-to-right context; in a right-to-left one they come last first, as they are laid out
+	/// from the left.
 	/// </summary>
 	public class FontHelper2{
 		private Array<DeviceFont> fonts;
@@ -82,17 +84,19 @@ namespace com.belrabex.editor.formula{
 				int d=direction(c);
 				bool sameFont=(object)f==(object)font || (f!=null && f.Equals(font));
 				if(i>start && (!sameFont || (d>=0 && runDirection>=0 && d!=runDirection))){
-					runStrings.push(Utf8.sub(text,start,i-start));
-					runFonts.push(font);
+					addRun(Utf8.sub(text,start,i-start),font,ltrContext);
 					start=i;
 					runDirection=-1;
 				}
 				font=f;
 				if(runDirection<0)runDirection=d;
 			}
-			runStrings.push(Utf8.sub(text,start,n-start));
-			runFonts.push(font);
+			addRun(Utf8.sub(text,start,n-start),font,ltrContext);
 			return runStrings.Length;
+		}
+		private void addRun(String str,String font,bool ltrContext){
+			runStrings.insert(ltrContext?runStrings.Length:0,str);
+			runFonts.insert(ltrContext?runFonts.Length:0,font);
 		}
 		public String getIterateString(int i){
 			return runStrings[i];

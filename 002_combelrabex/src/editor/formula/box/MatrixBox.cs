@@ -624,11 +624,14 @@ namespace com.belrabex.editor.formula.box
 			return list[Math.Min(i, list.Length - 1)];
 		}
 
-		/// <summary>A copy of the list with entry i set, the entries before it spelled out.</summary>
+		/// <summary>
+		/// A copy of the list with entry i set, the entries before it and the one after it spelled
+		/// out, so that the last entry's repetition does not carry v on.
+		/// </summary>
 		private static Array<string> setEntry(Array<string> list, int i, string v, string dflt)
 		{
 			Array<string> a = new Array<string>();
-			int n = Math.Max(i + 1, list == null ? 0 : list.Length);
+			int n = Math.Max(i + 2, list == null ? 0 : list.Length);
 			for (int k = 0; k < n; k++) a.push(k == i ? v : getEntry(list, k, dflt));
 			return a;
 		}
@@ -637,6 +640,8 @@ namespace com.belrabex.editor.formula.box
 		private static Array<string> spliceEntries(Array<string> list, int i, int n, bool insert)
 		{
 			if (list == null || i >= list.Length) return list;
+			// The entry after the deleted ones is spelled out, so it is not lost with them.
+			if (!insert) list = setEntry(list, i + n, getEntry(list, i + n, null), null);
 			Array<string> a = new Array<string>();
 			for (int k = 0; k < list.Length; k++)
 			{
