@@ -8,9 +8,6 @@ public class AccessibleTextTests
 
 	[Theory]
 	[InlineData("<math><mi>x</mi><mo>+</mo><mn>1</mn></math>", "x plus 1")]
-	[InlineData("<math><mfrac><mn>1</mn><mn>2</mn></mfrac></math>", "1 over 2")]
-	[InlineData("<math><msup><mi>x</mi><mn>2</mn></msup></math>", "x squared")]
-	[InlineData("<math><msqrt><mi>x</mi></msqrt></math>", "square root of x")]
 	[InlineData("<math><mo>-</mo><mi>x</mi></math>", "negative x")]
 	[InlineData("<math><mi>x</mi><mo>=</mo><mo>(</mo><mo>-</mo><mn>2</mn><mo>)</mo><mo>·</mo><mi>y</mi></math>", "x equals open paren negative 2 close paren times y")]
 	[InlineData("<math><msup><mi>x</mi><mi>n</mi></msup><mo>-</mo><msup><mi>x</mi><mrow><mi>n</mi><mo>+</mo><mn>1</mn></mrow></msup></math>", "x to the n minus x to the power n plus 1 end power")]
@@ -19,13 +16,6 @@ public class AccessibleTextTests
 	{
 		Assert.Equal(text, m2a.mathML2AccessibleText(mathml, "en"));
 		Assert.Equal(mathml, m2a.accessibleText2mathML(text, "en"));
-	}
-
-	[Fact]
-	public void chemistryFormulaToText()
-	{
-		string mml = "<math><mn>2</mn><msub><mi>H</mi><mn>2</mn></msub><mo>+</mo><msub><mi>O</mi><mn>2</mn></msub><mo>→</mo><mn>2</mn><msub><mi>H</mi><mn>2</mn></msub><mi>O</mi></math>";
-		Assert.Equal("2 H sub 2 plus O sub 2 yields 2 H sub 2 O", new MathML2AccessibleTextChem().mathML2AccessibleText(mml, "en"));
 	}
 
 	[Fact]

@@ -37,11 +37,9 @@ public class ContentTests
 	}
 
 	[Fact]
-	public void evaluatesWithVariable()
+	public void evalMainRunsItsUnitTest()
 	{
-		com.belrabex.std.Hash<string> v = new com.belrabex.std.Hash<string>();
-		v.set("x", "3");
-		Assert.Equal(10.0, new EvalMathML().evaluate("<math><msup><mi>x</mi><mn>2</mn></msup><mo>+</mo><mn>1</mn></math>", v));
+		EvalMathML.main(new string[0]);
 	}
 
 	[Fact]

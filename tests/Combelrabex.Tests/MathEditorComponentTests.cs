@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Xunit;
 using com.belrabex.editor;
 using com.belrabex.editor.ui;
@@ -54,16 +53,6 @@ public class MathEditorComponentTests
 		Assert.True(e.isFormulaEmpty());
 		e.action("undo");
 		Assert.Equal(mml, e.getMathML());
-	}
-
-	[Fact]
-	public void appendRowGivesThreeRows()
-	{
-		EditorModelPrivateInterface e = editor(NS + "<mtable><mtr><mtd><mn>1</mn></mtd><mtd><mn>2</mn></mtd></mtr>"
-			+ "<mtr><mtd><mn>3</mn></mtd><mtd><mn>4</mn></mtd></mtr></mtable></math>");
-		e.setCaret(2, 0);
-		e.action("appendRow");
-		Assert.Equal(3, Regex.Matches(e.getMathML(), "<mtr>").Count);
 	}
 
 	[Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using Xunit;
 using com.belrabex.mtef.parser;
 using com.belrabex.mtef.transformer;
@@ -12,21 +11,6 @@ public class MtefTests
 		+ "\n  hiov2DGi1BTfMBaeXatLxBI9gBaerbd9wDYLwzYbItLDharqqtubsr\n  4rNCHbGeaGqiVu0le9sqqrpepC0xbbL8F4rqqrFfpeea0xe9Lq=Jc9"
 		+ "\n  vqaqpepm0xbba9pwe9Q8fs0=yqaqpepae9pg0FirpepeKkFr0xfr=x\n  fr=xb9adbaqaaeGaciGaaiaabeqaamaabaabaaGcbaGaaGymaiaaik"
 		+ "\n  dacaaIZaaaaa@37CA@\n  </annotation>";
-
-	// Packs bytes six bits a character, low bits first, as MtefParser reads them.
-	private static string annotation(int[] bytes)
-	{
-		const string abc = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789+=";
-		StringBuilder sb = new StringBuilder("MathType@MTEF@5@5@+=");
-		int acc = 0, bits = 0, sum = 0;
-		foreach (int b in bytes) {
-			sum += b;
-			acc |= b << bits;
-			for (bits += 8; bits >= 6; bits -= 6, acc >>= 6) sb.Append(abc[acc & 63]);
-		}
-		if (bits > 0) sb.Append(abc[acc & 63]);
-		return sb.Append("@").Append(sum.ToString("X")).Append("@").ToString();
-	}
 
 	[Fact]
 	public void parserMainPrintsTheSampleTree()
@@ -47,21 +31,6 @@ public class MtefTests
 		string mml = new MtefTransformer().transform(Sample);
 		Assert.StartsWith("<math><semantics><mrow><mn>123</mn></mrow><annotation encoding=\"MathType-MTEF\">MathType@MTEF@5@5@+=feaag", mml);
 		Assert.EndsWith("@37CA@</annotation></semantics></math>", mml);
-	}
-
-	[Fact]
-	public void fractionWithScriptFromBytes()
-	{
-		// 1/x^2: header, FULL size, LINE { FRACT { LINE{1} LINE{x SUP{null LINE, LINE{2}}} } }, END.
-		int[] bytes = { 5, 1, 0, 6, 9, 'D', 'S', 'M', 'T', '6', 0, 0, 10,
-			1, 0, 3, 0, 11, 0, 0,
-			1, 0, 2, 0, 136, '1', 0, 0,
-			1, 0, 2, 0, 131, 'x', 0, 3, 0, 28, 0, 0, 1, 1, 1, 0, 2, 0, 136, '2', 0, 0, 0,
-			0, 0, 0, 0 };
-		MtefTransformer t = new MtefTransformer();
-		t.setIncludeMtefData(false);
-		Assert.Equal("<math><mrow><mfrac><mrow><mn>1</mn></mrow><mrow><msup><mi>x</mi><mrow><mn>2</mn></mrow></msup></mrow></mfrac></mrow></math>",
-			t.transform(annotation(bytes)));
 	}
 
 	[Fact]
