@@ -49,10 +49,12 @@ public class UtilTests
 	}
 
 	[Fact]
-	public void missingResourceDoesNotExist()
+	public void missingResourceDoesNotExistAndImportsStayBesideTheirGrammar()
 	{
 		Storage st = Storage.newResourceStorage("no_such_grammar.txt");
 		Assert.False(st.exists());
 		Assert.ThrowsAny<Exception>(() => st.read());
+		Assert.Equal("file:/g/b.txt", Storage.newStorageWithParent(Storage.newStorage("/g/a.txt").getParent(), "b.txt").ToString());
+		Assert.Equal("mscorlib:b.txt", Storage.newStorageWithParent(Storage.newAssemblyResourceStorage("a.txt", typeof(int).Assembly).getParent(), "b.txt").ToString());
 	}
 }

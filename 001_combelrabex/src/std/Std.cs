@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace com.belrabex.std {
 	public class Std {
-		private static Regex floatPrefix = new Regex(@"^\s*[+-]?(\d+\.?\d*|\.\d+)([eE][+-]?\d+)?");
+		private static Regex floatPrefix = new Regex(@"^\s*[+-]?(\d+\.?\d*|\.\d+)([eE][+-]?\d+)?", RegexOptions.ECMAScript);
 
 		/// <summary>Haxe Std.string: null gives "null".</summary>
 		internal static string @string(object x) { return x == null ? "null" : x.ToString(); }

@@ -35,15 +35,18 @@ namespace com.belrabex.system {
 			return new Storage(name);
 		}
 
-		/// <summary>For "@import file": parent is what getParent() of the importing storage returned.</summary>
-		public static Storage newStorageWithParent(string parent, string file) {
-			return new Storage(parent.Length > 0 ? parent + "/" + file : file);
+		/// <summary>For "@import file": file in the folder of the importing storage, in the same assembly or file system.</summary>
+		public static Storage newStorageWithParent(Storage parent, string file) {
+			int i = parent.name.LastIndexOf('/');
+			Storage s = new Storage(i < 0 ? file : parent.name.Substring(0, i + 1) + file);
+			s.assembly = parent.assembly;
+			s.file = parent.file;
+			return s;
 		}
 
-		/// <summary>The folder part of the name, "" for a plain file name.</summary>
-		public string getParent() {
-			int i = name.LastIndexOf('/');
-			return i < 0 ? "" : name.Substring(0, i);
+		/// <summary>What newStorageWithParent resolves an import against: the importing storage itself.</summary>
+		public Storage getParent() {
+			return this;
 		}
 
 		private Stream open() {
