@@ -42,8 +42,8 @@ namespace com.belrabex.editor.formula.box
 		{
 			int line = gc.getLineWidth();
 			int styled = gc.getDefaultStyles().getSpaceLength(actualStyles.isFlag(BoxStyle.DISPLAY_STYLE_FLAG) ? "fraction-linethickness" : "fraction-linethickness-small", -1, gc);
-			// The style sheet value comes without zoom.
-			if (styled >= 0) line = (int) Math.Round(styled * gc.getZoom());
+			// getSpaceLength gives it in pixels at this zoom (a px value stays as it is).
+			if (styled >= 0) line = styled;
 			string t = linethickness == null ? "" : StringTools.Trim(linethickness);
 			if (t.Length == 0 || t.Equals("medium")) return line;
 			if (t.Equals("thin")) return Math.Max(1, line / 2);
