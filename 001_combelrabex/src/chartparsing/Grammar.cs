@@ -123,10 +123,10 @@ namespace com.belrabex.chartparsing {
 			Terminal[] t = terminal;
 			int[] rm = new int[t.Length];
 			for (int i = 0; i < t.Length; i++) {
-				// When several terminals are equal, the last earlier match wins; each later
-				// duplicate still ends up pointing to an earlier one.
+				// When several terminals are equal, the first earlier match wins; each later
+				// duplicate ends up pointing to the earliest one.
 				for (int j = (i + 1); j < t.Length; j++) {
-					if (t[i].isValueEqual(t[j].value)) {
+					if (rm[j] == 0 && t[i].isValueEqual(t[j].value)) {
 						rm[j] = i + 1; //Check shift
 					}
 				}
