@@ -236,7 +236,7 @@ namespace com.belrabex.chartparsing {
 			while (nextChar() && !isLineBreak() && !isWhiteSpace()) {
 				buf.addChar(current);
 			}
-			reuseChar = true;
+			reuseChar = current != -1;
 			return buf.ToString();
 		}
 		private bool isLineBreak () {
