@@ -85,6 +85,7 @@ namespace com.belrabex.chartparsing
 			// rules can match nothing there.
 			if(cempty>=0) addTerminal(i, i, cempty);
 		}
+		if(cempty>=0) addTerminal(v.Length, v.Length, cempty);
 	  }
 
 	  public static TopDownParser newTopDownParser(Grammar g, string goal)
