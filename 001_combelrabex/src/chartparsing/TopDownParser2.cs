@@ -43,6 +43,7 @@ namespace com.belrabex.chartparsing
 			}
 			
 			chart = new Chart2(g, vp.Length);
+			pending = new Array<Edge>();
 			if (maxEdges > 0)
 			{
 				this.chart.setEdgeLimit(maxEdges);
