@@ -213,7 +213,7 @@ namespace com.belrabex.chartparsing
 								{
 									ea = chart.changeCompleteEdge(start, end, rule, gap, i, prec);
 								}
-								else if(r.id<r2.id)
+								else if(prec == e.precedence && r.id<r2.id)
 								{
 									ea = chart.changeCompleteEdge(start, end, rule, gap, i, prec);
 								}else{
