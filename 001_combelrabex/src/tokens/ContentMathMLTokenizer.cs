@@ -49,7 +49,7 @@ namespace com.belrabex.tokens
 							// Depth counts nested elements with the same name, so the subtree ends
 							// at its own matching close tag.
 							int status = 1;
-							do
+							while (status > 0 && i + 1 < vector.Length)
 							{
 								i++;
 								o = vector[i];
@@ -66,7 +66,7 @@ namespace com.belrabex.tokens
 									}
 								}
 								buffer.add(o.ToString());
-							} while (status > 0 && i < vector.Length);
+							}
 							o = new PresentationToken(buffer.ToString());
 						}
 					}
