@@ -332,8 +332,8 @@ namespace com.belrabex.tokens
 				before = after;
 				after = str[i];
 			
-				// CRLF and LFCR pairs each count as one line. Resetting before to 0 means that
-				// "\r\n\r\n" still counts two.
+				// CRLF and LFCR pairs each count as one line. Resetting after to 0 once a pair is
+				// complete means that "\r\n\r\n" still counts two.
 				if ((int) after == Parser.CHAR_CARRIAGE_RETURN && before != Parser.CHAR_LINE_FEED) {
 					lines++;
 					before = 0;
@@ -342,6 +342,11 @@ namespace com.belrabex.tokens
 				if ((int) after == Parser.CHAR_LINE_FEED && before != Parser.CHAR_CARRIAGE_RETURN) {
 					lines++;
 					before = 0;
+				}
+
+				if ((before == Parser.CHAR_LINE_FEED && (int) after == Parser.CHAR_CARRIAGE_RETURN) ||
+					(before == Parser.CHAR_CARRIAGE_RETURN && (int) after == Parser.CHAR_LINE_FEED)) {
+					after = 0;
 				}
 			}
 
