@@ -43,8 +43,8 @@ namespace com.belrabex.tokens {
 								idBuf = new StringBuf();
 								j0 += 3;
 								// The id text runs until the closing quote token. Without a
-								// closing quote the index runs past the end.
-								while(!(quot.isEqual(tks[j0]))) {
+								// closing quote it runs to the end of the tokens.
+								while(j0 < tks.Length && !(quot.isEqual(tks[j0]))) {
 									idBuf.add(("" + tks[j0]));
 									j0++;
 								}
