@@ -1573,9 +1573,8 @@ namespace com.belrabex.editor {
 				Hash<string> parameters= new Hash<String>();
 				parameters.set("latex", content);
 				// "pasteformat" is what tells serviceAnswerReceived that this is a paste rather
-				// than setLaTeX. Format is never null here when it is set, because a null format
-				// is only reached through "auto".
-				parameters.set("pasteformat", format);
+				// than setLaTeX. A null format is sent as "auto", so the key is always set.
+				parameters.set("pasteformat", format == null ? "auto" : format);
 				formulaModel.transitionReadOnly(true, true);
 				ServiceProvider.callService("latex2mathml", parameters, this);
 			// General text as content -> insert without any other assumption
