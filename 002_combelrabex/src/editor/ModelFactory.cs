@@ -1521,7 +1521,7 @@ namespace com.belrabex.editor
                     for (int j = section.getNumberOfComponents(extra) - 1; j >= 0 && referencedSection == null; j--)
                     {
                         Component component = section.getComponent(j, extra);
-                        if (component != null && component.action != null && component.action.id.Equals(before))
+                        if (component != null && component.action != null && before.Equals(component.action.id))
                         {
                             referencedSection = section;
                             index = j;
@@ -1592,7 +1592,7 @@ namespace com.belrabex.editor
             for (int i = section.getNumberOfComponents(extra) - 1; i >= 0; i--)
             {
                 Component c = section.getComponent(i, extra);
-                if (c != null && c.action != null && c.action.id.Equals(actionId))
+                if (c != null && c.action != null && actionId.Equals(c.action.id))
                 {
                     section.removeComponent(i, extra);
                     return true;
