@@ -31,8 +31,8 @@ namespace com.belrabex.editor.ext {
 					styles.set("mo.vector", aux);
 					styles.set("mn.vector", aux);
 				}
-				double fontsize = 0;
-				double fontscriptsize = 0;
+				double fontsize = 100;
+				double fontscriptsize = 100;
 				if (extStyles.exists(".script")) {
 					aux = (Hash<Object>)extStyles.get(".script");
 					opt = (String)aux.get("font-size");
@@ -48,8 +48,8 @@ namespace com.belrabex.editor.ext {
 					opt = (String)smallScriptAux.get("font-size");
 					if (opt != null) {
 						// Sizes are made relative to the script level, e.g. script 70% and
-						// smallScript 50% give round(100*50/70)=71%. With no .script, fontsize is
-						// 0 and the division is by zero.
+						// smallScript 50% give round(100*50/70)=71%. With no .script, fontsize stays
+						// 100 and the size is kept as given.
 						fontscriptsize = round(100 * CSSUtils.percentageToFloat(opt) / fontsize);
 						smallScriptAux.set("font-size", fontscriptsize + "%");
 						scriptAux.set("font-size", "100%");
