@@ -909,7 +909,7 @@ namespace com.belrabex.editor.formula{
 				x0=width - x0 - box;
 				i=0;
 				while(i<length){
-					px[i]=width - px[i];
+					px[i]=box - px[i];
 					++i;
 				}
 			}
@@ -1105,7 +1105,7 @@ namespace com.belrabex.editor.formula{
 						this.cgc.drawPolyline(xMargin + x, topMargin + y+b-baseline, px, py, currentPathLength);
 					}
 					x+=kerning;
-					x+=(int) Math.Round((selectedBoundingBox[2]-selectedBoundingBox[0])*ratio);
+					x+=(int) Math.Round((referenceBoundingBox[2]-referenceBoundingBox[0])*ratio);
 				}else{
 					if(CRASH_ON_UNKNOWN_HANDWRITTEN_GLYPH){
 						throw new Error("Unknown handwritten glyph: "+character);
