@@ -1768,7 +1768,7 @@ namespace com.belrabex.editor.formula
 		{
 			if (copyBuffer != null)
 			{
-				insertText(copyBuffer);
+				pasteMathML(copyBuffer);
 			}
 		}
 
@@ -3443,11 +3443,14 @@ namespace com.belrabex.editor.formula
 				}
 			}
 			AbstractBox b = getSelection().getBox();
-			// Reached even when no branch matched. It assumes the caret is inside a matrix.
-			for (; !(b is MatrixBox); b = b.getParent())
+			// Reached even when no branch matched. Nothing is notified outside a matrix.
+			for (; b != null && !(b is MatrixBox); b = b.getParent())
 			{
 			}
-			b.notifyStylesChanged();
+			if (b != null)
+			{
+				b.notifyStylesChanged();
+			}
 			raiseCaretPositionChanged();
 		}
 
