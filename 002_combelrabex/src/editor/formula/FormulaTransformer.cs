@@ -103,7 +103,7 @@ namespace com.belrabex.editor.formula
 		}
 
 		/// <summary>
-		/// Turns the service's line and column range into character offsets in the reply text, or
+		/// Turns the service's line and column range into character offsets in the sent MathML, or
 		/// returns null when the reply has no syntax error.
 		/// </summary>
 		int[] getErrorInterval(string t)
@@ -115,10 +115,10 @@ namespace com.belrabex.editor.formula
 				int c;
 				l = Std.parseInt(ereg.matched(1));
 				c = Std.parseInt(ereg.matched(2));
-				int p0 = getChar(t, l, c);
+				int p0 = getChar(mathml, l, c);
 				l = Std.parseInt(ereg.matched(3));
 				c = Std.parseInt(ereg.matched(4));
-				int pf = getChar(t, l, c);
+				int pf = getChar(mathml, l, c);
 				int[] np = new int[2];
 				np[0] = p0;
 				np[1] = pf;
