@@ -784,9 +784,9 @@ namespace com.belrabex.editor.formula {
 				}
 
 				if (mathcolor.Length>0) {
-					// The first character, expected to be '#', is skipped before hex parsing;
-					// named colours are not accepted here.
-					locallystyled.setColor(WInteger.parseHex(mathcolor.Substring(1)));
+					// The colour is parsed the same way as mathbackground, so hex and named
+					// colours are accepted.
+					locallystyled.setColor(CSSUtils.colorToInt(mathcolor));
 				}
 				if (mathbackground.Length > 0 && !mathbackground.Equals ("transparent")) {
 					locallystyled.setBackgroundColor (CSSUtils.colorToInt (mathbackground));
@@ -822,9 +822,9 @@ namespace com.belrabex.editor.formula {
 			//In read mode when a formulabox is initialized with an string (<math>Hozlo</math>)
 			//the attribute isItalic must be set to its defualt value.
 			if (mode==READ_MODE && currentBox.isTextBox()) {
-				// Applies only in READ_MODE and assumes defaultStyles is set; if auto-italic is
+				// Applies only in READ_MODE when defaultStyles is set; if auto-italic is
 				// off and no italic was read, the default italic is set explicitly.
-				if (!defaultStyles.isAutoItalicEnabled() && 
+				if (defaultStyles!=null && !defaultStyles.isAutoItalicEnabled() && 
 						!currentBox.styles.isFlagMask(BoxStyle.ITALIC_FLAG)) {
 					currentBox.styles.setFlag(BoxStyle.ITALIC_FLAG, 
 							getDefaultStylesByBox(currentBox).isFlag(BoxStyle.ITALIC_FLAG));
