@@ -403,6 +403,7 @@ namespace com.belrabex.editor.formula {
                         mrow = n.createElement("mstyle");
                         mrow.@set(com.belrabex.editor.formula.StandardMathML.ATT_INDENTALIGN, "wrs_relation");
                         com.belrabex.std.Iterator<com.belrabex.std.Xml> it2 = n.iterator();
+                        com.belrabex.std.Array<com.belrabex.std.Xml> rows = com.belrabex.util.xml.WXmlUtils.getElements(n);
                         while (it2.hasNext()) {
                             com.belrabex.std.Xml mtr = it2.next();
                             if ((mtr.nodeType != com.belrabex.std.Xml.Element)) {
@@ -421,7 +422,7 @@ namespace com.belrabex.editor.formula {
                                 }
                             }
                             // The newline is only added between rows, never after the last one.
-                            if (it2.hasNext()) {
+                            if (mtr != rows[rows.Length - 1]) {
                                 com.belrabex.std.Xml inner = n.createElement("mo");
                                 inner.addChild(com.belrabex.util.xml.WXmlUtils.createPCData(inner, com.belrabex.system.Utf8.uchr(10)));
                                 mrow.addChild(inner);
@@ -734,6 +735,9 @@ namespace com.belrabex.editor.formula {
                             mi.addChild(child);
                             mrow.addChild(mi);
                         }
+                        else {
+                            n.removeChild(child);
+                        }
                     }
                 }
                 com.belrabex.std.Iterator<com.belrabex.std.Xml> elements = mrow.iterator();
@@ -1044,7 +1048,8 @@ namespace com.belrabex.editor.formula {
                                 }
                                 child.removeChild(child.firstChild());
                                 child.insertChild(element, 0);
-                                count++;
+                                children = n.iterator();
+                                count = 0;
                             }
                             else {
                                 if ((com.belrabex.editor.formula.StandardMathML.subs.IndexOf((("@" + child.nodeName) + "@")) != -1)) {
@@ -1425,7 +1430,7 @@ namespace com.belrabex.editor.formula {
                         }
                     }
                     if ((n.nodeName.Equals("msrow") && (com.belrabex.util.xml.WXmlUtils.getElements(n).Length == 1) && n.@get("position") == null && n.@get("length") == null)) {
-                        com.belrabex.std.Xml child = n.firstChild();
+                        com.belrabex.std.Xml child = n.firstElement();
                         n.removeChild(child);
                         parent.insertChild(child, pos);
                         parent.removeChild(n);
