@@ -703,6 +703,11 @@ namespace com.belrabex.editor.formula
 				}
 				else if (mode == FLOOR)
 				{
+					if (height == height2)
+					{
+						h = height2;
+						break;
+					}
 					if (height <= height2)
 					{
 						h = lighterH;
