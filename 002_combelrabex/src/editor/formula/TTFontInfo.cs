@@ -128,9 +128,8 @@ namespace com.belrabex.editor.formula {
         public static bool canDisplay(string fontName, int c) {
             init();
             string fontType = translateFontName(fontName);
-            // The lookup result is discarded and true is always returned.
-            hi.@get(((fontType + ":") + c));
-            return true;
+            // True only when the table holds an entry for this font type and character code.
+            return hi.exists(((fontType + ":") + c));
         }
         
         private static bool initialized = false;
