@@ -48,10 +48,10 @@ namespace com.belrabex.editor.formula.box{
 		/// </summary>
 		public int getPosition() {
 			int x = 0;
-			for (int i = 0; (i < x); i++)  {
+			for (int i = 0; (i < this.x); i++)  {
 				x += com.belrabex.editor.formula.box.BoxUtils.getAllPositions(this.b.getChild(i));
 			}
-			return (x + com.belrabex.editor.formula.box.BoxUtils.getPositionToTop(this.b) + x);
+			return (x + com.belrabex.editor.formula.box.BoxUtils.getPositionToTop(this.b) + this.x);
 		}
 		/// <summary>
 		/// Returns the position relative to the highest SelectableBox in the tree.
