@@ -723,9 +723,9 @@ namespace com.belrabex.editor.formula.box
 
 				BoxPosition bpi2 = findBoxPosition(a, i + 1);
 
-				// If stepping with next() and a fresh lookup of i + 1 disagree, the iterator is
-				// advanced once more.
-				if (bpi.b != bpi2.b || bpi.x != bpi2.x) bpi = bpj.next();
+				// If stepping with next() and a fresh lookup of i + 1 disagree, the looked-up
+				// position is used.
+				if (bpi.b != bpi2.b || bpi.x != bpi2.x) bpi = bpi2;
 			}
 			if (!isEditable(bpj, selection)) continue;
 
