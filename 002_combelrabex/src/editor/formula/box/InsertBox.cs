@@ -299,7 +299,7 @@ namespace com.belrabex.editor.formula.box
 						// In a stack, sel.x0 is a row index; the new row goes there and takes its
 						// leading padding from the row that was pushed down.
 						bp.insertBox(sel.x0, newRow);
-						int pos = setSmartStackPosition(bp.getChild(sel.x0), newRow, false);
+						int pos = setSmartStackPosition(bp.getChild(sel.x0 + 1 < bp.getCount() ? sel.x0 + 1 : sel.x0), newRow, false);
 						
 						return newRow.getSelection(pos, 0,null,null);
 					}
