@@ -172,7 +172,9 @@ namespace com.belrabex.editor.services
 
                 Xml svg = gcsvg.getSVG(editor.getFormulaWidth(), editor.getFormulaHeight(), editor.getFormulaBaseline());
 
-                return WXmlUtils.serializeXML(svg);
+                string result = WXmlUtils.serializeXML(svg);
+                img.destroy();
+                return result;
             }
             catch (System.Exception e)
             {
@@ -206,7 +208,9 @@ namespace com.belrabex.editor.services
                     PropertiesTools.setProperty(output, "baseline", "" + editor.getFormulaBaseline());
                 }
 
-                return gcpdf.getPDF();
+                string result = gcpdf.getPDF();
+                img.destroy();
+                return result;
             }
             catch (System.Exception e)
             {
@@ -234,7 +238,9 @@ namespace com.belrabex.editor.services
                     PropertiesTools.setProperty(output, "baseline", "" + editor.getFormulaBaseline());
                 }
 
-                return gceps.getEPS(editor.getFormulaWidth(), editor.getFormulaHeight(), editor.getFormulaBaseline());
+                string result = gceps.getEPS(editor.getFormulaWidth(), editor.getFormulaHeight(), editor.getFormulaBaseline());
+                img.destroy();
+                return result;
             }
             catch (System.Exception e)
             {
@@ -311,6 +317,7 @@ namespace com.belrabex.editor.services
 
                 }
 
+                img.destroy();
                 img = bis.newImage(2 * extra + editor.getFormulaWidth(), 2 * extra + editor.getFormulaHeight());
 
                 string centerbaseline = getProperty(editor, "centerbaseline", "true");
