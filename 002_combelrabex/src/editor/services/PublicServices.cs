@@ -75,13 +75,15 @@ namespace com.belrabex.editor.services {
 		/// <exception cref="com.belrabex.editor.services.ServicesException"> Something went wrong </exception>
 		public string latex2mathml(string latex, bool keepLaTeX,
 				System.Collections.Generic.Dictionary<string, string> properties) {
-			// The translator is shared by all callers, so a grammar set by one request stays set
-			// for later requests that pass no grammar.
+			// The translator is shared by all callers; a request with a grammar uses its own
+			// translator so the grammar does not reach other requests.
 			com.belrabex.interop.MathML2Latex translator = getMathML2Latex();
 			try {
 				// Only the "grammar" key is read here; other properties are ignored by this
 				// method.
 				if (properties != null && properties.ContainsKey("grammar")) {
+					translator = new com.belrabex.interop.MathML2Latex();
+					translator.setInputLengthLimit(inputLengthLimit);
 					com.belrabex.system.Storage grammarStorage =
 							getStorageFromAssembly(properties["grammar"], latexAssembly);
 					translator.setGrammarStorage(grammarStorage);
@@ -127,8 +129,10 @@ namespace com.belrabex.editor.services {
 			com.belrabex.interop.MathML2Latex translator = getMathML2Latex();
 			try {
 				// Grammar storage is resolved from the LaTeX assembly for this conversion as well,
-				// and it persists on the shared translator.
+				// and it is set on a translator used only by this request.
 				if (properties != null && properties.ContainsKey("grammar")) {
+					translator = new com.belrabex.interop.MathML2Latex();
+					translator.setInputLengthLimit(inputLengthLimit);
 					com.belrabex.system.Storage grammarStorage =
 						getStorageFromAssembly(properties["grammar"], latexAssembly);
 					translator.setGrammarStorage(grammarStorage);
@@ -202,9 +206,10 @@ namespace com.belrabex.editor.services {
 		public string mathml2content(string mathml, System.Collections.Generic.Dictionary<string, string> properties) {
 			com.belrabex.interop.MathML2Content p2c = getMathML2Content();
 			try {
-				// The grammar set here stays on the shared content converter, so later
-				// content2mathml calls use it too.
+				// The grammar set here goes on a content converter used only by this
+				// request, not on the shared one.
 				if (properties != null && properties.ContainsKey("grammar")) {
+					p2c = new com.belrabex.interop.MathML2Content();
 					com.belrabex.system.Storage grammarStorage =
 						getStorageFromAssembly(properties["grammar"], latexAssembly);
 					p2c.setGrammarStorage(grammarStorage);
