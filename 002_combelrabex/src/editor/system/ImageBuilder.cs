@@ -12,10 +12,12 @@ namespace com.belrabex.editor.system {
 	    }
 
         public com.belrabex.util.graphics.ImageInterface load(Bytes b, string format){
-            // The stream is closed right after creating the Bitmap, although GDI+ expects the
-            // stream to stay open for the bitmap's lifetime.
+            // GDI+ expects the stream to stay open for the source bitmap's lifetime, so the
+            // bitmap is copied before the stream is closed.
             Stream stream = new MemoryStream(b.getData());
-            Bitmap bmp = new Bitmap(stream, true);
+            Bitmap loaded = new Bitmap(stream, true);
+            Bitmap bmp = new Bitmap(loaded);
+            loaded.Dispose();
             stream.Close();
             return new ImageImpl(bmp);
         }
