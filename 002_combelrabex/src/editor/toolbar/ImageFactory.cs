@@ -105,13 +105,13 @@ namespace com.belrabex.editor.toolbar {
 		}
 	
 		private void parseImageGroup(Hash<Object> node) {
-			String filePath = (String) node.get("filePath");
+			String filePath = (String) ((Hash<Object>)node.get("a")).get("filePath");
 			Iterator<Object> iterator = ((Array<Object>)(node.get("c"))).iterator();
 			while (iterator.hasNext()) {
 				Hash<Object> aChild = (Hash<Object>)iterator.next();
 				if (aChild.get("n").Equals("image")) {
 					// The group's filePath overwrites any filePath set on the child itself.
-					aChild.set("filePath", filePath);
+					((Hash<Object>)aChild.get("a")).set("filePath", filePath);
 					parseImage(aChild);
 				}
 			}
