@@ -224,6 +224,7 @@ namespace com.belrabex.editor.toolbar
 		public void addLink(Hash<Object> link)
 		{
 			links.push(link);
+			rebuildLinkUrls();
 		}
 		
 		/**
