@@ -77,9 +77,9 @@ namespace com.belrabex.javaEditor {
 
 		private unsafe System.Drawing.Font loadFontData(byte[] fontData) {
 
-			fixed (byte *pFontData = fontData) {
-			   _fontCollection.AddMemoryFont(( System.IntPtr ) pFontData, fontData.Length);
-			} 
+			System.IntPtr pFontData = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(fontData.Length);
+			System.Runtime.InteropServices.Marshal.Copy(fontData, 0, pFontData, fontData.Length);
+			_fontCollection.AddMemoryFont(pFontData, fontData.Length);
 			
 			FontFamily[] families = _fontCollection.Families;
 			
