@@ -68,9 +68,9 @@ namespace com.belrabex.servlet {
             String svg = PublicServices.getInstance().renderSvg(mathml, latex, properties, null);
 
             response.ContentType = "image/svg+xml; charset=UTF-8";
-            // Content-Length is the UTF-16 character count, which differs from the UTF-8 byte
+            // Content-Length is the UTF-8 byte count, which differs from the UTF-16 character
             // count whenever the SVG holds non-ASCII characters.
-            response.AddHeader("Content-Length", svg.Length.ToString());
+            response.AddHeader("Content-Length", System.Text.Encoding.UTF8.GetByteCount(svg).ToString());
             response.Write(svg);
 			return;
 		}
