@@ -311,12 +311,12 @@ namespace com.belrabex.interop {
 		/// is simply dropped.
 		/// </summary>
 		public static void extractMpaddeds(Xml node) {
-			Iterator<Xml> it = node.elements();
+			Iterator<Xml> it = node.iterator();
 			int i = 0;
 			Array<Xml> remove = new Array<Xml>();
 			while (it.hasNext()) {
 				Xml child = it.next();
-				if (child.nodeName.Equals("mpadded")) {
+				if (child.nodeType == Xml.Element && child.nodeName.Equals("mpadded")) {
 					Array<Xml> grandChildren = WXmlUtils.getElements(child);
 					if (grandChildren.Length > 0) {
 						if (grandChildren.Length > 1) {
@@ -548,7 +548,7 @@ namespace com.belrabex.interop {
 						}
 					}
 					// A blank at the start or at the end of mtext becomes a non-breaking space.
-					if (n.nodeName.Equals("mtext")) {
+					if (n.nodeName.Equals("mtext") && n.firstChild() != null && !"".Equals(WXmlUtils.getNodeValue(n.firstChild()))) {
 						Xml t = n.firstChild();
 						string s = WXmlUtils.getNodeValue(t);
 						Iterator<int> itChars = Utf8.getIterator(s);
