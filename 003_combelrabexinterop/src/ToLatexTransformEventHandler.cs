@@ -112,7 +112,7 @@ namespace com.belrabex.interop
 				{
 					transformation.clear();
 				}
-				else if (father.Equals("\\displaystyle") || father.Equals("\\textstyle") && !n.isTerminal && n.children[0].isTerminal && n.children[0].terminal.ToString().StartsWith("<mstyle"))
+				else if ((father.Equals("\\displaystyle") || father.Equals("\\textstyle")) && !n.isTerminal && n.children[0].isTerminal && n.children[0].terminal.ToString().StartsWith("<mstyle"))
 				{
 					String[] styles = new String[]{"displaystyle", "textstyle", "scriptstyle", "scriptscriptstyle"};
 					// The style level is clamped to 0..3 and picks the matching LaTeX style
