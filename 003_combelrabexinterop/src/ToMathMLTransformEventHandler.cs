@@ -430,8 +430,8 @@ namespace com.belrabex.interop
 							// Attributes that an element already has are kept, so only elements
 							// without this attribute get the inherited value.
 							insertTokens(transformation, attributeTokens, i);
-							i += attributeTokens.Length + 1;
-							end += attributeTokens.Length + 1;
+							i += attributeTokens.Length;
+							end += attributeTokens.Length;
 						}
 					}
 				}
