@@ -63,9 +63,9 @@ namespace com.belrabex.interop.test {
 			                if (npos + 4 < nlen && cnt.IndexOf("text", npos) == npos)
 			                {
 			                    // Assumes every text section is closed by "end text". If it is
-			                    // not, IndexOf gives -1 and npos becomes 7, so the scan starts
-			                    // over near the beginning.
-			                    npos = cnt.IndexOf("end text", npos) + 8;
+			                    // not, the word is checked like any other text.
+			                    int endPos = cnt.IndexOf("end text", npos);
+			                    if (endPos > -1) npos = endPos + 8;
 			                }
 			                if (npos < nlen)
 			                {
