@@ -53,7 +53,7 @@ namespace com.belrabex.mtef.parser {
 		private void read(string mtef) {
 			equationData = "";
 			try {
-				int position =  mtef.IndexOf("MathType" + delimiter);
+				int position =  delimiter == null ? -1 : mtef.IndexOf("MathType" + delimiter);
 				int end;
 				if(position > -1)
 				{
@@ -382,10 +382,6 @@ namespace com.belrabex.mtef.parser {
 						}
 						if ((data & 1) != 0) {
 							recAux.setOption("mtefOPT_LINE_NULL");
-							// A null line has no END record, so it is attached at once instead of
-							// staying open.
-							pendingNodes.pop();
-							pendingNodes.peek().addChild(recAux);
 						}
 						// A line whose parent is a synthetic matrix row is marked as a cell, which
 						// lets END count the columns.
@@ -400,6 +396,12 @@ namespace com.belrabex.mtef.parser {
 						}
 						if ((data & 2) != 0)
 							readRuler(recAux);
+						// A null line has no END record, so it is closed at once as if one
+						// followed, instead of staying open.
+						if ((data & 1) != 0) {
+							type = RecordNode.R_END;
+							continue;
+						}
 					} else if (type == RecordNode.R_CHAR) {
 						data = next();
 						if ((data & 8) != 0)
@@ -727,6 +729,8 @@ namespace com.belrabex.mtef.parser {
 			while (type > 0) {
 				if (type == RecordNode.R_EMBELL) {
 					int num = next();
+					int nudgeAt = index;
+					if ((num & 8) != 0) index += (stream[index] < 255 && stream[index + 1] < 255) ? 2 : 6;
 					int len = next() - 2;
 					if (len < 0) {
 						throw new System.Exception("Invalid value for an embellishment");
@@ -734,7 +738,12 @@ namespace com.belrabex.mtef.parser {
 					EmbellNode embel = new EmbellNode(len);
 					embel.addChild(record);
 					record = embel;
-					if ((num & 8) != 0) readNudge(embel);
+					if ((num & 8) != 0) {
+						int embellEnd = index;
+						index = nudgeAt;
+						readNudge(embel);
+						index = embellEnd;
+					}
 				} else {
 					throw new System.Exception("EMBELL record expected");
 				}
