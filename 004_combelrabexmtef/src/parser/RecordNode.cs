@@ -303,8 +303,9 @@ namespace com.belrabex.mtef.parser {
         public override string ToString() {
             string summary = base.ToString();
             StringBuf buf = new StringBuf();
-            // The name table only covers codes 0 to 19. Codes 100 and above index past its end.
-            buf.add("_" + recordNames[getRecordType()]);
+            // The name table only covers codes 0 to 19. Other codes are shown as their number.
+            int type = getRecordType();
+            buf.add("_" + (type >= 0 && type < recordNames.Length ? recordNames[type] : type.ToString()));
             buf.add(summary);
             return buf.ToString();
         }
