@@ -221,6 +221,10 @@ namespace com.belrabex.mtef.transformer {
 				    newprevious = transformed;
 				    // In characters first is last
 				    scanRule=false;
+			    }else{
+				    throw new MtefTransformerException(
+						    "There is not a complete run for the matched characters \"" 
+						    + queuedChars + "\"",BlankSpace);
 			    }
 		    }
             String category = findCategory(node);
