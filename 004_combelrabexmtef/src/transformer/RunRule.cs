@@ -175,7 +175,7 @@ namespace com.belrabex.mtef.transformer
 						int s = Std.parseInt(options.get("size"));
 						RecordNode size = record.getSize();
 						if (size == null || size.getRecordType() != RecordNode.R_SIZE) return false;
-						Iterator<ValueNode> it = record.values();
+						Iterator<ValueNode> it = size.values();
 						int f = -1;
 						// Only the first int value is used. If there is none, f stays -1 and any
 						// size option fails.
