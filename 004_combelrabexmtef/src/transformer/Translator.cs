@@ -73,6 +73,21 @@ namespace com.belrabex.mtef.transformer{
 			}
 		}
 		
+		private int indexOfComment(string line) {
+			bool inQuote=false;
+			for(int k=0; k<line.Length; k++) {
+				char ch=line[k];
+				if(inQuote && escchar!=null && escchar.Length>0 && ch==escchar[0] && !line.StartsWith("escchar")) {
+					k++;
+				}else if(ch=='"') {
+					inQuote=!inQuote;
+				}else if(!inQuote && ch=='/' && k+1<line.Length && line[k+1]=='/') {
+					return k;
+				}
+			}
+			return -1;
+		}
+
 		private Rule newRule(string lhs, string rhs, string error) {
 			return new Rule(lhs, rhs, error, this);
 		}
@@ -165,8 +180,8 @@ namespace com.belrabex.mtef.transformer{
 						description=aux.Substring(i, j-i);
 					}
 				}else{
-					// Cuts a trailing comment; a "//" inside a quoted value is cut too.
-					int i=line.IndexOf("//");
+					// Cuts a trailing comment; a "//" inside a quoted value is kept.
+					int i=indexOfComment(line);
 					if(i>-1){
 						line=line.Substring(0,i).Trim();
 					}
