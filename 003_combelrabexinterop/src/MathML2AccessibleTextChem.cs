@@ -286,10 +286,10 @@ namespace com.belrabex.interop {
 				if(b1) {
 					int i = 0;
 					{
-						com.belrabex.std.Iterator<com.belrabex.std.Xml> it = math.elements();
+						com.belrabex.std.Iterator<com.belrabex.std.Xml> it = math.iterator();
 						while(it.hasNext()) {
 							com.belrabex.std.Xml child = it.next();
-							bool b2 = ((child.nodeName.Equals("msub")) || (child.nodeName.Equals("msup"))) || (child.nodeName.Equals("msubsup"));
+							bool b2 = child.nodeType == com.belrabex.std.Xml.Element && (((child.nodeName.Equals("msub")) || (child.nodeName.Equals("msup"))) || (child.nodeName.Equals("msubsup")));
 							if(b2) {
 								com.belrabex.std.Xml n = child.firstElement();
 								com.belrabex.std.Array<com.belrabex.std.Xml> splits = this.splitElementsImpl(n);
@@ -323,10 +323,10 @@ namespace com.belrabex.interop {
 				else {
 					int i = 0;
 					{
-						com.belrabex.std.Iterator<com.belrabex.std.Xml> it = math.elements();
+						com.belrabex.std.Iterator<com.belrabex.std.Xml> it = math.iterator();
 						while(it.hasNext()) {
 							com.belrabex.std.Xml child = it.next();
-							bool b4 = ((child.nodeName.Equals("msub")) || (child.nodeName.Equals("msup"))) || (child.nodeName.Equals("msubsup"));
+							bool b4 = child.nodeType == com.belrabex.std.Xml.Element && (((child.nodeName.Equals("msub")) || (child.nodeName.Equals("msup"))) || (child.nodeName.Equals("msubsup")));
 							if(b4) {
 								com.belrabex.std.Xml n = child.firstElement();
 								com.belrabex.std.Array<com.belrabex.std.Xml> splits = this.splitElementsImpl(n);
