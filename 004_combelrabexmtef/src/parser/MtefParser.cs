@@ -965,7 +965,7 @@ namespace com.belrabex.mtef.parser {
 					EmbellNode te = (EmbellNode)record;
 					sb.@add((object)("emb" + te.getValue()));
 				} else {
-					sb.@add((object)RecordNode.recordNames[record.getRecordType()]);
+					sb.@add((object)(record.getRecordType() < RecordNode.recordNames.Length ? RecordNode.recordNames[record.getRecordType()] : "" + record.getRecordType()));
 				}
 				com.belrabex.std.Iterator<string> opts = record.getOptions();
 				while(opts.hasNext()) {
