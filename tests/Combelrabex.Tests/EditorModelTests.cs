@@ -54,4 +54,29 @@ public class EditorModelTests
 		ServiceProvider.callService("nothing", new Hash<string>(), a);
 		Assert.Equal(404, a.status);
 	}
+
+	[Fact]
+	public void namedAndShortMathcolorsAreRead()
+	{
+		Assert.Equal(NS + "<mi mathcolor=\"#ff0000\">x</mi><mi mathcolor=\"#00ff00\">y</mi></math>",
+			WXmlUtils.serializeXML(load(NS + "<mi mathcolor=\"red\">x</mi><mi mathcolor=\"#0f0\">y</mi></math>").getFormulaModel().getXml()));
+	}
+
+	[Fact]
+	public void prettyPrintedRelationTableGainsNoEmptyRow()
+	{
+		EditorModelPrivateInterface e = load("<math>\n<mtable columnspacing=\"0px\" columnalign=\"right center left\">\n"
+			+ "<mtr><mtd><mi>x</mi></mtd><mtd><mo>=</mo></mtd><mtd><mn>1</mn></mtd></mtr>\n"
+			+ "<mtr><mtd><mi>y</mi></mtd><mtd><mo>=</mo></mtd><mtd><mn>2</mn></mtd></mtr>\n</mtable>\n</math>");
+		Assert.Equal(NS + "<mi>x</mi><mo>=</mo><mn>1</mn><mspace linebreak=\"newline\"/><mi>y</mi><mo>=</mo><mn>2</mn></math>",
+			WXmlUtils.serializeXML(e.getFormulaModel().getXml()));
+	}
+
+	[Fact]
+	public void csymbolHoldingACommentIsRead()
+	{
+		string formula = null;
+		Assert.True(System.Threading.Tasks.Task.Run(() => formula = load(NS + "</math>").standardToFormula("<math><csymbol>a<!--c--></csymbol></math>")).Wait(5000), "reading did not end");
+		Assert.Contains("<mo>a</mo>", formula);
+	}
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
+using com.belrabex.editor.services;
 using com.belrabex.interop;
 
 public class LatexTests
@@ -36,5 +38,19 @@ public class LatexTests
 		Console.SetOut(w);
 		try { MathML2Latex.main(new string[0]); } finally { Console.SetOut(old); }
 		Assert.Equal("1+\\left(\\frac{\\displaystyle\\frac{\\displaystyle\\frac12}3}4\\right)+\\left(\\frac1{\\displaystyle\\frac2{\\displaystyle\\frac34}}\\right)", w.ToString().Trim());
+	}
+
+	[Fact]
+	public void mpaddedAmongWhitespaceKeepsItsPlace()
+	{
+		Assert.Equal("a+b-c", m.mathML2Latex("<math> <mi>a</mi> <mo>+</mo> <mpadded><mi>b</mi></mpadded> <mo>-</mo> <mi>c</mi></math>", false));
+	}
+
+	[Fact]
+	public void aGrammarGivenWithOneRequestIsNotKeptForTheNext()
+	{
+		PublicServicesInterface ps = PublicServices.getInstance();
+		Assert.ThrowsAny<Exception>(() => ps.latex2mathml("x+1", false, new Dictionary<string, string> { { "grammar", "grammar_content.txt" } }));
+		Assert.Equal(MATH + "<mi>x</mi><mo>+</mo><mn>1</mn></math>", ps.latex2mathml("x+1", false, null));
 	}
 }

@@ -40,4 +40,14 @@ public class MtefTests
 		Assert.Equal("Could not read the stream", e.Message);
 		Assert.Contains("The character * is not an acceptable encoded MTEF character", e.InnerException.Message);
 	}
+
+	[Fact]
+	public void matrixWithAnEmptyCellKeepsItsRows()
+	{
+		// A 2x2 matrix: x and an empty cell (a null line, which has no END record), then y and z.
+		string tree = MtefParser.printMtefTree(new MtefParser("@+=").parse(
+			"MathType@MTEF@5@5@+=feaagKart1ev2aaakeaafaqabeGacaaabaGaamiEaaqabeaacaWG5baabaGaamOEaaaaaaa@499@"));
+		Assert.Contains("\t\t\t\tLINE mtefOPT_LINE_NULL wrsOPT_MATRIX_CELL sz_FULL\n\t\t\tEND\n\t\t\tLINE wrsOPT_MATRIX_ROW\n", tree);
+		Assert.Contains("\t\t\t\t\tCHAR fnVARIABLE sz_FULL z\n", tree);
+	}
 }
