@@ -12,10 +12,5 @@ namespace com.belrabex.common {
 		public static bool isInteger(string s) {
 			return com.belrabex.system.TypeTools.isInteger(s);
 		}
-
-		/// <summary>"rrggbb" (hexadecimal digits) to its value.</summary>
-		public static int parseHex(string s) {
-			return System.Convert.ToInt32(s, 16);
-		}
 	}
 }
