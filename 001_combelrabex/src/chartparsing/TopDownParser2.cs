@@ -94,11 +94,11 @@ namespace com.belrabex.chartparsing
 				// A complete edge extends every incomplete edge waiting for its category at its
 				// start.
 				int Bi = e.getLhs(g);
-				EdgeArray viaa = chart.getUncompleteWithGap2(e.start, Bi);
+				EdgeArray waiting = chart.getUncompleteWithGap2(e.start, Bi);
 				Edge e2 = e;
-				for (int i = 0; i < viaa.n; i++)
+				for (int i = 0; i < waiting.n; i++)
 				{
-					Edge e1 = viaa.array[i];
+					Edge e1 = waiting.array[i];
 					fundamentalRule(e1, e2);
 				}
 			}
@@ -180,12 +180,12 @@ namespace com.belrabex.chartparsing
 			if (e.isComplete(g))
 			{
 				int lhs = e.getLhs(g);
-				EdgeArray viaa = chart.getCompleteWithStart(e.start, lhs);
-				if (viaa != null)
+				EdgeArray sameStart = chart.getCompleteWithStart(e.start, lhs);
+				if (sameStart != null)
 				{
-					for (int i = 0; i < viaa.n; i++)
+					for (int i = 0; i < sameStart.n; i++)
 					{
-						Edge e0 = viaa.array[i];
+						Edge e0 = sameStart.array[i];
 						if (e0.stop == e.stop)
 						{
 							if (e.isEqual(e0))
@@ -209,7 +209,7 @@ namespace com.belrabex.chartparsing
 									if (CHECK_DURING)
 										checkComplete(e);
 									
-									viaa.array[i] = e;
+									sameStart.array[i] = e;
 									// Consumers referring to the old edge id are redirected to the
 									// replacement.
 									chart.changeNotify(e0.id, e);
@@ -234,7 +234,7 @@ namespace com.belrabex.chartparsing
 										if (depends(e0, e))
 										{
 											// replace
-											viaa.array[i] = e;
+											sameStart.array[i] = e;
 											chart.changeNotify(e0.id, e);
 											return e;
 										}
@@ -445,11 +445,11 @@ namespace com.belrabex.chartparsing
 		public bool depends(Edge e, Edge e0)
 		{
 			Array<Edge> vse = new Array<Edge>();
-			bool seguir;
+			bool revisited;
 			Edge e1 = e;
 			do
 			{
-				seguir = true;
+				revisited = true;
 				bool found = false;
 
 				for (int i = 0; i < vse.Length && !found; i++){
@@ -467,13 +467,13 @@ namespace com.belrabex.chartparsing
 					}
 					else
 					{
-						seguir = false;
+						revisited = false;
 						vse.push(e1);
 					}
 				}
 				e1 = this.chart.getEdge(e1.edge1);
 			}
-			while (!seguir);
+			while (!revisited);
 			return false;
 		}
 		

@@ -95,8 +95,8 @@ namespace com.belrabex.mtef.parser {
 						ch = Utf8.charCodeAt(mtef, position++);
 					}
 					end = mtef.IndexOf(delimiter, position);
-					string noquereixo = mtef.Substring(position, end - position).Trim();
-					com.belrabex.std.Array<string> lines = Std.Split(noquereixo, "\n");
+					string body = mtef.Substring(position, end - position).Trim();
+					com.belrabex.std.Array<string> lines = Std.Split(body, "\n");
 					channelNumber--;
 					com.belrabex.std.Array<int> stream = readStream(lines, charToCheck);
 					// The checksum is the plain sum of all decoded byte values, compared with the
@@ -488,9 +488,9 @@ namespace com.belrabex.mtef.parser {
 						// columns.
 						while (counter < nrows + 1) {
 							for (int i = 0 ; i < 4 && counter < nrows + 1 ; i++, counter++, par>>=2) {
-								int valry = par & 3;
+								int lineStyle = par & 3;
 								string partString = null;
-								switch (valry) {
+								switch (lineStyle) {
 									case 1:
 										partString = "solid";
 									    break;
@@ -511,9 +511,9 @@ namespace com.belrabex.mtef.parser {
 						counter = 0;
 						while (counter < ncols + 1) {
 							for (int i = 0 ; i < 4 && counter < ncols + 1 ; i++, counter++, par>>=2) {
-								int valry = par & 3;
+								int lineStyle = par & 3;
 								string partString = null;
-								switch (valry) {
+								switch (lineStyle) {
 									case 1:
 										partString = "solid";
 									    break;
@@ -823,8 +823,8 @@ namespace com.belrabex.mtef.parser {
 				RecordNode record = (RecordNode)node;
 				if(record.getRecordType() == RecordNode.R_TMPL) {
 					TemplNode template = (TemplNode)record;
-					string[] składnik = new string[] { "VEC", "ANGLE", "PAREN", "BRACE", "BRACK", "BAR", "DBAR", "FLOOR", "CEILING", "OBRACK", "INTEG", "SUM", "PROD", "COPROD", "UNION", "INTER", "DIRAC", "JSTATUS" };
-					if(Arrays.indexOfElementArray<string>(składnik, (object)template.getSelector()) > -1) {
+					string[] templatesToClean = new string[] { "VEC", "ANGLE", "PAREN", "BRACE", "BRACK", "BAR", "DBAR", "FLOOR", "CEILING", "OBRACK", "INTEG", "SUM", "PROD", "COPROD", "UNION", "INTER", "DIRAC", "JSTATUS" };
+					if(Arrays.indexOfElementArray<string>(templatesToClean, (object)template.getSelector()) > -1) {
 						com.belrabex.std.Array<MtefNode> recordsToRemove = new com.belrabex.std.Array<MtefNode>();
 						com.belrabex.std.Iterator<RecordNode> itr = template.records();
 						while(itr.hasNext()){
@@ -870,10 +870,10 @@ namespace com.belrabex.mtef.parser {
 		            continue;
 		        }
 		            
-		        string linia = lines[i].Substring(j).Trim();
+		        string line = lines[i].Substring(j).Trim();
 		        // The raw text is kept so getEqnData can emit the same encoded body later.
-		        equationData += linia;
-		        com.belrabex.std.Iterator<int> it = Utf8.getIterator(linia);
+		        equationData += line;
+		        com.belrabex.std.Iterator<int> it = Utf8.getIterator(line);
 		        while (it.hasNext()) {
 		            int ch = it.next();
 		            int val = ch;

@@ -11,9 +11,9 @@ namespace com.belrabex.editor.formula {
             com.belrabex.editor.formula.box.TextBox t = new com.belrabex.editor.formula.box.TextBox();
             t.setText("x");
             v.insertBox(0, t);
-            com.belrabex.editor.formula.FormulaModel filmula = new com.belrabex.editor.formula.FormulaModel();
-            filmula.setBox(v);
-            return filmula;
+            com.belrabex.editor.formula.FormulaModel formula = new com.belrabex.editor.formula.FormulaModel();
+            formula.setBox(v);
+            return formula;
         }
         
         public static com.belrabex.editor.formula.FormulaModel getFormula2() {
@@ -24,9 +24,9 @@ namespace com.belrabex.editor.formula {
             t = new com.belrabex.editor.formula.box.TextBox();
             t.setText("2");
             v.insertBox(1, t);
-            com.belrabex.editor.formula.FormulaModel filmula = new com.belrabex.editor.formula.FormulaModel();
-            filmula.setBox(v);
-            return filmula;
+            com.belrabex.editor.formula.FormulaModel formula = new com.belrabex.editor.formula.FormulaModel();
+            formula.setBox(v);
+            return formula;
         }
         
         public static com.belrabex.editor.formula.FormulaModel getFormula3() {
@@ -34,19 +34,19 @@ namespace com.belrabex.editor.formula {
             // the new fraction.
             com.belrabex.editor.formula.FormulaModel f02 = com.belrabex.editor.formula.DemoFormula.getFormula2();
             com.belrabex.editor.formula.FormulaModel f2 = com.belrabex.editor.formula.DemoFormula.getFormula2();
-            com.belrabex.editor.formula.FormulaModel filmula;
+            com.belrabex.editor.formula.FormulaModel formula;
 {
                 com.belrabex.editor.formula.box.AbstractBox v = new com.belrabex.editor.formula.box.FractionBox();
                 v.insertBox(0, f02.getBox().getChild(0));
                 v.insertBox(1, f2.getBox().getChild(0));
-                filmula = new com.belrabex.editor.formula.FormulaModel();
-                filmula.setBox(v);
+                formula = new com.belrabex.editor.formula.FormulaModel();
+                formula.setBox(v);
             }
-            return filmula;
+            return formula;
         }
         
         public static com.belrabex.editor.formula.FormulaModel getFormula4() {
-            com.belrabex.editor.formula.FormulaModel filmula;
+            com.belrabex.editor.formula.FormulaModel formula;
             com.belrabex.editor.formula.box.AbstractBox fraction;
             // y+{(x-1)/2}
             com.belrabex.editor.formula.box.TokensBox mainTokens = new com.belrabex.editor.formula.box.TokensBox();
@@ -62,9 +62,9 @@ namespace com.belrabex.editor.formula {
             fraction.appendBox(numeratorTokens);
             fraction.appendBox(com.belrabex.editor.formula.box.TextBox.newTextBox0("2"));
             mainTokens.appendBox(fraction);
-            filmula = new com.belrabex.editor.formula.FormulaModel();
-            filmula.setBox(mainTokens);
-            return filmula;
+            formula = new com.belrabex.editor.formula.FormulaModel();
+            formula.setBox(mainTokens);
+            return formula;
         }
         
         /// <summary>

@@ -991,7 +991,7 @@ namespace com.belrabex.editor.formula
 
 		private void drawVectorial(GraphicsContext g, int[] points, int x, int y, int width, int height, int baseline)
 		{
-			int mesh = 2;
+			int i;
 			// Calculate column positions.
 			int nColumns = (points.Length - 2) / 2;
 			int[] xs = new int[nColumns];
@@ -1001,16 +1001,16 @@ namespace com.belrabex.editor.formula
 			// 800 gives an offset of 24.
 			xs[0] = x + (int) Math.Round(width * points[2] / 1000.0, 0);
 			ys[0] = y + (int) Math.Round(height * points[3] / 1000.0, 0);
-			for (mesh = 1; mesh < nColumns; mesh++)
+			for (i = 1; i < nColumns; i++)
 			{
-				double dx = width * (points[mesh * 2 + 2] - points[(mesh - 1) * 2 + 2]) / 1000.0;
-				double dy = height * (points[mesh * 2 + 3] - points[(mesh - 1) * 2 + 3]) / 1000.0;
-				xs[mesh] = xs[mesh - 1] + (int) Math.Round(dx, 0);
-				ys[mesh] = ys[mesh - 1] + (int) Math.Round(dy, 0);
+				double dx = width * (points[i * 2 + 2] - points[(i - 1) * 2 + 2]) / 1000.0;
+				double dy = height * (points[i * 2 + 3] - points[(i - 1) * 2 + 3]) / 1000.0;
+				xs[i] = xs[i - 1] + (int) Math.Round(dx, 0);
+				ys[i] = ys[i - 1] + (int) Math.Round(dy, 0);
 			}
-			for (mesh = 1; mesh < nColumns; mesh++)
+			for (i = 1; i < nColumns; i++)
 			{
-				g.drawLine(xs[mesh-1],ys[mesh-1],xs[mesh],ys[mesh]);
+				g.drawLine(xs[i-1],ys[i-1],xs[i],ys[i]);
 			}
 		}
 
