@@ -766,7 +766,7 @@ namespace com.belrabex.editor.formula {
 						// box of type 0 forces the italic flag even when it equals the default.
 						string ss = exchangeText (null, "");
 						if (ss != null && ss.Length > 1) {
-							forceSetFlag = tb.type == 0;
+							forceSetFlag = tb.type == TextBox.TEXT_MI;
 						}
 					}
 

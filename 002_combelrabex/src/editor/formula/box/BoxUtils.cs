@@ -587,13 +587,13 @@ namespace com.belrabex.editor.formula.box
 				AbstractBox qq = bp.b.getChild(bp.x - 1);
 				TextBox tb = qq.isTextBox() ? (TextBox) qq : null;
 				
-				if (tb != null && tb.type == 3) {
+				if (tb != null && tb.type == TextBox.TEXT_MTEXT) {
 					p0 = Point.newPoint0(tb.getWidth(-1,false), tb.getVerticalOffset(-1) + tb.getBaseline(-1));
 					q = getBoxPoint(top, tb);
 				} else if (bp.x < bp.b.getCount()) {
 					AbstractBox  b2 = bp.b.getChild(bp.x);
 					TextBox tb2 = b2.isTextBox() ? (TextBox) b2 : null;
-					if (tb2 != null && tb2.type == 3) {
+					if (tb2 != null && tb2.type == TextBox.TEXT_MTEXT) {
 						p0 = Point.newPoint0(qq.width, qq.baseline);
 						q = getBoxPoint(top, qq);
 					}
@@ -981,7 +981,7 @@ namespace com.belrabex.editor.formula.box
 		public static Boolean isRelationCharacter(AbstractBox box) {
 			if (!box.isTextBox()) return false;
 			TextBox tb = (TextBox) box;
-			return tb.type == 2 && tb.getTextLength() == 1
+			return tb.type == TextBox.TEXT_MO && tb.getTextLength() == 1
 				&& Arrays.containsInt(WCharacterBase.ALIGNMENT_RELATION_OPERATORS,
 						Utf8.charCodeAt(tb.getText(), 0));
 		}
@@ -989,7 +989,7 @@ namespace com.belrabex.editor.formula.box
 		public static Boolean isDecimalPoint(AbstractBox box) {
 			if (!box.isTextBox()) return false;
 			TextBox tb = (TextBox) box;
-			return tb.type == 2 && tb.getText().Equals(".");
+			return tb.type == TextBox.TEXT_MO && tb.getText().Equals(".");
 		}
 
 		public static Boolean isSelectingBoxEdges(AbstractSelection selection) {

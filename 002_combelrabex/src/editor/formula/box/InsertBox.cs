@@ -270,7 +270,7 @@ namespace com.belrabex.editor.formula.box
 			AbstractBox bp = sel.getBox();
 			
 			// First StackBox child can not be empty
-			if (box.isTextBox() && ((TextBox) box).type == 5 && !(bp.parent is StackBox))
+			if (box.isTextBox() && ((TextBox) box).type == TextBox.TEXT_MSLINE && !(bp.parent is StackBox))
 			{
 				if (bp.parent.getSelectableBox() != null)
 				{
@@ -523,7 +523,7 @@ namespace com.belrabex.editor.formula.box
 					for (bool condition = starting ? (sel.x0 > 0) : (sel.x0 < bp.getCount()); condition;)
 					{
 						AbstractBox ch = bp.getChild(sel.x0);
-						if (ch.isTextBox() && ((TextBox) ch).type == 1)
+						if (ch.isTextBox() && ((TextBox) ch).type == TextBox.TEXT_MN)
 						{
 							// A type 1 box counts as all its positions plus one, so the carries
 							// row gets one padding cell for each of them.
@@ -622,7 +622,7 @@ namespace com.belrabex.editor.formula.box
 				else
 				{
 					// Within MSCARRIES, text box is looser node than MSELEMENTS.
-					if (bp.parent.parent != null && bp.parent.parent is StackBox && ((box.isTextBox() && (((TextBox) box).type == 5 || ((TextBox) box).isNewLine())) || (box.isTokensBox() && (((TokensBox) box).type == TokensBox.MSCARRIES || ((TokensBox) box).containsMSLine()))))
+					if (bp.parent.parent != null && bp.parent.parent is StackBox && ((box.isTextBox() && (((TextBox) box).type == TextBox.TEXT_MSLINE || ((TextBox) box).isNewLine())) || (box.isTokensBox() && (((TokensBox) box).type == TokensBox.MSCARRIES || ((TokensBox) box).containsMSLine()))))
 					{
 						if (box.isTokensBox() && ((TokensBox) box).type == TokensBox.MSCARRIES)
 						{
@@ -721,7 +721,7 @@ namespace com.belrabex.editor.formula.box
 						if (ch.isTextBox())
 						{
 							TextBox ch_txt = (TextBox) ch;
-							if (ch_txt.type == 0)
+							if (ch_txt.type == TextBox.TEXT_MI)
 							{
 								TextSelection ts = TextSelection.newTextSelection0(ch_txt, 0, 0,null,null);
 								ts.insertBox(box);
@@ -834,7 +834,7 @@ namespace com.belrabex.editor.formula.box
 					TextBox t = (TextBox) box;
 					// Text pasted into a paragraph is turned into type 4. Anything that is not
 					// text, a row or a top box is refused.
-					t.type = 4;
+					t.type = TextBox.TEXT_PLAIN;
 					
 					return true;
 				} else
@@ -1086,7 +1086,7 @@ namespace com.belrabex.editor.formula.box
 			}
 			
 			
-			if (tb1.type == 3 && tb2.type == 3)
+			if (tb1.type == TextBox.TEXT_MTEXT && tb2.type == TextBox.TEXT_MTEXT)
 			{
 				return true;
 			}
@@ -1109,7 +1109,7 @@ namespace com.belrabex.editor.formula.box
 				
 			}
 			
-			if (tb1.type == 0 && tb2.type == 0)
+			if (tb1.type == TextBox.TEXT_MI && tb2.type == TextBox.TEXT_MI)
 			{
 				
 				if (WCharacterBase.isArabianString(s1) || WCharacterBase.isArabianString(s2))
@@ -1135,7 +1135,7 @@ namespace com.belrabex.editor.formula.box
 			}
 			
 			// Comparing the same TextBox
-			if (tb1 == tb2 && tb1.type == 2)
+			if (tb1 == tb2 && tb1.type == TextBox.TEXT_MO)
 			{
 				return true;
 			}
@@ -1185,7 +1185,7 @@ namespace com.belrabex.editor.formula.box
 					if (ch.isTextBox() && (!InsertBox.STYLES_ONLY_MI || BoxUtils.getTag(ch, dsp).Equals("mi")))
 					{
 						TextBox tb = (TextBox) ch;
-						if (!isReservedWord(tb.getText()) && !tb.isLargeOp(dsp) || tb.type == 3)
+						if (!isReservedWord(tb.getText()) && !tb.isLargeOp(dsp) || tb.type == TextBox.TEXT_MTEXT)
 						{
 							return ch;
 						}
@@ -1250,7 +1250,7 @@ namespace com.belrabex.editor.formula.box
 				if (ch.isTextBox())
 				{
 					TextBox tb = (TextBox)ch;
-					if (tb.type == 2 && isFormulaStringQuotingCharacter(tb.getText()))
+					if (tb.type == TextBox.TEXT_MO && isFormulaStringQuotingCharacter(tb.getText()))
 					{
 						if (index == -1)
 						{
@@ -1324,7 +1324,7 @@ namespace com.belrabex.editor.formula.box
 				if (ch.isTextBox())
 				{
 					TextBox chTB = (TextBox) ch;
-					if (chTB.type != 3 && !chTB.isReserved())
+					if (chTB.type != TextBox.TEXT_MTEXT && !chTB.isReserved())
 					{
 						str = chTB.getText() + str;
 						if (isReservedWord(str))
@@ -1362,7 +1362,7 @@ namespace com.belrabex.editor.formula.box
 			for (int i = 0; i < container.getCount(); i++)
 			{
 				AbstractBox ch = container.getChild(i);
-				if (ch.isTextBox() && ((TextBox)ch).type == 0)
+				if (ch.isTextBox() && ((TextBox)ch).type == TextBox.TEXT_MI)
 				{
 					TextBox chTB = (TextBox)ch;
 					string st = chTB.getText();
@@ -1412,7 +1412,7 @@ namespace com.belrabex.editor.formula.box
 				AbstractBox child = j < container.getCount()? container.getChild(j) : null;
 				TextBox textBoxChild = (child != null && child.isTextBox()) ? (TextBox) child : null;
 				
-				if (textBoxChild != null && (textBoxChild.type == 0 || (textBoxChild.type == 1 && word.Length > 0)) && !textBoxChild.isReserved())
+				if (textBoxChild != null && (textBoxChild.type == TextBox.TEXT_MI || (textBoxChild.type == TextBox.TEXT_MN && word.Length > 0)) && !textBoxChild.isReserved())
 				{
 					string s = ((TextBox) child).getText();
 					word = word + (s);
@@ -1582,7 +1582,7 @@ namespace com.belrabex.editor.formula.box
 			else
 			{
 				TextBox textBox = (TextBox) box;
-				if (!(textBox.type == 2))
+				if (!(textBox.type == TextBox.TEXT_MO))
 				{
 					return true;
 				}

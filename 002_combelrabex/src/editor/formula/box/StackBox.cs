@@ -147,7 +147,7 @@ namespace com.belrabex.editor.formula.box {
                             AbstractBox grandchild = child.getChild(columnCount);
                             if (grandchild.isTextBox()) {
                                 TextBox grandchildTextBox = (TextBox)grandchild;
-                                if (grandchildTextBox.type == 1) {
+                                if (grandchildTextBox.type == TextBox.TEXT_MN) {
                                     // In a type 1 text box every character takes a column of its
                                     // own, so a number spreads over several columns.
                                     for (int i = 0; i < grandchildTextBox.getTextLength(); i++) {
@@ -158,7 +158,7 @@ namespace com.belrabex.editor.formula.box {
                                         ++tempColumnCount;
                                     }
                                 } else {
-                                    if (grandchildTextBox.type == 5) {
+                                    if (grandchildTextBox.type == TextBox.TEXT_MSLINE) {
                                         // A type 5 grandchild sets the whole row height instead of
                                         // adding to it, and the row's children are then stretched
                                         // to that height below.
@@ -284,7 +284,7 @@ namespace com.belrabex.editor.formula.box {
 						tempBox = child.getChild(currentChild);
 						if (tempBox.isTextBox()) {
 							TextBox tempBoxText = (TextBox)tempBox;
-							if (tempBoxText.type == 1) {
+							if (tempBoxText.type == TextBox.TEXT_MN) {
 								textLength += tempBoxText.getTextLength();
 							} else {
 								textLength += 1;

@@ -73,7 +73,7 @@ namespace com.belrabex.editor.formula.box {
 		public override AbstractBox getSelectionBox(DefaultStylesProvider dsp) {
 			String selectedText = this.box.midText(x0, x1);
 			// Edge spaces are preserved only for a type 3 box.
-			if (this.box.type == 3) {
+			if (this.box.type == TextBox.TEXT_MTEXT) {
 				selectedText = preserveSpaceAffixes(selectedText);
 			}
 			TextBox textBox = new TextBox();

@@ -561,7 +561,7 @@ namespace com.belrabex.editor.formula.box
 						if (child.isTextBox())
 						{
 							TextBox textbox = (TextBox)child;
-							if (textbox.type == 3 && textbox.getLineCount() > 1)
+							if (textbox.type == TextBox.TEXT_MTEXT && textbox.getLineCount() > 1)
 							{
 								rectX = textbox.x + textbox.getWidth(-1, inverse);
 							}
@@ -600,7 +600,7 @@ namespace com.belrabex.editor.formula.box
 						if (child.isTextBox())
 						{
 							TextBox textbox = (TextBox)child;
-							if (textbox.type == 3)
+							if (textbox.type == TextBox.TEXT_MTEXT)
 							{
 								if (textbox.getLineCount() > 1)
 								{
@@ -932,7 +932,7 @@ namespace com.belrabex.editor.formula.box
 			if (box.isTextBox())
 			{
 				com.belrabex.editor.formula.box.TextBox text = (com.belrabex.editor.formula.box.TextBox) box;
-				isAlignment = text.type == 2 && text.getTextLength() == 1 && text.getText()[0] == com.belrabex.util.xml.WCharacterBase.ALIGNMENT_MARK;
+				isAlignment = text.type == TextBox.TEXT_MO && text.getTextLength() == 1 && text.getText()[0] == com.belrabex.util.xml.WCharacterBase.ALIGNMENT_MARK;
 				// The first alignment mark found sets padding[0] to half of its width. This keeps
 				// the mark's own centre on the alignment line.
 				if (isAlignment && this.padding[0] == 0)
@@ -1115,7 +1115,7 @@ namespace com.belrabex.editor.formula.box
 			if (box.isTextBox())
 			{
 				com.belrabex.editor.formula.box.TextBox text = (com.belrabex.editor.formula.box.TextBox) box;
-				if (text.type == 2)
+				if (text.type == TextBox.TEXT_MO)
 				{
 					isPrime = text.getTextLength() == 1 && text.getText().Equals("'");
 					isPrime = isPrime || text.getTextLength() == 2 && text.getText().Equals("''");
@@ -1284,7 +1284,7 @@ namespace com.belrabex.editor.formula.box
 							if (row.type == TokensBox.MSROW && tokenBox.isTextBox())
 							{
 								TextBox textbox = (TextBox)tokenBox;
-								if (textbox.type == 1)
+								if (textbox.type == TextBox.TEXT_MN)
 								{
 									lineIndicatedFromRow = textbox;
 									lineTokenIndex = 0;
@@ -1326,7 +1326,7 @@ namespace com.belrabex.editor.formula.box
 						if (rowToken != null && row.type == TokensBox.MSROW && rowToken.isTextBox())
 						{
 							TextBox textbox = (TextBox)rowToken;
-							if (textbox.type == 1)
+							if (textbox.type == TextBox.TEXT_MN)
 							{
 								lineIndicatedFromRow = textbox;
 								lineTokenIndex = 0;
@@ -1544,7 +1544,7 @@ namespace com.belrabex.editor.formula.box
 						TextBox text = (TextBox) box;
 						// A type 1 text box occupies one column per character, so columnIndex
 						// advances by its length rather than by one.
-						if (text.type == 1)
+						if (text.type == TextBox.TEXT_MN)
 						{
 							textColumnsHandled = true;
 							text.x = temp_x;
@@ -1590,7 +1590,7 @@ namespace com.belrabex.editor.formula.box
 			if (getCount() == 1)
 			{
 				AbstractBox child = getChild(0);
-				if (child.isTextBox() && ((TextBox) child).type == 5)
+				if (child.isTextBox() && ((TextBox) child).type == TextBox.TEXT_MSLINE)
 				{
 					return true;
 				}
