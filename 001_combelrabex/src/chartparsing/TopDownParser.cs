@@ -64,8 +64,6 @@ namespace com.belrabex.chartparsing
 		Array<Object> v=tokens.getVector();
 		Object oi;		
 		Grammar g = getGrammar();
-		int cvariable=g.getCategoryByName("variable");
-		int cinteger=g.getCategoryByName("integer");
 		int cempty=g.getCategoryByName("empty");
 		for(int i=0;i<v.Length;i++)
 		{
@@ -148,9 +146,9 @@ public bool filter(Rule r)
 	{
 	 	RuleFilterHandler rh=ruleFilterHandlerChain[i];
 	  	int f=rh.filter(r, this);
-	  	// A decided filter result of 1 keeps the rule and anything else drops it; when no handler
-	  	// decides, the rule is kept.
-	  	if(f!=Constants.UNKNOWN) return f==1;
+	  	// A decided filter result of ACCEPT keeps the rule and anything else drops it; when no
+	  	// handler decides, the rule is kept.
+	  	if(f!=Constants.UNKNOWN) return f==Constants.ACCEPT;
 	}
 	return true;
 }

@@ -28,8 +28,8 @@ namespace com.belrabex.chartparsing
 		public override void  parse(Tokens p)
 		{
 			Date t0 = Date.now();
-			// Per-rule filter cache: 0 not yet asked, 1 allowed, -1 rejected.
-			filterRules = Arrays.newIntArray(g.rules.Length, 0);
+			// Per-rule filter cache: UNKNOWN not yet asked, ACCEPT allowed, IGNORE rejected.
+			filterRules = Arrays.newIntArray(g.rules.Length, Constants.UNKNOWN);
 			
 			this.tokens = p;
 			Array<Object> vp = p.getVector();
@@ -408,20 +408,12 @@ namespace com.belrabex.chartparsing
 			{
 				Rule rule = vRules[run];
 				int res = filterRules[rule.id];
-				if (res == 0)
+				if (res == Constants.UNKNOWN)
 				{
-					bool fres = filter(rule);
-					if (fres)
-					{
-						res = 1;
-					}
-					else
-					{
-						res = -1;
-					}
+					res = filter(rule) ? Constants.ACCEPT : Constants.IGNORE;
 					filterRules[rule.id] = res;
 				}
-				if (res == 1)
+				if (res == Constants.ACCEPT)
 				{
 					if (DELAY_ADD)
 					{
