@@ -17,8 +17,8 @@ namespace com.belrabex.interop
 		private String minus;
 		private Array<Object> tokens;
 		private bool parseMinus;
-		static private String[] opens = new String[]{"(", "[", "{", Utf8.uchr(0x230A) /* lfloor */,
-		 Utf8.uchr(0x2308) /* lceil */ };
+		static private String[] opens = new String[]{"(", "[", "{", Utf8.uchr(WCharacterBase.LEFT_FLOOR),
+		 Utf8.uchr(WCharacterBase.LEFT_CEILING) };
 
 		public MathMLToAccessibleTextTransformHandler(GrammarIdentsBuilder g, Array<Object> tokens)
 		{
