@@ -796,14 +796,13 @@ namespace com.belrabex.editor.formula.box
 			// unless the parent returns this box.
 			if (getCount() == 1 && position == 0)
 			{
-				// #20615 Transfer implementation to parent.
+				// Transfer implementation to parent.
 				AbstractBox result = getParent().getChildMaxDimensionBox(dimension, childPos);
 				if (!(result == this))
 				{
 					return result;
 				}
 			}
-			// #14741 Fix
 			if (dimension == com.belrabex.editor.formula.box.AbstractBox.HEIGHT || dimension == com.belrabex.editor.formula.box.AbstractBox.BASELINE)
 			{
 				if (getCount() == 1 && position == 0)
@@ -889,7 +888,7 @@ namespace com.belrabex.editor.formula.box
 		
 		public override bool isMovableLimits(com.belrabex.editor.formula.DefaultStylesProvider dsp)
 		{
-			// #16374 maphantom special case
+			// maphantom special case
 			return (getCount() == 1 && getChild(0).isMovableLimits(dsp));
 		}
 		
