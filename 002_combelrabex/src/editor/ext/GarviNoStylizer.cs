@@ -2,7 +2,6 @@ using System;
 using com.belrabex.std;
 using com.belrabex.util.css;
 using com.belrabex.util.json;
-using com.belrabex.editor.ext;
 
 namespace com.belrabex.editor.ext {
     public class GarviNoStylizer {
@@ -75,12 +74,10 @@ namespace com.belrabex.editor.ext {
 						// Scaled by both parent levels: with 70, 71 and 40, 10000*40/(70*71) gives
 						// 8%.
 						double smallOpScriptFontSize = round(10000 * CSSUtils.percentageToFloat(opt) / (fontsize * fontscriptsize));
-						double smallOpFontAux = smallOpFontSize;
-						double smallOpScriptFontAux = smallOpScriptFontSize;
 						bigOpAux.set("font-size", smallOpFontSize + "%");
 						scriptBigOpAux.set("font-size", smallOpScriptFontSize + "%");
-						scriptSmallBigOpAux.set("font-size", smallOpFontAux + "%");
-						scriptScriptBigOpAux.set("font-size", smallOpScriptFontAux + "%");
+						scriptSmallBigOpAux.set("font-size", smallOpFontSize + "%");
+						scriptScriptBigOpAux.set("font-size", smallOpScriptFontSize + "%");
 					}
 					styles.set(".bigOp:scriptlevel(1)", smallBigOpAux);
 					styles.set(".bigOp:scriptlevel(2)", bigOpAux);
