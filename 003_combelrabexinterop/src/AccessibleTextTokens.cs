@@ -90,13 +90,13 @@ namespace com.belrabex.interop
             
             {
                 
-                while ((i < ((com.belrabex.std.Array<object>)this.tokens).Length))
+                while ((i < this.tokens.Length))
                 {
-                    string s = ((string)(((com.belrabex.std.Array<object>)this.tokens)[i]));
+                    string s = ((string)(this.tokens[i]));
                     
                     if ((((s.Equals("(")) || (s.Equals(")"))) || (s.Equals(","))))
                     {
-                        ((com.belrabex.std.Array<object>)this.tokens)[i] = com.belrabex.chartparsing.TreeToken.newTreeToken1(s);
+                        this.tokens[i] = com.belrabex.chartparsing.TreeToken.newTreeToken1(s);
                     }
                     
                     i++;
@@ -123,7 +123,7 @@ namespace com.belrabex.interop
             }
             
             {
-                string s = ((object)(sb)).ToString();
+                string s = sb.ToString();
                 
                 if ((s.Length > 0))
                 {
@@ -155,7 +155,7 @@ namespace com.belrabex.interop
             }
             
             {
-                string s = ((object)(sb)).ToString();
+                string s = sb.ToString();
                 
                 if ((s.Length > 0))
                 {
@@ -303,7 +303,7 @@ namespace com.belrabex.interop
                 }
                 
                 {
-                    string s = ((object)(sb)).ToString();
+                    string s = sb.ToString();
                     
                     if ((s.Length > 0))
                     {
@@ -333,7 +333,7 @@ namespace com.belrabex.interop
             }
             
             {
-                string s = ((object)(sb)).ToString();
+                string s = sb.ToString();
                 
                 if ((s.Length > 0))
                 {

@@ -51,7 +51,7 @@ namespace com.belrabex.interop
             // when their rule lacks the noparentheses property.
             if (!n.isTerminal && (n.category.name.Equals("E0") || n.category.name.EndsWith("_E0")))
             {
-                if ((object)grammar.rules[n.rule].getProperty(NO_PARENTHESES) == null)
+                if (grammar.rules[n.rule].getProperty(NO_PARENTHESES) == null)
                 {
                     int priority = getPriority(n);
                     for (int i = 0; i < n.children.Length; ++i)
@@ -72,13 +72,13 @@ namespace com.belrabex.interop
                                 // span. An empty child transformation would throw here.
                                 long startPos = trans[0].start;
                                 long endPos = trans[trans.Length - 1].end;
-                                com.belrabex.chartparsing.TransformedToken mfencedOpen = new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken("mfenced",
+                                com.belrabex.chartparsing.TransformedToken mfencedOpen = new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken("mfenced",
                                     com.belrabex.tokens.XMLToken.BEGIN_ELEMENT), startPos, startPos);
-                                com.belrabex.chartparsing.TransformedToken mrowOpen = new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken("mrow",
+                                com.belrabex.chartparsing.TransformedToken mrowOpen = new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken("mrow",
                                     com.belrabex.tokens.XMLToken.BEGIN_ELEMENT), startPos, startPos);
-                                com.belrabex.chartparsing.TransformedToken mrowClose = new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken("mrow",
+                                com.belrabex.chartparsing.TransformedToken mrowClose = new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken("mrow",
                                     com.belrabex.tokens.XMLToken.END_ELEMENT), endPos, endPos);
-                                com.belrabex.chartparsing.TransformedToken mfencedClose = new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken("mfenced",
+                                com.belrabex.chartparsing.TransformedToken mfencedClose = new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken("mfenced",
                                     com.belrabex.tokens.XMLToken.END_ELEMENT), endPos, endPos);
                                 // Order matters: mfenced must be outside mrow, so the opening
                                 // tokens go in at 0 then 1 and the closing tokens are pushed mrow
@@ -95,7 +95,7 @@ namespace com.belrabex.interop
 
             // This code allows mml-stylish output for x^{-1} and similars.
 
-            if (!n.isTerminal && n.category.name.Equals("A0") && (object)grammar.rules[n.rule].getProperty(NO_PARENTHESES) == null && childrenTransformation.Length == 6)
+            if (!n.isTerminal && n.category.name.Equals("A0") && grammar.rules[n.rule].getProperty(NO_PARENTHESES) == null && childrenTransformation.Length == 6)
             {
                 object transformation = grammar.rules[n.rule].getProperty("transformation");
                 if (transformation != null)
@@ -108,9 +108,9 @@ namespace com.belrabex.interop
                         {
                             long startPos = trans[0].start;
                             long endPos = trans[trans.Length - 1].end;
-                            trans.insert(0, new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+                            trans.insert(0, new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                                 "mfenced", com.belrabex.tokens.XMLToken.BEGIN_ELEMENT), startPos, startPos));
-                            trans.push(new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+                            trans.push(new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                                 "mfenced", com.belrabex.tokens.XMLToken.END_ELEMENT), endPos, endPos));
                         }
                     }
@@ -234,10 +234,10 @@ namespace com.belrabex.interop
                     diffOpDegree = new com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken>();
                     // Synthetic tokens have no source span, so they use position 0.
                     long p = 0;
-                    diffOpDegree.push(new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+                    diffOpDegree.push(new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                             "mn", com.belrabex.tokens.XMLToken.BEGIN_ELEMENT), p, p));
-                    diffOpDegree.push(new com.belrabex.chartparsing.TransformedToken((object)"2", p, p));
-                    diffOpDegree.push(new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+                    diffOpDegree.push(new com.belrabex.chartparsing.TransformedToken("2", p, p));
+                    diffOpDegree.push(new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                             "mn", com.belrabex.tokens.XMLToken.END_ELEMENT), p, p));
                 }
                 else
@@ -268,9 +268,9 @@ namespace com.belrabex.interop
             bool complete = false;
             if (deg.Length == 3)
             {
-                if (((object)deg[0].token).ToString().Equals("<mn>") && ((object)deg[2].token).ToString().Equals("</mn>"))
+                if (deg[0].token.ToString().Equals("<mn>") && deg[2].token.ToString().Equals("</mn>"))
                 {
-                    string str = ((object)deg[1].token).ToString();
+                    string str = deg[1].token.ToString();
                     try
                     {
                         int number = com.belrabex.std.Std.parseInt(str) + n;
@@ -288,10 +288,10 @@ namespace com.belrabex.interop
                 com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken> number = new
                     com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken>();
                 long pos = deg[deg.Length - 1].end;
-                number.push(new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+                number.push(new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                         "mn", com.belrabex.tokens.XMLToken.BEGIN_ELEMENT), pos, pos));
-                number.push(new com.belrabex.chartparsing.TransformedToken((object)("" + n), pos, pos));
-                number.push(new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+                number.push(new com.belrabex.chartparsing.TransformedToken("" + n, pos, pos));
+                number.push(new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                         "mn", com.belrabex.tokens.XMLToken.END_ELEMENT), pos, pos));
                 deg = sumDegreeImpl(deg, number);
             }
@@ -307,18 +307,18 @@ namespace com.belrabex.interop
             com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken> trans = new
                 com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken>();
             long startPos = s1[0].start;
-            trans.push(new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+            trans.push(new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                 "mrow", com.belrabex.tokens.XMLToken.BEGIN_ELEMENT), startPos, startPos));
-            com.belrabex.util.type.Arrays.addAll((com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken>)trans, s1);
+            com.belrabex.util.type.Arrays.addAll(trans, s1);
             long endPos = s1[s1.Length - 1].end;
-            trans.push(new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+            trans.push(new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                 "mo", com.belrabex.tokens.XMLToken.BEGIN_ELEMENT), endPos, endPos));
-            trans.push(new com.belrabex.chartparsing.TransformedToken((object)"+", endPos, endPos));
-            trans.push(new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+            trans.push(new com.belrabex.chartparsing.TransformedToken("+", endPos, endPos));
+            trans.push(new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                 "mo", com.belrabex.tokens.XMLToken.END_ELEMENT), endPos, endPos));
-            com.belrabex.util.type.Arrays.addAll((com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken>)trans, s2);
+            com.belrabex.util.type.Arrays.addAll(trans, s2);
             endPos = s2[s2.Length - 1].end;
-            trans.push(new com.belrabex.chartparsing.TransformedToken((object)new com.belrabex.tokens.XMLToken(
+            trans.push(new com.belrabex.chartparsing.TransformedToken(new com.belrabex.tokens.XMLToken(
                 "mrow", com.belrabex.tokens.XMLToken.END_ELEMENT), endPos, endPos));
             return trans;
         }

@@ -83,75 +83,75 @@ namespace com.belrabex.interop
             } else if (op.Equals("apply")) {
                 // With three arguments, root has its degree first, so root(3, 8) is 8^(1/3) = 2.
                 if (args.Length == 3) {
-                    if (args[0].Equals((object)"minus")) {
+                    if (args[0].Equals("minus")) {
                         return toDouble(args[1]) - toDouble(args[2]);
-                    } else if (args[0].Equals((object)"divide")) {
+                    } else if (args[0].Equals("divide")) {
                         double den = toDouble(args[2]);
                         if (den == 0) throw new Exception("Division by zero");
                         return toDouble(args[1]) / den;
-                    } else if (args[0].Equals((object)"power")) {
+                    } else if (args[0].Equals("power")) {
                         return Math.Pow(toDouble(args[1]), toDouble(args[2]));
-                    } else if (args[0].Equals((object)"root")) {
+                    } else if (args[0].Equals("root")) {
                         return Math.Pow(toDouble(args[2]), (1.0) / toDouble(args[1]));
                     }
                 }
                 if (args.Length == 2) {
-                    if (args[0].Equals((object)"root")) {
+                    if (args[0].Equals("root")) {
                         return Math.Sqrt(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"sin")) {
+                    } else if (args[0].Equals("sin")) {
                         return Math.Sin(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"cos")) {
+                    } else if (args[0].Equals("cos")) {
                         return Math.Cos(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"tan")) {
+                    } else if (args[0].Equals("tan")) {
                         return Math.Tan(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"csc")) {
+                    } else if (args[0].Equals("csc")) {
                         return (1.0) / Math.Sin(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"sec")) {
+                    } else if (args[0].Equals("sec")) {
                         return (1.0) / Math.Cos(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"cot")) {
+                    } else if (args[0].Equals("cot")) {
                         return (1.0) / Math.Tan(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"abs")) {
+                    } else if (args[0].Equals("abs")) {
                         return Math.Abs(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"arccos")) {
+                    } else if (args[0].Equals("arccos")) {
                         return Math.Acos(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"arcsin")) {
+                    } else if (args[0].Equals("arcsin")) {
                         return Math.Asin(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"arctan")) {
+                    } else if (args[0].Equals("arctan")) {
                         return Math.Atan(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"ceiling") || args[0].Equals((object)"ceil")) {
+                    } else if (args[0].Equals("ceiling") || args[0].Equals("ceil")) {
                         return Math.Ceiling(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"floor")) {
+                    } else if (args[0].Equals("floor")) {
                         return Math.Floor(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"round")) {
+                    } else if (args[0].Equals("round")) {
                         // Rounds with Math.Round's default midpoint rule (2.5 gives 2), then
                         // passes through int, which limits the range.
                         return (double)(int)Math.Round(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"ln")) {
+                    } else if (args[0].Equals("ln")) {
                         return Math.Log(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"log")) {
+                    } else if (args[0].Equals("log")) {
                         return Math.Log(toDouble(args[1])) / Math.Log(10);
-                    } else if (args[0].Equals((object)"exp")) {
+                    } else if (args[0].Equals("exp")) {
                         return Math.Exp(toDouble(args[1]));
-                    } else if (args[0].Equals((object)"minus")) {
+                    } else if (args[0].Equals("minus")) {
                         return -toDouble(args[1]);
-                    } else if (args[0].Equals((object)"inverse")) {
-                        if (args[1].Equals((object)"sin")) return "arcsin";
-                        if (args[1].Equals((object)"cos")) return "arccos";
-                        if (args[1].Equals((object)"tan")) return "arctan";
-                        if (args[1].Equals((object)"arcsin")) return "sin";
-                        if (args[1].Equals((object)"arccos")) return "cos";
-                        if (args[1].Equals((object)"arctan")) return "tan";
+                    } else if (args[0].Equals("inverse")) {
+                        if (args[1].Equals("sin")) return "arcsin";
+                        if (args[1].Equals("cos")) return "arccos";
+                        if (args[1].Equals("tan")) return "arctan";
+                        if (args[1].Equals("arcsin")) return "sin";
+                        if (args[1].Equals("arccos")) return "cos";
+                        if (args[1].Equals("arctan")) return "tan";
                     }
                 }
                 // Any apply that matches no named case multiplies its first two arguments, so an
                 // implicit product such as 2x, apply(2, x), evaluates to 2*x.
-                if (args[0].Equals((object)"plus")) {
+                if (args[0].Equals("plus")) {
                     double sum = toDouble(args[1]);
                     for (int i = 2; i < args.Length; ++i) {
                         sum += toDouble(args[i]);
                     }
                     return sum;
-                } else if (args[0].Equals((object)"times")) {
+                } else if (args[0].Equals("times")) {
                     double prod = toDouble(args[1]);
                     for (int i = 2; i < args.Length; ++i) {
                         prod *= toDouble(args[i]);

@@ -448,7 +448,7 @@ namespace com.belrabex.interop
 			}
 			for (int i = 0; i < newRules.Length; i++)
 			{
-				gb.rules[i + orig.Length] = (Rule)newRules[i];
+				gb.rules[i + orig.Length] = newRules[i];
 			}
 			// packRules runs after the rules array is replaced so that the added rules are
 			// included.

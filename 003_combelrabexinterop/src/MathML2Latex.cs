@@ -555,7 +555,7 @@ namespace com.belrabex.interop {
 						StringBuf b = new StringBuf();
 						int value = -1;
 						if (itChars.hasNext() && ((value = itChars.next()) == ' ' || value == '\n' || value == '\t' || value == '\r')) {
-							value = (int) '\u00a0';
+							value = '\u00a0';
 						}
 						if (itChars.hasNext()) {
 							do {
@@ -563,7 +563,7 @@ namespace com.belrabex.interop {
 								value = itChars.next();
 							} while (itChars.hasNext());
 							if (value == ' ' || value == '\n' || value == '\t' || value == '\r') {
-								value = (int) '\u00a0';
+								value = '\u00a0';
 							}
 						}
 						b.addChar(value);

@@ -217,7 +217,7 @@ namespace com.belrabex.interop
 					{
 						// Records the mapping from the new token position to the SAX position,
 						// used by getParentPositions.
-						pm.add(this.tokens.Length, ((long)(this.tokens.Length + 1)), saxindex, ((long)(saxindex + 1)));
+						pm.add(this.tokens.Length, this.tokens.Length + 1, saxindex, saxindex + 1);
 						this.tokens.push(obj);
 					}
 				}

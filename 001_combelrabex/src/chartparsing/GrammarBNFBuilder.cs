@@ -120,7 +120,7 @@ namespace com.belrabex.chartparsing {
 				Array<object> rhs = new Array<object>();
 				// Child 2 is the variable_list after "::=".
 				this.findRhs(node.children[2], tokens, rhs);
-				string[] srhs = new string[(int)rhs.Length];
+				string[] srhs = new string[rhs.Length];
 				rhs.copyInto(srhs);
 				rules.push(this.newRule6(v, srhs));
 			}

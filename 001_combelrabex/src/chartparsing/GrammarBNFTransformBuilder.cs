@@ -43,7 +43,7 @@ namespace com.belrabex.chartparsing
 
         public void load(string str)
         {
-            load((Tokens)PlainTokens.newPlainTokens(str));
+            load(PlainTokens.newPlainTokens(str));
 
         }
 

@@ -221,7 +221,7 @@ namespace com.belrabex.chartparsing
 
             while (i.hasNext())
             {
-                Category cat = (Category)i.next();
+                Category cat = i.next();
 
                 if (name.Equals(cat.name))
                 {

@@ -72,7 +72,7 @@ namespace com.belrabex.chartparsing
 
             while (i.hasNext())
             {
-                int b = (int)i.next();
+                int b = i.next();
 
                 if (c == b)
                 {
@@ -88,7 +88,7 @@ namespace com.belrabex.chartparsing
             int i = 0;
 
             // Throws on an empty string because str[0] is read.
-            if (!WCharacterBase.isLetter((int)str[0]))
+            if (!WCharacterBase.isLetter(str[0]))
             {
                 return false;
             }
@@ -96,7 +96,7 @@ namespace com.belrabex.chartparsing
             {
                 for (i = 1; i < str.Length; i++)
                 {
-                    if (!WCharacterBase.isLetter((int)str[i]))
+                    if (!WCharacterBase.isLetter(str[i]))
                     {
                         return false;
                     }
@@ -108,7 +108,7 @@ namespace com.belrabex.chartparsing
 
         private bool isLatexSymbol(string str)
         {
-            return str.Length == 1 && this.isLatexSymbolCharacter((int)str[0]);
+            return str.Length == 1 && this.isLatexSymbolCharacter(str[0]);
         }
     }
 

@@ -165,7 +165,7 @@ public virtual string tokensToString()
 		buf.add(tokens[i]);
 		buf.add("\n");
 	} 
-	return ((Object)buf).ToString();
+	return buf.ToString();
 }
 	}
 	

@@ -60,7 +60,7 @@ namespace com.belrabex.chartparsing {
 			if (c.isTerminal) {
 				// A terminal covers exactly one parent token, or none at all.
 				if (c.end - c.start == 1) {
-					object el = parentTokens[(int)c.start];
+					object el = parentTokens[c.start];
 					TransformedToken tt = new TransformedToken(el,c.start,c.end);
 					result.push(tt);
 				} else if (c.end - c.start == 0) {

@@ -34,7 +34,7 @@ namespace com.belrabex.tokens
 
             // Returns false when no characters were read, letting the caller handle the character
             // at the cursor.
-            if ((@string = ((object)buf).ToString()).Length > 0)
+            if ((@string = buf.ToString()).Length > 0)
             {
                 this.push(start, @string);
                 return true;

@@ -114,7 +114,7 @@ namespace com.belrabex.tokens{
 			if(!isValid(c))return null;
 			// In math mode blanks and '#' comments are skipped, and every other non-backslash
 			// character is a token on its own.
-			if(c==(int)'\\')
+			if(c=='\\')
 			{
 				return readCommand();
 			}
@@ -172,7 +172,7 @@ namespace com.belrabex.tokens{
 		{
 			if(!isValid(c))return null;
 			string res;
-			if(c==(int)'\\')
+			if(c=='\\')
 			{
 				res=readCommand();
 			}
@@ -229,10 +229,10 @@ namespace com.belrabex.tokens{
 					ok=false;
 					next();
 				}
-				else if(c==(int)'#')
+				else if(c=='#')
 				{
 					next();
-					while(isValid(c) && c!=(int)'\n' && c!=(int)'\r')next();
+					while(isValid(c) && c!='\n' && c!='\r')next();
 					ok=false;
 				}
 			}while(!ok);

@@ -43,7 +43,7 @@ namespace com.belrabex.tokens {
         public int read0()
         {
 		    if (i<n) 
-                return (char) str[i];
+                return str[i];
             else
                 return -1;
 	    }

@@ -146,11 +146,11 @@ namespace com.belrabex.tokens
 		String getComment0()
         {
 			StringBuf buf = new StringBuf();
-			if (isValid(this.c) && (int) this.c == Parser.CHAR_HASH )
+			if (isValid(this.c) && this.c == Parser.CHAR_HASH )
             {
 				buf.addChar(this.c);
 				nextChar();
-				while (isValid(this.c) &&  (int) this.c != Parser.CHAR_LINE_FEED && (int) this.c != Parser.CHAR_CARRIAGE_RETURN)
+				while (isValid(this.c) &&  this.c != Parser.CHAR_LINE_FEED && this.c != Parser.CHAR_CARRIAGE_RETURN)
                 {
 					buf.addChar(this.c);
 					nextChar();
@@ -217,7 +217,7 @@ namespace com.belrabex.tokens
 			
 			// Takes at most one dot. ".5" and "3." are accepted, and "1.2.3" is split into "1.2"
 			// and ".3".
-			if (isValid(this.c) && (int) this.c == Parser.CHAR_DOT)
+			if (isValid(this.c) && this.c == Parser.CHAR_DOT)
             {
 				buf.addChar(this.c);
 				nextChar();
@@ -334,18 +334,18 @@ namespace com.belrabex.tokens
 			
 				// CRLF and LFCR pairs each count as one line. Resetting after to 0 once a pair is
 				// complete means that "\r\n\r\n" still counts two.
-				if ((int) after == Parser.CHAR_CARRIAGE_RETURN && before != Parser.CHAR_LINE_FEED) {
+				if (after == Parser.CHAR_CARRIAGE_RETURN && before != Parser.CHAR_LINE_FEED) {
 					lines++;
 					before = 0;
 				}
 				
-				if ((int) after == Parser.CHAR_LINE_FEED && before != Parser.CHAR_CARRIAGE_RETURN) {
+				if (after == Parser.CHAR_LINE_FEED && before != Parser.CHAR_CARRIAGE_RETURN) {
 					lines++;
 					before = 0;
 				}
 
-				if ((before == Parser.CHAR_LINE_FEED && (int) after == Parser.CHAR_CARRIAGE_RETURN) ||
-					(before == Parser.CHAR_CARRIAGE_RETURN && (int) after == Parser.CHAR_LINE_FEED)) {
+				if ((before == Parser.CHAR_LINE_FEED && after == Parser.CHAR_CARRIAGE_RETURN) ||
+					(before == Parser.CHAR_CARRIAGE_RETURN && after == Parser.CHAR_LINE_FEED)) {
 					after = 0;
 				}
 			}

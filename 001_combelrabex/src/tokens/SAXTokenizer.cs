@@ -183,7 +183,7 @@ namespace com.belrabex.tokens
 
 	private void flushCharacters()
 	{
-		string str=((Object)sb).ToString();
+		string str=sb.ToString();
 		// Whitespace-only text is dropped, but the buffer is still reset below so it does not leak
 		// into the next text run.
 		if(str.Length==0) return;

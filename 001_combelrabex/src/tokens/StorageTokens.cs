@@ -65,7 +65,7 @@ namespace com.belrabex.tokens
                     }
                 }
 
-                string cmd = ((object)buf).ToString();
+                string cmd = buf.ToString();
 
                 if (cmd.Equals("import"))
                 {
@@ -79,7 +79,7 @@ namespace com.belrabex.tokens
                         this.nextChar();
                     }
 
-                    string tname = ((object)buf).ToString().Trim();
+                    string tname = buf.ToString().Trim();
                     this.importFile(tname);
                     return true;
                 }

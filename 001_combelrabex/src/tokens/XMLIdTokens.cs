@@ -62,13 +62,13 @@ namespace com.belrabex.tokens {
 								// When other attributes remain, the tag token and each remaining
 								// attribute token are mapped one to one.
 								this.vector.push(new XMLIdToken(tmp.name, XMLToken.BEGIN_TAG_ELEMENT, idBuf.ToString()));
-								this.pm.add((long)(j), (long)(j + 1), (long)(h), (long)(h + 1));
+								this.pm.add(j, j + 1, h, h + 1);
 								h++;
 								j++;
 								int k = 0;
 								while(k < a.Length) {
 									this.vector.push(a[k]);
-									this.pm.add((long)(j), (long)(j + 1), (long)(h), (long)(h + 1));
+									this.pm.add(j, j + 1, h, h + 1);
 									j++;
 									h++;
 									k++;
@@ -82,7 +82,7 @@ namespace com.belrabex.tokens {
 					}
 				}
 				this.vector.push(obj);
-				this.pm.add((long)(j), (long)(j0 + 1), (long)(h), (long)(h + 1));
+				this.pm.add(j, j0 + 1, h, h + 1);
 				j = j0 + 1;
 				h++;
 			}

@@ -526,7 +526,7 @@ namespace com.belrabex.editor
             if (stringFontsDefinition != null)
             {
                 object fonts = JSon.decode(stringFontsDefinition);
-                Iterator<object> i = ((Array<object>) JSon.getArray(fonts)).iterator();
+                Iterator<object> i = JSon.getArray(fonts).iterator();
                 Array<object> content = new Array<object>();
                 bool inheritFound = false;
                 while (i.hasNext())

@@ -316,7 +316,7 @@ namespace com.belrabex.editor {
 					int columns = Std.parseInt(attrsM.get("#columns"));
 					// Converts a flat cell index to row and column. Example: 3 columns, cell 7
 					// gives row 2, column 1.
-					int row = (int) Math.Floor((double) ((float) column / (float) columns));
+					int row = (int) Math.Floor((double) (column / (float) columns));
 					int c = column % columns;
 					// Manage row align
 					String rowAligns = attrsM.get("rowalign");

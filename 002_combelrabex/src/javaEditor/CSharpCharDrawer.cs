@@ -91,8 +91,8 @@ namespace com.belrabex.javaEditor
 			int[] x2 = new int[coords.Length], y2 = new int[coords.Length];
 			for (int i = 0; i < coords.Length; i ++)
 			{
-				points.Add(new PointF((float)(x2[i] = (int)Math.Round((double)(coords[i][0] * rwidth))),
-					(float)(y2[i] = (int)Math.Round((double)(coords[i][1] * rheight)) - rbaseline)));
+				points.Add(new PointF(x2[i] = (int)Math.Round((double)(coords[i][0] * rwidth)),
+					y2[i] = (int)Math.Round((double)(coords[i][1] * rheight)) - rbaseline));
 			}
 			graphics.DrawLines(pen, points.ToArray());
 			// Back to the root symbol's tail.
@@ -100,7 +100,7 @@ namespace com.belrabex.javaEditor
 			points = new System.Collections.Generic.List<PointF>();
 			for (int i = 1; i <= 2; i ++)
 			{
-				points.Add(new PointF((int)Math.Round((double)(x2[i] + dy)), (float)(y2[i])));
+				points.Add(new PointF((int)Math.Round((double)(x2[i] + dy)), y2[i]));
 			}
 			if (nail)
 				points.Add(new PointF(
@@ -144,8 +144,8 @@ namespace com.belrabex.javaEditor
 			int[] x2 = new int[coords.Length], y2 = new int[coords.Length];
 			for (int i = 0; i < coords.Length; i ++)
 			{
-				points.Add(new PointF((float)(x2[i] = (int)Math.Round((double)(coords[i][0] * rwidth))), 
-					(float)(y2[i] = (int)Math.Round((double)(coords[i][1] * rheight)) - rbaseline)));
+				points.Add(new PointF(x2[i] = (int)Math.Round((double)(coords[i][0] * rwidth)), 
+					y2[i] = (int)Math.Round((double)(coords[i][1] * rheight)) - rbaseline));
 			}
 			graphics.DrawLines(pen, points.ToArray());
 			// Back to the root symbol's tail.
@@ -153,7 +153,7 @@ namespace com.belrabex.javaEditor
 			points = new System.Collections.Generic.List<PointF>();
 			for (int i = 1; i <= 2; i ++)
 			{
-				points.Add(new PointF((int)Math.Round((double)(x2[i] + dy)), (float)(y2[i])));
+				points.Add(new PointF((int)Math.Round((double)(x2[i] + dy)), y2[i]));
 			}
 			if (nail)
 				points.Add(new PointF(

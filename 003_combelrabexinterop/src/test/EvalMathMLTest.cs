@@ -74,7 +74,7 @@ namespace com.belrabex.interop.test {
 				} else {
 					// NaN never equals itself, so two NaN values are treated as a match
 					// explicitly; any other pair must be exactly equal, with no tolerance.
-					bool @is = ((double) result) == this.value || (global::System.Double.IsNaN(((double) result)) && global::System.Double.IsNaN(((double) this.value)));
+					bool @is = ((double) result) == this.value || (global::System.Double.IsNaN(((double) result)) && global::System.Double.IsNaN(this.value));
 					ass.testAssert(@is,header + "Expected " + this.value + " but got " + result + ".");
 				}
 			}

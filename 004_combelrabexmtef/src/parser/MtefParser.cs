@@ -138,11 +138,11 @@ namespace com.belrabex.mtef.parser {
 			index = 0; 
 			// The first five header bytes are stored raw, followed by a zero-terminated string and
 			// a mode byte where 1 means display and anything else inline.
-			header.addChild(new ValueNode((object)next()));
-			header.addChild(new ValueNode((object)next()));
-			header.addChild(new ValueNode((object)next()));
-			header.addChild(new ValueNode((object)next()));
-			header.addChild(new ValueNode((object)next()));
+			header.addChild(new ValueNode(next()));
+			header.addChild(new ValueNode(next()));
+			header.addChild(new ValueNode(next()));
+			header.addChild(new ValueNode(next()));
+			header.addChild(new ValueNode(next()));
 			header.addChild(new ValueNode(readString()));
 			string equationMode = (next() == 1 ? "display" : "inline");
 			header.addChild(new ValueNode(equationMode));
@@ -329,13 +329,13 @@ namespace com.belrabex.mtef.parser {
 					int _colFlg = next();
 					if ((_colFlg & 1) == 0) { // RGB
 						for (int i = 0 ; i < 3 ; ++i) {
-							ValueNode readData = new ValueNode((object)read16BitInteger());
+							ValueNode readData = new ValueNode(read16BitInteger());
 							col.addChild(readData);
 						}
 					} else { // CMYK
 						col.setOption("mtefCOLOR_CMYK");
 						for (int i = 0 ; i < 4 ; ++i) {
-							ValueNode readData = new ValueNode((object)read16BitInteger());
+							ValueNode readData = new ValueNode(read16BitInteger());
 							col.addChild(readData);
 						}
 					}
@@ -378,7 +378,7 @@ namespace com.belrabex.mtef.parser {
 							readNudge(recAux);
 						if ((data & 4) != 0) {
 							recAux.setOption("mtefOPT_LINE_LSPACE");
-							recAux.addChild(new ValueNode((object)read16BitInteger()));
+							recAux.addChild(new ValueNode(read16BitInteger()));
 						}
 						if ((data & 1) != 0) {
 							recAux.setOption("mtefOPT_LINE_NULL");
@@ -627,7 +627,7 @@ namespace com.belrabex.mtef.parser {
 					} else if (nibble == 11) {
 						dimenMtef.@add("-");
 					} else {
-						dimenMtef.@add((object)nibble);
+						dimenMtef.@add(nibble);
 					}					
 				}
 				nibbleCount++;
@@ -686,16 +686,16 @@ namespace com.belrabex.mtef.parser {
 						}
 						size.addChild(new ValueNode(logical_sizes[sizeType]));
 						int sizeMultiplier = next() - 128;
-						size.addChild(new ValueNode((object)sizeMultiplier));
+						size.addChild(new ValueNode(sizeMultiplier));
 					} else if (sizeType == 100) {
 						int logicalSize = next();
 						if (logicalSize < 0 || logicalSize >= logical_sizes.Length) {
 							throw new System.Exception("Not a valid SIZE record!");
 						}
 						size.addChild(new ValueNode(logical_sizes[logicalSize]));
-						size.addChild(new ValueNode((object)read16BitInteger()));
+						size.addChild(new ValueNode(read16BitInteger()));
 					} else if (sizeType == 101) {
-						size.addChild(new ValueNode((object)(-read16BitInteger())));
+						size.addChild(new ValueNode(-read16BitInteger()));
 					} else {
 						throw new System.Exception("Not a valid SIZE record!");
 					}
@@ -824,7 +824,7 @@ namespace com.belrabex.mtef.parser {
 				if(record.getRecordType() == RecordNode.R_TMPL) {
 					TemplNode template = (TemplNode)record;
 					string[] templatesToClean = new string[] { "VEC", "ANGLE", "PAREN", "BRACE", "BRACK", "BAR", "DBAR", "FLOOR", "CEILING", "OBRACK", "INTEG", "SUM", "PROD", "COPROD", "UNION", "INTER", "DIRAC", "JSTATUS" };
-					if(Arrays.indexOfElementArray<string>(templatesToClean, (object)template.getSelector()) > -1) {
+					if(Arrays.indexOfElementArray<string>(templatesToClean, template.getSelector()) > -1) {
 						com.belrabex.std.Array<MtefNode> recordsToRemove = new com.belrabex.std.Array<MtefNode>();
 						com.belrabex.std.Iterator<RecordNode> itr = template.records();
 						while(itr.hasNext()){
@@ -927,7 +927,7 @@ namespace com.belrabex.mtef.parser {
 			if(node.getType () == MtefNode.T_VALUE) {
 				sb.addChar(SAXParser.CHAR_SPACE);
 				ValueNode vn = (ValueNode)node;
-				sb.@add((object)vn);
+				sb.@add(vn);
 				return;
 			}
 			if(depth > 0) {
@@ -938,7 +938,7 @@ namespace com.belrabex.mtef.parser {
 			}
 			if(node.getType() == MtefNode.T_EQUATION || node.getType() == MtefNode.T_HEADER) {
 				string typeString = node.getType() == MtefNode.T_HEADER ? "HEADER" : "EQUATION";
-				sb.@add((object)typeString);
+				sb.@add(typeString);
 				
 				com.belrabex.std.Iterator<MtefNode> children = node.getChildren();
 				while(children.hasNext()) {
@@ -948,41 +948,41 @@ namespace com.belrabex.mtef.parser {
 				for(int i = 0 ; i < depth ; i++) {
 					sb.addChar(SAXParser.CHAR_TAB);
 				}
-				sb.@add((object)"END");
+				sb.@add("END");
 			} else if (node.getType () == MtefNode.T_RECORD) {
 				RecordNode record = (RecordNode)node;
 
 				if(record.getRecordType() == RecordNode.R_TMPL) {
 					TemplNode te = (TemplNode)record;
-					sb.@add((object)("tm" + te.getSelector()));
+					sb.@add("tm" + te.getSelector());
 					com.belrabex.std.Array<string> vars = te.getVariations();
 					for(int i = 0 ; i < vars.Length ; i++) {
 						sb.addChar(SAXParser.CHAR_SPACE);
-						sb.@add((object)("tv" + vars[i]));
+						sb.@add("tv" + vars[i]);
 					}
 				
 				} else if (record.getRecordType() == RecordNode.R_EMBELL) {
 					EmbellNode te = (EmbellNode)record;
-					sb.@add((object)("emb" + te.getValue()));
+					sb.@add("emb" + te.getValue());
 				} else {
-					sb.@add((object)(record.getRecordType() < RecordNode.recordNames.Length ? RecordNode.recordNames[record.getRecordType()] : "" + record.getRecordType()));
+					sb.@add(record.getRecordType() < RecordNode.recordNames.Length ? RecordNode.recordNames[record.getRecordType()] : "" + record.getRecordType());
 				}
 				com.belrabex.std.Iterator<string> opts = record.getOptions();
 				while(opts.hasNext()) {
 					sb.addChar(SAXParser.CHAR_SPACE);
-					sb.@add((object)opts.next());
+					sb.@add(opts.next());
 				}
 				
 				RecordNode size = record.getSize();
 				if(size != null) {
 					sb.addChar(SAXParser.CHAR_SPACE);
-					sb.@add((object)("sz" + size));
+					sb.@add("sz" + size);
 				}
 
 				RecordNode color = record.getColor();
 				if(color != null) {
 					sb.addChar(SAXParser.CHAR_SPACE);
-					sb.@add((object)color);
+					sb.@add(color);
 				}
 			
 				com.belrabex.std.Iterator<MtefNode> children = record.getChildren();
@@ -1005,7 +1005,7 @@ namespace com.belrabex.mtef.parser {
 					for(int i = 0 ; i < depth ; i++) {
 						sb.addChar(SAXParser.CHAR_TAB);
 					}
-					sb.@add((object)"END");
+					sb.@add("END");
 				}
 			}
 		}
@@ -1017,11 +1017,11 @@ namespace com.belrabex.mtef.parser {
 		public string getEqnData() {
 			com.belrabex.std.StringBuf result = new com.belrabex.std.StringBuf();
 			string head =  "MathType" + delimiter + "MTEF" + delimiter + "5" + delimiter + "5" + delimiter + extraChars;
-			result.@add((object)head);
-			result.@add((object)equationData);
-			result.@add((object)delimiter);
-			result.@add((object)com.belrabex.std.StringTools.hex(checkSum, 4));
-			result.@add((object)delimiter);
+			result.@add(head);
+			result.@add(equationData);
+			result.@add(delimiter);
+			result.@add(com.belrabex.std.StringTools.hex(checkSum, 4));
+			result.@add(delimiter);
 			return result.ToString();
 		}
 	    public static void main(string[] args) {

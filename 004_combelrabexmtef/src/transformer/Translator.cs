@@ -292,11 +292,11 @@ namespace com.belrabex.mtef.transformer{
 				if(ruleName==null && c == SAXParser.CHAR_BAR) {
 					// No continue follows, so the '|' and name stay in the buffer and also become
 					// part of the LHS.
-					ruleName=((com.belrabex.std.StringBuf) sb).ToString().Trim();
+					ruleName=sb.ToString().Trim();
 				}
 				//If it's the LHS
 				if(c == CHAR_EQUALS) {
-					lhs=((com.belrabex.std.StringBuf) sb).ToString().Trim();
+					lhs=sb.ToString().Trim();
 				}else {
 					sb.addChar(c);
 				}
@@ -316,13 +316,13 @@ namespace com.belrabex.mtef.transformer{
 				}else if(c==SAXParser.CHAR_DOUBLE_QUOT) {
 					if(isRHS) {
 						if(!hasError) {
-							rhs=((StringBuf) sb).ToString();
+							rhs=sb.ToString();
 						}else {
-							error=((StringBuf) sb).ToString();
+							error=sb.ToString();
 						}
 					}else {
 						//IF IT IS AN ERROR
-						string str=((StringBuf) sb).ToString().Trim();
+						string str=sb.ToString().Trim();
 						if(str.IndexOf("error")>-1) {
 							hasError=true;
 						}
@@ -482,7 +482,7 @@ namespace com.belrabex.mtef.transformer{
 						for(int i=0; i<3; i++) {
 							sb.addChar(it.next());
 						}
-						result.addChar(parseOctal(((StringBuf) sb).ToString()));
+						result.addChar(parseOctal(sb.ToString()));
 					}
 					inEscapeSequence=false;
 				}else {
@@ -493,7 +493,7 @@ namespace com.belrabex.mtef.transformer{
 					}
 				}
 			}
-			return ((StringBuf) result).ToString();
+			return result.ToString();
 		}
 		
 		public string replaceVars(string text) {
@@ -532,7 +532,7 @@ namespace com.belrabex.mtef.transformer{
 					}
 				} else if(c==endChar) {
 					if(insideDelim) {
-						string key=((StringBuf) sb).ToString();
+						string key=sb.ToString();
 						if(variables.exists(key)) {
 							result.add(variables.get(key));
 						}else {
@@ -552,14 +552,14 @@ namespace com.belrabex.mtef.transformer{
 					result.addChar(c);
 				}
 			}
-			string remaining=((StringBuf) sb).ToString();
+			string remaining=sb.ToString();
 			if(insideDelim) {	//The complete variable string has to be appended to the result
 				result.addChar(beginChar);
 			}
 			if(remaining.Length>0) {
 				result.add(remaining);
 			}
-			return ((StringBuf) result).ToString();
+			return result.ToString();
 		}
 		
 		/// <summary>

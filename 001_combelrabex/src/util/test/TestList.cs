@@ -74,7 +74,7 @@ namespace com.belrabex.util.test {
 				call(o, "set", att, XMLConverter.trim1(e.get(att)));
 			}
 			foreach(Xml c in WXmlUtils.getElements(e)) {
-				object v = classes.exists(c.nodeName) ? create(c) : (object) content(c);
+				object v = classes.exists(c.nodeName) ? create(c) : content(c);
 				if(!call(o, "add", c.nodeName, v)) call(o, "set", c.nodeName, v);
 			}
 			return o;

@@ -270,7 +270,7 @@ namespace com.belrabex.editor.formula{
 				charDrawer.drawText(this,id,str,x,y,b);
 			}else if(fontName!=null && fontName.Equals("negationFont")){
 				//Native graphics does not support negation of a character. Trying to find equivalent character
-				int i=(int)str[0];
+				int i=str[0];
 				//This only removes the bar
 				int j=WCharacterBase.getNotNegated(i);
 				String notNegatedChar=Std.fromCharCode(j);
@@ -390,8 +390,8 @@ namespace com.belrabex.editor.formula{
 					this.ignoreHandwrittenMetrics = true;
 					int[] aux=getMetrics("x");
 					//Hardcoded values
-					aux[0] = (int)Math.Round((double)aux[0]*1.5*HANDWRITTEN_RATIO_TO_AVOID_POINT_OVERLAP);
-					aux[1] = (int)Math.Round((double)aux[1]*0.3*HANDWRITTEN_RATIO_TO_AVOID_POINT_OVERLAP);
+					aux[0] = (int)Math.Round(aux[0]*1.5*HANDWRITTEN_RATIO_TO_AVOID_POINT_OVERLAP);
+					aux[1] = (int)Math.Round(aux[1]*0.3*HANDWRITTEN_RATIO_TO_AVOID_POINT_OVERLAP);
 					aux[2] = aux[1];
 					this.ignoreHandwrittenMetrics = false;
 					return aux;
@@ -401,8 +401,8 @@ namespace com.belrabex.editor.formula{
 					// handwritten path.
 					int[] aux=getMetrics("x");
 					//Hardcoded values
-					aux[0] = (int)Math.Round((double)aux[0]*HANDWRITTEN_RATIO_TO_AVOID_POINT_OVERLAP);
-					aux[1] = (int)Math.Round((double)aux[1]*HANDWRITTEN_RATIO_TO_AVOID_POINT_OVERLAP);
+					aux[0] = (int)Math.Round(aux[0]*HANDWRITTEN_RATIO_TO_AVOID_POINT_OVERLAP);
+					aux[1] = (int)Math.Round(aux[1]*HANDWRITTEN_RATIO_TO_AVOID_POINT_OVERLAP);
 					aux[2] = aux[1];
 					return aux;
 				} else return getHandwrittenMetrics(str);
@@ -1392,8 +1392,8 @@ namespace com.belrabex.editor.formula{
 
 		//Draw hand drawn oval from ellipse
 		private void drawHandwrittenArc(int x0, int y0, int width, int height, int startAngle, int arcAngle){
-			double a = (double)(width + this.getLineWidth()) / 2.0;
-			double b = (double)(height + this.getLineWidth()) / 2.0;
+			double a = (width + this.getLineWidth()) / 2.0;
+			double b = (height + this.getLineWidth()) / 2.0;
 			double c = (a - b) * (a - b) / ((a + b) * (a + b));
 			// Approximates the ellipse perimeter (Ramanujan's second formula). The arc is then cut
 			// into chords about HANDWRITTEN_ARC_SUBLENGTH pixels long, with at least 4 points. For
@@ -1419,7 +1419,7 @@ namespace com.belrabex.editor.formula{
 			int i=0;
 			while(i < n - 1){
 				double currentAngle = startAngle + angularLength * i;
-				currentAngle *= (double)Math.PI / 180;
+				currentAngle *= Math.PI / 180;
 				x.push( (int) Math.Round(Math.Cos(currentAngle)*a + a) );
 				y.push( (int) Math.Round(Math.Sin(currentAngle)*b + b) );
 				++i;
@@ -1445,7 +1445,7 @@ namespace com.belrabex.editor.formula{
 		}
 
 		private double randomize(double x){
-			return x + HANDWRITTEN_MAX_RANDOM_DISPLACEMENT*this.getRandom()/(double)HANDWRITTEN_RANDOM_MODULUS - HANDWRITTEN_MAX_RANDOM_DISPLACEMENT/2;
+			return x + HANDWRITTEN_MAX_RANDOM_DISPLACEMENT*this.getRandom()/HANDWRITTEN_RANDOM_MODULUS - HANDWRITTEN_MAX_RANDOM_DISPLACEMENT/2;
 		}
 
 		/// <summary>

@@ -82,7 +82,7 @@ namespace com.belrabex.editor.formula{
 				int c=Utf8.charCodeAt(text,i);
 				String f=computeFont(cgc,s,c);
 				int d=direction(c);
-				bool sameFont=(object)f==(object)font || (f!=null && f.Equals(font));
+				bool sameFont=f==(object)font || (f!=null && f.Equals(font));
 				if(i>start && (!sameFont || (d>=0 && runDirection>=0 && d!=runDirection))){
 					addRun(Utf8.sub(text,start,i-start),font,ltrContext);
 					start=i;

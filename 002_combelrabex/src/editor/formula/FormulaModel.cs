@@ -399,7 +399,7 @@ namespace com.belrabex.editor.formula
 							{
 								int tp = gc.getColor();
 								gc.setColor(SPACE_COLOR);
-								int rectHei = (int) System.Math.Round(System.Math.Min(b.baseline * 5.0 / 6.0, (double)(b.baseline - 1)));
+								int rectHei = (int) System.Math.Round(System.Math.Min(b.baseline * 5.0 / 6.0, b.baseline - 1));
 								gc.drawVerticalLine(0, 0, rectHei, b.baseline - rectHei);
 								gc.drawVerticalLine(0, b.width - 1, rectHei, b.baseline - rectHei);
 								gc.drawHorizontalLine(0, 0, b.baseline, b.width);

@@ -366,7 +366,7 @@ namespace com.belrabex.editor.formula {
                             // A token that holds only a line break becomes a newline mspace if it
                             // is an mtext. Other tokens get a no-break space (160) instead, so
                             // they do not end up empty.
-                            if (((val.Equals(underline) || ((val.Length == 1) && (((int)(val[0])) == '\n'))))) {
+                            if (((val.Equals(underline) || ((val.Length == 1) && (val[0] == '\n'))))) {
                                 if (n.nodeName.Equals("mtext")) {
                                     com.belrabex.std.Xml mspace = n.createElement("mspace");
                                     mspace.@set("linebreak", "newline");
@@ -835,8 +835,8 @@ namespace com.belrabex.editor.formula {
             com.belrabex.std.StringBuf expression1 = new com.belrabex.std.StringBuf();
             int i_ = 0;
             while ((i_ < com.belrabex.system.Utf8.getLength(source))) {
-                if ((i_ > 0)) expression1.@add((object)("-"));
-                expression1.@add((object)(com.belrabex.system.Utf8.charCodeAt(source, i_)));
+                if ((i_ > 0)) expression1.@add("-");
+                expression1.@add(com.belrabex.system.Utf8.charCodeAt(source, i_));
                 i_++;
             }
             // The delimiters on both sides make the match anchored to whole entries. Because of
@@ -864,7 +864,7 @@ namespace com.belrabex.editor.formula {
                 result2 = new com.belrabex.std.StringBuf();
                 i_ = 0;
                 while ((i_ < exp2b.Length)) {
-                    result2.@add((object)(com.belrabex.system.Utf8.uchr(com.belrabex.std.Std.parseInt(exp2b[i_]))));
+                    result2.@add(com.belrabex.system.Utf8.uchr(com.belrabex.std.Std.parseInt(exp2b[i_])));
                     i_++;
                 }
                 source = result2.ToString();
@@ -947,7 +947,7 @@ namespace com.belrabex.editor.formula {
                         int n_ = com.belrabex.system.Utf8.getLength(text);
                         while (i < n_ && double_struck) {
                             int unicodeVal = com.belrabex.system.Utf8.charCodeAt(text, i);
-                            if (!com.belrabex.util.xml.WCharacterBase.isDoubleStruck((int)unicodeVal)) {
+                            if (!com.belrabex.util.xml.WCharacterBase.isDoubleStruck(unicodeVal)) {
                                 double_struck = false;
                             }
                             i++;

@@ -431,7 +431,7 @@ namespace com.belrabex.editor.formula
 				// With a center piece the repeated middle is split evenly on both sides. Example:
 				// size 100, beginning 20, middle 10, ending 20, center 10 with FLOOR: (100 - 50) /
 				// 20 = 2.5, giving 2 per side and 4 in total.
-				nums[1] = toInt((double)(size - sizes[0] - sizes[2] - sizes[3]) / (2.0 * sizes[1]), mode);
+				nums[1] = toInt((size - sizes[0] - sizes[2] - sizes[3]) / (2.0 * sizes[1]), mode);
 				if (nums[1] < 0)
 				{
 					nums[1] = 0;

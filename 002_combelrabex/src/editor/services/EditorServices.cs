@@ -291,8 +291,8 @@ namespace com.belrabex.editor.services
                     int autozoomFormulaWidth = IntegerTools.max(1, editor.getFormulaWidth());
                     int autozoomFormulaHeight = IntegerTools.max(1, editor.getFormulaHeight());
 
-                    double autozoomRatioWidth = (double)autozoomMaxWidth / (double)autozoomFormulaWidth;
-                    double autozoomRatioHeight = (double)autozoomMaxHeight / (double)autozoomFormulaHeight;
+                    double autozoomRatioWidth = autozoomMaxWidth / (double)autozoomFormulaWidth;
+                    double autozoomRatioHeight = autozoomMaxHeight / (double)autozoomFormulaHeight;
 
                     int testPixelWidth = (int)(autozoomFormulaWidth * autozoomRatioHeight);
 
@@ -331,7 +331,7 @@ namespace com.belrabex.editor.services
                 int backgroundcolorint;
                 if (backgroundcolor.Equals("transparent"))
                 {
-                    backgroundcolorint = unchecked((int)0xffffff); // transparent white
+                    backgroundcolorint = unchecked(0xffffff); // transparent white
                 }
                 else
                 {

@@ -73,7 +73,7 @@ namespace com.belrabex.editor.toolbar {
 			}
 			// Compares references so the toolbar is redrawn only when the icon object actually
 			// changes.
-			if ((object)oldIcon != (object)this.icon) {
+			if (oldIcon != this.icon) {
 				this.parentToolbar.updateComponent(this);
 			}
 		}

@@ -168,14 +168,14 @@ namespace com.belrabex.editor.toolbar
 			String s;
 			while (keys.hasNext())
 			{
-				s = (String) keys.next();
+				s = keys.next();
 				paramsAtStart.set(s, toolbar.paramsAtStart.get(s));
 			}
 			topAttributes = new Hash<String>();
 			keys = toolbar.topAttributes.keys();
 			while (keys.hasNext())
 			{
-				s = (String) keys.next();
+				s = keys.next();
 				topAttributes.set(s, toolbar.topAttributes.get(s));
 			}
 		}
@@ -761,7 +761,7 @@ namespace com.belrabex.editor.toolbar
 		
 		public void setLinkParam(String param, String value)
 		{
-			if (linkUrlParameters.exists(param) && (((String) linkUrlParameters.get(param)).Equals(value))) return;
+			if (linkUrlParameters.exists(param) && (linkUrlParameters.get(param).Equals(value))) return;
 			linkUrlParameters.set(param, value);
 			linkUrlQueryString = null;
 			rebuildLinkUrls();
@@ -776,7 +776,7 @@ namespace com.belrabex.editor.toolbar
 				linkUrlQueryString = "";
 				while (it.hasNext())
 				{
-					String q = first ? "" : "&", key = it.next(), value = (String) linkUrlParameters.get(key);
+					String q = first ? "" : "&", key = it.next(), value = linkUrlParameters.get(key);
 					linkUrlQueryString = linkUrlQueryString + q + StringTools.urlEncode(key) + "=" + StringTools.urlEncode(value);
 					first = false;
 				}

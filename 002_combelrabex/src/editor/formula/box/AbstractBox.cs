@@ -301,9 +301,9 @@ namespace com.belrabex.editor.formula.box
 			if (force) {
 				// The second argument of join wins, so with force a overrides the existing styles;
 				// without it the existing styles are kept and only the gaps are filled from a.
-				styles = BoxStyle.join((BoxStyleInterface) styles, a);
+				styles = BoxStyle.join(styles, a);
 			} else {
-				styles = BoxStyle.join(a, (BoxStyleInterface) styles);	
+				styles = BoxStyle.join(a, styles);	
 			}
 			if (rec) {
 				// The flag IGNORE_PROPORTIONAL_SIZE_FLAG disables components within the element from scaling proportionally

@@ -140,7 +140,7 @@ namespace com.belrabex.editor.formula.box {
             // Odd line widths split unevenly, e.g. width 3 gives ceiled 2 and floored 1, so lines
             // on the far edges are offset by the larger half to stay inside the box.
             ceiledHalfLineWidth = ((int) (System.Math.Ceiling((lineWidth / 2.0))));
-            flooredHalfLineWidth = ((int) ((lineWidth / 2)));
+            flooredHalfLineWidth = (lineWidth / 2);
             // calculate paddings
             insideHPadding = gc.getLength(com.belrabex.editor.formula.box.EncloseBox.H_IN_PADDING);
             insideVPadding = gc.getLength(com.belrabex.editor.formula.box.EncloseBox.V_IN_PADDING);

@@ -206,8 +206,8 @@ namespace com.belrabex.editor.formula.box
 					{
 						// Accent metrics scale with the width of "m". For an "m" 24 wide the
 						// baseline is 6 and the height is round(24 * 0.4166) = 10, plus accentGap.
-						baseline = (int) Math.Round((((double)gc.getWidth("m")) / 4.0));
-						height = (int) Math.Round(((double)gc.getWidth("m")) * 0.4166015625);
+						baseline = (int) Math.Round((gc.getWidth("m") / 4.0));
+						height = (int) Math.Round(gc.getWidth("m") * 0.4166015625);
 						height+=accentGap;
 					}
 
@@ -283,7 +283,7 @@ namespace com.belrabex.editor.formula.box
 		{
 			if (type==TEXT_MSLINE) // msline
 			{
-				gc.drawHorizontalLine(0, 0, (int) Math.Round((((int) height)/2.0)), width);
+				gc.drawHorizontalLine(0, 0, (int) Math.Round((height/2.0)), width);
 			}
 			else
 			{

@@ -203,14 +203,14 @@ namespace com.belrabex.editor.formula.box
 			
 			for (; currentLine < lineStartTokens.Length; )
 			{
-				int endToken = (int) lineStartTokens[currentLine];
+				int endToken = lineStartTokens[currentLine];
 				
 				// Each element in the line array indicates which is the first element of the line.
 				k = endToken;
 				int nextEndToken;
 				
 				if (currentLine + 1 < lineStartTokens.Length)
-					nextEndToken = (int) lineStartTokens[currentLine + 1];
+					nextEndToken = lineStartTokens[currentLine + 1];
 				else
 					nextEndToken = - 1;
 				
@@ -295,14 +295,14 @@ namespace com.belrabex.editor.formula.box
 				for (; currentLine < lineStartTokens.Length; )
 				{
 					has = false;
-					int endToken = (int) lineStartTokens[currentLine];
+					int endToken = lineStartTokens[currentLine];
 					
 					// Each index of this line array, indicates which is the first element of the line.
 					k = endToken;
 					int nextEndToken;
 					
 					if (currentLine + 1 < lineStartTokens.Length)
-						nextEndToken = (int) lineStartTokens[currentLine + 1];
+						nextEndToken = lineStartTokens[currentLine + 1];
 					else
 						nextEndToken = - 1;
 					
@@ -334,7 +334,7 @@ namespace com.belrabex.editor.formula.box
 			{
 				// A multi-line row centres its baseline vertically. A single line keeps the
 				// baseline of that line.
-				this.baseline = (int) (this.height / 2);
+				this.baseline = this.height / 2;
 			}
 			else
 			{
@@ -588,7 +588,7 @@ namespace com.belrabex.editor.formula.box
 							}
 							else
 							{
-								rectY = (int)System.Math.Min(child.y, secondChild.y) / 1;
+								rectY = System.Math.Min(child.y, secondChild.y) / 1;
 								rectHeight = System.Math.Max(child.y + child.height, secondChild.y + secondChild.height) - rectY;
 							}
 						}

@@ -33,7 +33,7 @@ namespace com.belrabex.editor.formula.box {
             if ((!tb.trimeable)) {
                 // ha copiado un arbol no limpiable. siempre lo inserta tal cual
                 this.box.insertBox(this.x0, b);
-                this.box = ((com.belrabex.editor.formula.box.SelectableBox)(tb));
+                this.box = tb;
                 this.x0 = 0;
                 this.x1 = this.box.getCount();
                 this.box.notifyChange();
@@ -43,7 +43,7 @@ namespace com.belrabex.editor.formula.box {
                 // styles are reapplied after the container's so they take precedence.
                 int nc = b.getCount();
                 int np = this.box.getCount();
-                bool isVerticalBox = ((object)(this.box.parent) is com.belrabex.editor.formula.box.StackBox);
+                bool isVerticalBox = (this.box.parent is com.belrabex.editor.formula.box.StackBox);
                 int reallyadded = 0;
                 for (int i = 0; (i < nc); i++) {
                     com.belrabex.editor.formula.box.AbstractBox bt = b.getChild(i);
@@ -161,7 +161,7 @@ namespace com.belrabex.editor.formula.box {
         
         public override void deselect(com.belrabex.editor.formula.box.AbstractSelection unselectedArea) {
             // Deselection is skipped when the unselected area lies in a direct child of this box.
-            if ((!((object)this.box == (object)unselectedArea.getBox().parent))) {
+            if ((!(this.box == unselectedArea.getBox().parent))) {
                 base.deselect(unselectedArea);
             }
         }

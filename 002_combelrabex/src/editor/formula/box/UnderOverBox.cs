@@ -145,7 +145,7 @@ public bool isOverUnder(AbstractBox b) {
 int i = 0;
 int position = -1;
 while (i < getCount()) {
-if ((object)getChild(i) == (object)b) {
+if (getChild(i) == b) {
 position = i;}
 i++;
 }

@@ -26,7 +26,7 @@ namespace com.belrabex.editor.formula.services{
 				Hash<String> _g = new Hash<String>();
 				_g.set("content", mathml);
 				ServiceProviderListenerImpl sl = new ServiceProviderListenerImpl();
-				ServiceProvider.callService("content2mathml", _g, (ServiceProviderListener)sl);
+				ServiceProvider.callService("content2mathml", _g, sl);
 				mathml = sl.getAnswer();
 			}
 			return mathml;
