@@ -97,9 +97,7 @@ namespace com.belrabex.chartparsing {
 				ChartNode v_node = node.children[0];
 				// A variable covers one token, so its start position indexes its text.
 				string v = (string)tokens[v_node.start];
-				bool seen = false;
-				for(int j = 0; j < nonTerminals.Length; j++) { if(nonTerminals[j] == v) { seen = true; } }
-				if(!seen) { nonTerminals.push(v); }
+				if(!nonTerminals.contains(v)) { nonTerminals.push(v); }
 			}
 		}
 		private void findRules(ChartNode node, Array<object> tokens, Array<object> rules) {

@@ -67,23 +67,16 @@ namespace com.belrabex.chartparsing
                 throw result.getException();
 
             ChartNode node = result.getTree();
-            // Duplicate left-hand sides are removed below, so a name defined by several rules
+            // The VectorSet removes duplicate left-hand sides, so a name defined by several rules
             // yields one category. The vector view keeps first-seen order.
             VectorSet<string> cats = new VectorSet<string>();
-            Array<string> vcats = cats.getVector();
+            Array<string> vcats = new Array<string>();
             findNonTerminals(node, parser.getTokens().getVector(), vcats);
-            Array<string> ucats = new Array<string>();
             for (int i = 0; i < vcats.Length; i++)
-            {
-                bool seen = false;
-                for (int j = 0; j < ucats.Length && !seen; j++)
-                    seen = ucats[j] == vcats[i];
-                if (!seen)
-                    ucats.push(vcats[i]);
-            }
-            this.categories = new Category[ucats.Length];
+                cats.push(vcats[i]);
+            this.categories = new Category[cats.size()];
             for (int i = 0; i < this.categories.Length; i++)
-                this.categories[i] = new Category(ucats[i]);
+                this.categories[i] = new Category(cats.getVector()[i]);
             this.packCategories();
             Array<object> vrules = new Array<object>();
             Hash<object> attrs = new Hash<object>();
