@@ -50,4 +50,15 @@ public class MtefTests
 		Assert.Contains("\t\t\t\tLINE mtefOPT_LINE_NULL wrsOPT_MATRIX_CELL sz_FULL\n\t\t\tEND\n\t\t\tLINE wrsOPT_MATRIX_ROW\n", tree);
 		Assert.Contains("\t\t\t\t\tCHAR fnVARIABLE sz_FULL z\n", tree);
 	}
+
+	[Fact]
+	public void templateCopiesAsATemplateWithItsEmbellishment()
+	{
+		TemplNode fraction = new TemplNode();
+		fraction.setSelector(11);
+		fraction.setVariation(1);
+		fraction.addChild(new EmbellNode(3));
+		TemplNode copy = (TemplNode) fraction.copyNode();
+		Assert.Equal("_FRACT _FR_SMALL emb1PRIME _END", copy.ToString());
+	}
 }

@@ -84,9 +84,11 @@ namespace com.belrabex.mtef.parser {
             base.addChild(n);
         }
         
+        protected override RecordNode newNode() { return new EmbellNode(0); }
+
         /// <summary>
-        /// The base copy builds a new EmbellNode through a virtual call, so this cast depends on
-        /// copyNode being overridden. The name is then copied across.
+        /// The base copy builds a new EmbellNode through the virtual newNode, so this cast holds.
+        /// The name is then copied across.
         /// </summary>
         public override MtefNode copyNode() {
             MtefNode node = base.copyNode();

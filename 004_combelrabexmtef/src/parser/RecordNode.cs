@@ -278,12 +278,17 @@ namespace com.belrabex.mtef.parser {
             return eq;
         }
         
+        /// <summary>The empty node that copyNode fills; subclasses give one of their own class.</summary>
+        protected virtual RecordNode newNode() {
+            return new RecordNode(getRecordType());
+        }
+
         /// <summary>
         /// The copy keeps the options, nudge and children. Size, color, font style and ruler
         /// references are not carried over.
         /// </summary>
         public override MtefNode copyNode() {
-            RecordNode node = new RecordNode(getRecordType());
+            RecordNode node = newNode();
             Iterator<String> itop = getOptions();
             while (itop.hasNext()) {
                 String op = itop.next();
