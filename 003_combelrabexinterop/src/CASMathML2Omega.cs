@@ -342,7 +342,7 @@ public class CASMathML2Omega : MathML2Omega, Session2Omega
             {
                 return opid + "(" + toOmega(it.next()) + ")";
             }
-
+            it = x.elements();
         }
 
         else if (x.nodeName.Equals("msup"))
@@ -372,7 +372,7 @@ public class CASMathML2Omega : MathML2Omega, Session2Omega
             {
                 return t("defined_alone_integral_operator") + "(" + toOmega(it.next()) + "," + toOmega(it.next()) + ")";
             }
-
+            it = x.elements();
         }
         else if (x.nodeName.Equals("munderover"))
         {
@@ -385,6 +385,7 @@ public class CASMathML2Omega : MathML2Omega, Session2Omega
                 a1 = a1.Replace("=", " " + t("in") + " ");
                 return opid + "(" + a1 + ".." + a2 + ")";
             }
+            it = x.elements();
         }
         else if (x.nodeName.Equals("mroot"))
         {
@@ -561,7 +562,7 @@ public class CASMathML2Omega : MathML2Omega, Session2Omega
 
         if (x.nodeName.Equals("msqrt"))
         {
-            result = t("") + "(" + result + ")";
+            result = t("sqrt") + "(" + result + ")";
         }
         else if (x.nodeName.Equals("mfenced"))
         {

@@ -34,16 +34,18 @@ namespace com.belrabex.interop
 
 	    public void initTokens()
 	    {
-	        if (!tokensInitiated)
-	        {
-	            tokensInitiated = true;
-	            contentNames2OmegaNames = getNamesTranslation();
-	            contentOps2OmegaOps = getOpsTranslation();
-	            contentTokens2OmegaTokens = getTokensTranslation();
-	            csymbolNames2Omega = getCsymbolNamesTranslation();
-	            modifiers2Omega = getModifiersTranslation();
-	            csymbolDefs2Omega = getCsymbolDefsTranslation();
-	            programmingCommands2Omega = getProgrammingCommandsTranslation();
+	        lock (thisLock) {
+	            if (!tokensInitiated)
+	            {
+	                tokensInitiated = true;
+	                contentNames2OmegaNames = getNamesTranslation();
+	                contentOps2OmegaOps = getOpsTranslation();
+	                contentTokens2OmegaTokens = getTokensTranslation();
+	                csymbolNames2Omega = getCsymbolNamesTranslation();
+	                modifiers2Omega = getModifiersTranslation();
+	                csymbolDefs2Omega = getCsymbolDefsTranslation();
+	                programmingCommands2Omega = getProgrammingCommandsTranslation();
+	            }
 	        }
 	    }
 	    
@@ -80,7 +82,7 @@ namespace com.belrabex.interop
 	    	h.set("arccos", t("arccos"));
 	    	h.set("arctan", t("arctan"));
 	    	h.set("arcsec", t("arcsec"));
-	    	h.set("arccsc", t(""));
+	    	h.set("arccsc", t("arccsc"));
 	    	h.set("arccot", t("arccot"));
 	    	h.set("sinh", t("sinh"));
 	    	h.set("cosh", t("cosh"));
@@ -92,7 +94,7 @@ namespace com.belrabex.interop
 	    	h.set("arccosh", t("arcosh"));
 	    	h.set("arctanh", t("artanh"));
 	    	h.set("arcsech", t("arsech"));
-	    	h.set("arccsch", t(""));
+	    	h.set("arccsch", t("arcsch"));
 	    	h.set("arccoth", t("arcoth"));
 
 	    	h.set("not", t("not"));
@@ -477,7 +479,7 @@ namespace com.belrabex.interop
 									return args[1] + "'";
 								}
 								if (args[0].Equals("root") || StringUtils.compareIgnoringAccents(t("root"), args[0])) {
-									return t("") + "(" + args[1] + ")";
+									return t("sqrt") + "(" + args[1] + ")";
 								}
 								if (args[0].Equals("int")) {
 									return t("integrate") + "(" + args[1] + ")";
@@ -637,9 +639,9 @@ namespace com.belrabex.interop
 		}
 		
 		/*@NN*/
-		public string csymbol2Omega(/*@NN*/ string name, /*@NN*/ string definitionURL) {
+		public string csymbol2Omega(/*@NN*/ string name, /*@NR*/ string definitionURL) {
 			/*@NR*/ string modifier = null;
-			int p = definitionURL.IndexOf("#");
+			int p = definitionURL == null ? -1 : definitionURL.IndexOf("#");
 			if (p != -1) {
 				modifier = definitionURL.Substring(p + 1);
 				definitionURL = definitionURL.Substring(0, p);
