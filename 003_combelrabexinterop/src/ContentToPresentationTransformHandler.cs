@@ -259,9 +259,9 @@ namespace com.belrabex.interop
         }
 
         /// <summary>
-        /// Adds n to an order. When the order is exactly &lt;mn&gt;k&lt;/mn&gt;, the number is
-        /// rewritten in place, so 2 plus 1 gives 3 and the caller's array is mutated. Otherwise the
-        /// result is a new mrow of deg + n, such as mrow(k, +, 1) for a symbolic order.
+        /// Adds n to an order. When the order is exactly &lt;mn&gt;k&lt;/mn&gt;, the result is a copy
+        /// with the number rewritten, so 2 plus 1 gives 3 and the variable's own order is kept.
+        /// Otherwise the result is a new mrow of deg + n, such as mrow(k, +, 1) for a symbolic order.
         /// </summary>
         private com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken> sumDegree(com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken> deg, int n)
         {
@@ -274,7 +274,8 @@ namespace com.belrabex.interop
                     try
                     {
                         int number = com.belrabex.std.Std.parseInt(str) + n;
-                        deg[1].token = "" + number;
+                        deg = deg.concat(new com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken>());
+                        deg[1] = new com.belrabex.chartparsing.TransformedToken("" + number, deg[1].start, deg[1].end);
                         complete = true;
                     }
                     catch (Exception)
