@@ -530,7 +530,7 @@ namespace com.belrabex.interop
 				}
 				if (op.Equals("set")) {
 					if (args.Length == 2 && types[0].Equals("bvar") && types[1].Equals("condition")) {
-						return "{" + args[0] + t("with") + args[1] + "}";
+						return "{" + args[0] + " " + t("with") + " " + args[1] + "}";
 					} else {
 						return list(args);
 					}

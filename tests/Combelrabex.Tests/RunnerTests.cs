@@ -28,7 +28,7 @@ public class RunnerTests
 	[Fact] public void eval() { run(EvalMathMLTest.main, "tests/mathml2double", 6); }
 	[Fact] public void accessibleText() { run(MathML2AccessibleTextTest.main, "tests/mathml2accessibletext", 6); }
 	[Fact] public void collection() { run(MathMLCollectionTest.main, "tests/mathmlcollection", 3); }
-	[Fact] public void omega() { run(MathML2OmegaTest.main, "tests/mathml2omega", 8); }
+	[Fact] public void omega() { run(MathML2OmegaTest.main, "tests/mathml2omega", 9); }
 	[Fact] public void casOmega() { run(CasMathML2OmegaTest.main, "tests/casmathml2omega", 8); }
 	[Fact] public void mtef() { run(Mtef2MathMLTest.main, "tests/mtef2mathml", 6); }
 }
