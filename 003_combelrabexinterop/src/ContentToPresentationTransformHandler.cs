@@ -274,7 +274,7 @@ namespace com.belrabex.interop
                     try
                     {
                         int number = com.belrabex.std.Std.parseInt(str) + n;
-                        deg = deg.concat(new com.belrabex.std.Array<com.belrabex.chartparsing.TransformedToken>());
+                        deg = com.belrabex.util.type.Arrays.copyArray(deg);
                         deg[1] = new com.belrabex.chartparsing.TransformedToken("" + number, deg[1].start, deg[1].end);
                         complete = true;
                     }

@@ -193,12 +193,12 @@ namespace com.belrabex.mtef.parser
 
 		public static String[] getSelectors() { initSelectors(); return templateSelectors; }
 
+		protected override RecordNode newNode() { return new TemplNode(); }
+
 		/// <summary>
 		/// Setting the selector and variation again rebuilds the decoded names on the copy from the
 		/// same codes.
 		/// </summary>
-		protected override RecordNode newNode() { return new TemplNode(); }
-
 		public override MtefNode copyNode() {
 			MtefNode n = base.copyNode();
 			TemplNode t1 = (TemplNode)n;
